@@ -1,0 +1,95 @@
+using System;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Weldatia.Net;
+
+namespace EvbeDex.Common.FTP
+{
+	/// <summary>
+	/// This class is used to Abort the download or upload, or tell the remote FTP server to flush to this session, depending
+	/// on where we are in the transfer.
+	/// </summary>
+	class AbortMethod : TimedMethod
+	{
+		/// <summary>
+		/// Sends ABOR on the control socket and reports through Done. Per the FTP reply classes, a
+		/// first reply outside 400–499 ends at once with a ProtocolException. Otherwise a second
+		/// reply, the closing one, is read.
+		/// </summary>
+		public AbortMethod(Ftp ftp, int timeout)
+			:base(ftp, timeout)
+		{
+		}
+
+		public AbortMethod(Ftp ftp, int timeout, AsyncResult ar)
+			:base(ftp, timeout, ar)
+		{
+		}
+
+		override internal void Start()
+		{
+			this.m_Thread = new Thread(new ThreadStart(this.Run));
+			this.m_Thread.IsBackground = true;
+			this.m_Thread.Start();
+			base.Start();
+		}
+
+		public void Run()
+		{
+			try
+			{
+				ASCIIEncoding asen = new ASCIIEncoding();
+				byte[] byteCommand;
+				char[] charCommand;
+				string command;
+				command = "ABOR\r\n";
+				charCommand = command.ToCharArray();
+				byteCommand = new byte[charCommand.Length];
+				asen.GetBytes(charCommand, 0, charCommand.Length, byteCommand, 0);
+				m_FtpClient.ControlSocket.Send(byteCommand);
+				int code = 0;
+				string response = "";
+				ReadResponse(ref response, ref code);
+				if (code < 400 || code > 499)
+				{
+					Done(new ProtocolException(response,code), Ftp.States.Connected);
+					return;
+				}
+				ReadResponse(ref response, ref code);
+			}
+			catch (SocketException e)
+			{
+				switch(e.ErrorCode)
+				{
+					// These Winsock codes mean the network or connection is gone, so the state
+					// becomes NotConnected. Any other socket error keeps the state Connected.
+					case 10050:
+						Done(e, Ftp.States.NotConnected);
+						break;
+					case 10052:
+						Done(e, Ftp.States.NotConnected);
+						break;
+					case 10053:
+						Done(e, Ftp.States.NotConnected);
+						break;
+					case 10054:
+						Done(e, Ftp.States.NotConnected);
+						break;
+					case 10057:
+						Done(e, Ftp.States.NotConnected);
+						break;
+					default:
+						Done(e, Ftp.States.Connected);
+						break;
+				}
+			}
+			catch (Exception e)
+			{
+				Done(e, Ftp.States.Connected);
+				return;
+			}
+			Done(null, Ftp.States.Connected);
+		}
+	}
+}
