@@ -66,7 +66,7 @@ namespace EvbeDex.Events
         /// <summary>
         /// The requirements specific to this action
         /// </summary>
-        public EventRequirements Requires = null;
+        public EventRequirements Requires = EventRequirements.None;
         /// <summary>
         /// Creates a new action with a fresh guid
         /// </summary>
@@ -1046,7 +1046,7 @@ namespace EvbeDex.Events
                 switch (Condition)
                 {
                     case Conditional.Outside:
-                        return compare <= Value && compare >= Value2;
+                        return compare <= Value || compare >= Value2;
                     case Conditional.Between:
                         // Both ends are inclusive. When Value is later than Value2, as in 22:00 to
                         // 06:00, no time of day satisfies Between.

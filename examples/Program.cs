@@ -1,0 +1,22 @@
+using System;
+
+namespace Examples
+{
+    /// <summary>One short example per library, chosen by the first argument.</summary>
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            string which = args.Length > 0 ? args[0] : "";
+            string[] rest = new string[Math.Max(0, args.Length - 1)];
+            Array.Copy(args, 1, rest, 0, rest.Length);
+            switch (which)
+            {
+                case "events": EventsExample.Run(rest); return 0;
+                default:
+                    Console.Error.WriteLine("usage: Examples.exe events|common|activesync|signing|spam|standards [args]");
+                    return 2;
+            }
+        }
+    }
+}
