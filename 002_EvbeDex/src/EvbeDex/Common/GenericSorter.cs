@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 
 namespace EvbeDex.Common
 {
@@ -14,20 +15,20 @@ namespace EvbeDex.Common
 		/// Holds the full comparers; the constructor that is not used leaves its set empty so
 		/// Compare can walk both loops without null checks.
 		/// </summary>
-		private GenericSorterFunc<T, T, int>[] CompareRoutines = null;
-		private GenericSorterFunc<T, IComparable>[] CompareRoutinesSimple = null;
+		private EvbeDexFunc<T, T, int>[] CompareRoutines = null;
+		private EvbeDexFunc<T, IComparable>[] CompareRoutinesSimple = null;
 		/// <summary>
 		/// Shared zero-length arrays stand in for null or empty arguments, so an instance with no
 		/// routines compares every pair as 0.
 		/// </summary>
-		private static GenericSorterFunc<T, T, int>[] EmptySet = new GenericSorterFunc<T, T, int>[0];
-		private static GenericSorterFunc<T, IComparable>[] EmptySetSimple = new GenericSorterFunc<T, IComparable>[0];
+		private static EvbeDexFunc<T, T, int>[] EmptySet = new EvbeDexFunc<T, T, int>[0];
+		private static EvbeDexFunc<T, IComparable>[] EmptySetSimple = new EvbeDexFunc<T, IComparable>[0];
 
 		/// <summary>
 		/// Construct a new sorter that uses the given comparison functions
 		/// </summary>
 		/// <param name="compareItems">Comparison functions used by this sorter</param>
-		public GenericSorter(params GenericSorterFunc<T, T, int>[] compareItems)
+		public GenericSorter(params EvbeDexFunc<T, T, int>[] compareItems)
 		{
 			// A null params array or one with no items both fall back to the shared empty set.
 			if (compareItems == null || compareItems.Length == 0)
@@ -46,7 +47,7 @@ namespace EvbeDex.Common
 		/// sort function that returns -1, 0 or 1.
 		/// </remarks>
 		/// <param name="compareItems">Comparison functions used by this sorter</param>
-		public GenericSorter(params GenericSorterFunc<T, IComparable>[] compareItems)
+		public GenericSorter(params EvbeDexFunc<T, IComparable>[] compareItems)
 		{
 			if (compareItems == null || compareItems.Length == 0)
 				this.CompareRoutinesSimple = EmptySetSimple;
@@ -70,7 +71,7 @@ namespace EvbeDex.Common
 			int ret = 0;
 			// Routines run in the order given; a later one only breaks ties left by every earlier
 			// one.
-			foreach (GenericSorterFunc<T, T, int> f in this.CompareRoutines)
+			foreach (EvbeDexFunc<T, T, int> f in this.CompareRoutines)
 			{
 				ret = f(x, y);
 				if (ret != 0) break;
@@ -78,7 +79,7 @@ namespace EvbeDex.Common
 
 			// Only one of the two arrays is ever non-empty, so this loop never overrides a result
 			// from the first loop.
-			foreach (GenericSorterFunc<T, IComparable> f in CompareRoutinesSimple)
+			foreach (EvbeDexFunc<T, IComparable> f in CompareRoutinesSimple)
 			{
 				// Each key function runs twice per comparison; a null from f(x) throws here rather
 				// than sorting first or last.

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using LogLevels = EvbeDex.Events.EventManager.LogLevels;
 
 namespace EvbeDex.Common.Logging
 {

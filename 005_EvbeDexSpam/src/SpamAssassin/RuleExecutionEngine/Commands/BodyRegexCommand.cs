@@ -1,5 +1,6 @@
 #region
 
+using System;
 using System.Text.RegularExpressions;
 using EvbeDex.Spam.SpamAssassin.RuleParser;
 

@@ -1,0 +1,7 @@
+namespace EvbeDex
+{
+    /// <summary>
+    /// Receives one line of log text
+    /// </summary>
+    public delegate void LogDelegate(string text);
+}
