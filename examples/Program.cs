@@ -13,6 +13,7 @@ namespace Examples
             switch (which)
             {
                 case "events": EventsExample.Run(rest); return 0;
+                case "common": CommonExample.Run(rest); return 0;
                 default:
                     Console.Error.WriteLine("usage: Examples.exe events|common|activesync|signing|spam|standards [args]");
                     return 2;

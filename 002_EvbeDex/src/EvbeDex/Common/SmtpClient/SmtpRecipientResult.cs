@@ -1,0 +1,9 @@
+namespace EvbeDex.Common.SmtpClient
+{
+    /// <summary>
+    /// The outcome of delivering to one recipient
+    /// </summary>
+    public class SmtpRecipientResult
+    {
+    }
+}
