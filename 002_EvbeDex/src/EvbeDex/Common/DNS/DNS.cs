@@ -58,7 +58,7 @@ namespace EvbeDex.Common.DNS
 	{
 		[DllImport("dnsapi.dll", EntryPoint="DnsQuery_A")]
 		private static extern uint DnsQuery([MarshalAs(UnmanagedType.LPStr)] string lpstrName, [MarshalAs(UnmanagedType.U2)] ushort wType, 
-			[MarshalAs(UnmanagedType.U4)] uint fOptions, [MarshalAs(UnmanagedType.U4)] uint t1, ref uint prr, [MarshalAs(UnmanagedType.U4)] uint t3);
+			[MarshalAs(UnmanagedType.U4)] uint fOptions, [MarshalAs(UnmanagedType.U4)] uint t1, ref IntPtr prr, [MarshalAs(UnmanagedType.U4)] uint t3);
 
 		/// <summary>
 		/// Performs dns lookup on the current domain
@@ -107,7 +107,7 @@ namespace EvbeDex.Common.DNS
 			DNS_RECORD rec;
 			DNS_WRAPPER wrapper;
 
-			uint aRecords = 0;
+			IntPtr aRecords = IntPtr.Zero;
 			IntPtr ptr;
 
 			object Data = new object();
@@ -121,7 +121,7 @@ namespace EvbeDex.Common.DNS
 				// empty.
 				if (DnsQuery(strDomain, dnstype, querytype, 0, ref aRecords, 0) == 0)
 				{
-					ptr = new IntPtr((long)aRecords);
+					ptr = aRecords;
 					// The loop runs at least once, which holds because a successful query yields
 					// at least one record.
 					do
@@ -131,7 +131,7 @@ namespace EvbeDex.Common.DNS
 						rec = (DNS_RECORD)Marshal.PtrToStructure(ptr, typeof(DNS_RECORD));
 						// Data is overwritten on every record, and becomes null for a type not
 						// handled in GetData, so each wrapper gets only its own record's data.
-						GetData(ptr.ToInt32(), ref rec, ref Data);
+						GetData(ptr.ToInt64(), ref rec, ref Data);
 
 						wrapper = new DNS_WRAPPER();
 						wrapper.dnsType = rec.wType;
@@ -140,7 +140,7 @@ namespace EvbeDex.Common.DNS
 						returnList.Add(wrapper);
 						ptr = rec.pNext;
 					}
-					while (ptr.ToInt32() != 0);
+					while (ptr.ToInt64() != 0);
 				}
 			}
 			catch { }
@@ -161,7 +161,7 @@ namespace EvbeDex.Common.DNS
 		/// <param name="dnsrec">DNS_RECORD object for the Dns Record</param>
 		/// <param name="Data">Data by reference to store the information that was requested</param>
 		//*--------------------------------------------------------------------------
-		private void GetData(int ptr, ref DNS_RECORD dnsrec, ref object Data)
+		private void GetData(long ptr, ref DNS_RECORD dnsrec, ref object Data)
 		{
 			// The type-specific data sits directly after the fixed DNS_RECORD header, so the data
 			// pointer is the record address plus the marshalled header size.
