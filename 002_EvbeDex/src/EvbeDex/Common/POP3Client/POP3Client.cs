@@ -4,6 +4,7 @@ namespace EvbeDex.Common.POP3Client
 	using System.IO;
 	using System.Threading;
 	using System.Collections.Generic;
+	using ClientConnectionSync = EvbeDex.Common.SmtpClient.ClientConnection;
 
 	/// <summary>
 	/// Runs one POP3 session (connect, USER/PASS, download, optional delete, QUIT) and writes each
@@ -441,7 +442,7 @@ namespace EvbeDex.Common.POP3Client
 
 		private bool RetrieveMessages()
 		{
-			if (settings.deleteOption == POP3ClientAccountSettings.DeleteOptions.OnlyDownloadNewMail)
+			if (settings.deleteOption == POP3ClientAccountSettings.DeleteOptions.LeaveMailOnServer)
 			{
 				// will use UIDL command to retrieve new messages only.
 				return RetrieveNewMessages();
@@ -905,10 +906,10 @@ namespace EvbeDex.Common.POP3Client
 						if (dataState == PopDataState.FirstDot)
 						{
 							//stuff a dot
-							if (lineStart > 0)
+							if (i > lineStart)
 							{
-								// Dropping the first dot only works when that dot is inside this
-								// buffer. If lineStart is 0 the line began in an earlier chunk.
+								// The first dot is inside this buffer, so it is skipped. When the
+								// line began in an earlier chunk, that chunk already held it back.
 								lineStart++;
 							}
 							dataState = PopDataState.None;

@@ -1,0 +1,145 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using EvbeDex.Common.POP3Client;
+using EvbeDex.Common.SmtpClient;
+using Xunit;
+
+namespace EvbeDex.Tests.Common
+{
+    [Collection("pop3")]
+    public class Pop3ClientTests : IDisposable
+    {
+        private readonly Pop3Server server;
+        private readonly string store = Path.Combine(Path.GetTempPath(), "evbedex-store-" + Guid.NewGuid().ToString("n"));
+
+        public Pop3ClientTests(Pop3Server server)
+        {
+            this.server = server;
+            server.Empty();
+            Directory.CreateDirectory(store);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(store, true);
+        }
+
+        private static string Message(string subject, int bodyLines)
+        {
+            StringBuilder text = new StringBuilder("From: a@example.com\r\nTo: alice@example.com\r\nSubject: " + subject + "\r\n\r\n");
+            for (int i = 0; i < bodyLines; i++)
+                text.Append(i % 3 == 0 ? ".dot line " : i % 3 == 1 ? "..two dots " : "plain ").Append(i).Append("\r\n");
+            text.Append(".\r\nlast line\r\n");
+            return text.ToString();
+        }
+
+        private POP3Client Client(POP3ClientAccountSettings.DeleteOptions option, List<string> events, bool tls = false)
+        {
+            POP3ClientAccountSettings settings = new POP3ClientAccountSettings(tls ? "localhost" : "127.0.0.1", tls ? server.TlsPort : server.Port, "alice", "secret");
+            settings.deleteOption = option;
+            settings.UseSSL = tls;
+            POP3Client client = new POP3Client(settings, store) { UserData = "mine" };
+            client.messageReceivedEvent += (sender, e) => events.Add("received " + e.Index + " " + e.userdata + " " + File.Exists(e.Filename));
+            client.sessionCompletedEvent += c => events.Add("completed " + c.Success);
+            client.logEvent += text => { if (text.Contains("PASS")) events.Add("log " + text.Substring(text.IndexOf("CMD"))); };
+            return client;
+        }
+
+        private byte[][] Stored()
+        {
+            return Directory.GetFiles(store, "*.eml").Select(File.ReadAllBytes).OrderBy(b => b.Length).ToArray();
+        }
+
+        [Fact]
+        public void TestConnectionReportsLoginAndConnectFailures()
+        {
+            POP3Client good = new POP3Client(new POP3ClientAccountSettings("127.0.0.1", server.Port, "alice", "secret"), store);
+            Assert.True(good.TestConnection());
+            POP3Client wrong = new POP3Client(new POP3ClientAccountSettings("127.0.0.1", server.Port, "alice", "wrong"), store);
+            string failure = null;
+            wrong.OnLoginFailure += (reason, settings) => failure = reason + " " + settings.userName;
+            Assert.False(wrong.TestConnection());
+            Assert.Equal("LoginFailed", wrong.LastTestResult);
+            Assert.Equal("[127.0.0.1:alice] Login failed. alice", failure);
+            POP3Client closed = new POP3Client(new POP3ClientAccountSettings("127.0.0.1", ServerProcess.FreePort(), "alice", "secret"), store);
+            Assert.False(closed.TestConnection());
+            Assert.Equal("CouldNotConnect", closed.LastTestResult);
+            Assert.False(new POP3Client(new POP3ClientAccountSettings("no-such-host.invalid", server.Port, "alice", "secret"), store).TestConnection());
+        }
+
+        [Fact]
+        public void RetrievalDeletesAtTheEndOfTheSession()
+        {
+            byte[] small = server.Deliver(Message("one", 3));
+            byte[] large = server.Deliver(Message("two", 900));
+            List<string> events = new List<string>();
+            Client(POP3ClientAccountSettings.DeleteOptions.DeleteMailAtEndOfSession, events).DoPOPRetrieval();
+            Assert.Equal(new[] { small, large }, Stored());
+            Assert.Equal(new[] { "log CMD: PASS ****", "received 1 mine True", "received 2 mine True", "completed True" }, events);
+            Assert.Equal(0, server.Count);
+        }
+
+        [Fact]
+        public void RetrievalDeletesAsEachMessageDownloads()
+        {
+            byte[] first = server.Deliver(Message("one", 10));
+            List<string> events = new List<string>();
+            POP3Client client = Client(POP3ClientAccountSettings.DeleteOptions.DeleteMailAsItDownloads, events);
+            client.StartPOPRetrieval();
+            for (int i = 0; i < 100 && !events.Contains("completed True"); i++)
+                System.Threading.Thread.Sleep(100);
+            Assert.Equal(new[] { first }, Stored());
+            Assert.Contains("completed True", events);
+            Assert.Equal(0, server.Count);
+        }
+
+        [Fact]
+        public void LeavingMailOnTheServerFetchesOnlyNewMail()
+        {
+            byte[] first = server.Deliver(Message("one", 4));
+            List<string> events = new List<string>();
+            Client(POP3ClientAccountSettings.DeleteOptions.LeaveMailOnServer, events).DoPOPRetrieval();
+            Assert.Equal(new[] { first }, Stored());
+            Assert.True(File.Exists(Path.Combine(store, "uidl.dat")));
+
+            foreach (string file in Directory.GetFiles(store, "*.eml"))
+                File.Delete(file);
+            byte[] second = server.Deliver(Message("two", 40));
+            events.Clear();
+            Client(POP3ClientAccountSettings.DeleteOptions.LeaveMailOnServer, events).DoPOPRetrieval();
+            Assert.Equal(new[] { second }, Stored());
+            Assert.Equal(new[] { "log CMD: PASS ****", "received 2 mine True", "completed True" }, events);
+            Assert.Equal(2, server.Count);
+        }
+
+        [Fact]
+        public void RetrievalWorksOverTls()
+        {
+            byte[] message = server.Deliver(Message("secure", 200));
+            List<string> events = new List<string>();
+            Client(POP3ClientAccountSettings.DeleteOptions.DeleteMailAtEndOfSession, events, true).DoPOPRetrieval();
+            Assert.Equal(new[] { message }, Stored());
+            Assert.Contains("completed True", events);
+            Assert.Equal(0, server.Count);
+        }
+
+        [Fact]
+        public void ClientConnectionSendsAndReadsLines()
+        {
+            ClientConnection connection = new ClientConnection("127.0.0.1", server.Port);
+            Assert.True(connection.Connect(1));
+            string line;
+            Assert.True(connection.ReadLineFromSocket(5000, out line));
+            Assert.StartsWith("+OK", line);
+            connection.SendLine("QUIT\r\n");
+            Assert.True(connection.ReadLineFromSocket(5000, out line));
+            Assert.Equal("+OK Logging out\r\n", line);
+            Assert.NotEqual("", connection.SessionID);
+            connection.Close();
+            Assert.False(connection.IsConnected);
+        }
+    }
+}
