@@ -83,6 +83,7 @@ namespace EvbeDex.Common.FTP
 						Done(e, Ftp.States.Connected);
 						break;
 				}
+				return;
 			}
 			catch (Exception e)
 			{

@@ -40,15 +40,16 @@ namespace EvbeDex.Common.FTP
             ArrayList lines = new ArrayList();
             byte[] buffer = new byte[200];
             int received;
-            LineBuffer lineBuffer = new LineBuffer();
+            LineBuffer lineBuffer = m_FtpClient.ControlBuffer;
             ASCIIEncoding encoding = new ASCIIEncoding();
             bool lastLineRead = false;
 
             // Data is read in 200-byte chunks until a final reply line arrives; a multi-line reply
-            // can arrive over several chunks.
-            while (!lastLineRead && (received = m_FtpClient.ControlSocket.Receive(buffer, buffer.Length, SocketFlags.None)) != -1)
+            // can arrive over several chunks. The connection keeps one buffer, so lines that came
+            // in the same read as an earlier reply are parsed first.
+            received = 0;
+            do
             {
-                if (received != 0)
                 {
                     string line = new string(encoding.GetChars(buffer, 0, received));
                     lineBuffer.Write(line);
@@ -75,6 +76,7 @@ namespace EvbeDex.Common.FTP
                     }
                 }
             }
+            while (!lastLineRead && (received = m_FtpClient.ControlSocket.Receive(buffer, buffer.Length, SocketFlags.None)) != -1);
 
             // The code is taken from the first line only. If no line was read, lines[0] throws.
             response = (string)lines[0];

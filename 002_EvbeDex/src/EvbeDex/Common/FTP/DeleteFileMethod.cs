@@ -73,6 +73,7 @@ namespace EvbeDex.Common.FTP
 						Done(ex, Ftp.States.Connected);
 						break;
 				}
+				return;
 			}
             catch (Exception ex)
 			{

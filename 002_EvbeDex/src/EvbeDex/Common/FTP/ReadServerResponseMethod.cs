@@ -32,12 +32,12 @@ namespace EvbeDex.Common.FTP
             m_FtpClient.FireStateChanged(Ftp.States.ReadingServerResponse);
             try
             {
-                int EOS;
-                string ConnectionError;
+                int EOS = 0;
+                string ConnectionError = "";
                 
                 // The connection error text and EOS value are discarded; only the response lines
                 // are kept for the caller.
-                m_ResponseStrings = ReadResponse(out ConnectionError, out EOS);
+                m_ResponseStrings = ReadResponse(ref ConnectionError, ref EOS);
             }
             catch (Exception e)
             {
