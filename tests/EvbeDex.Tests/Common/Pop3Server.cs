@@ -48,7 +48,7 @@ namespace EvbeDex.Tests.Common
         /// </summary>
         public byte[] Deliver(string text)
         {
-            string name = Guid.NewGuid().ToString("n") + ".evbedex";
+            string name = DateTime.UtcNow.Ticks + "." + Guid.NewGuid().ToString("n") + ".evbedex";
             string path = Path.Combine(MaildirFolder("new"), name);
             File.WriteAllText(path, text);
             ServerProcess.Run("chown", "nobody:nogroup " + path);

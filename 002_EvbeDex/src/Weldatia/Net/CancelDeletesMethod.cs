@@ -37,7 +37,7 @@ namespace Weldatia.Net
                 m_Pop.FireStateChanged(Pop3.States.CancelingDeletes);
                 // RSET asks the server to undo all deletions marked in this session.
                 SendCommand("RSET\r\n");
-                response = ReadResponse(out success);
+                response = ReadResponse(ref success);
                 if (!success)
                 {
                     // A negative reply still leaves the session Connected; the server text is

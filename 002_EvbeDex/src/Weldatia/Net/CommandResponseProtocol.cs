@@ -111,12 +111,11 @@ namespace Weldatia.Net
 			ASCIIEncoding ae = new ASCIIEncoding();
 
 			bool done = false;
-			// Receive returns 0 on a closed connection, which the continue below keeps looping on
-			// rather than ending.
+			// Receive returns 0 once the peer has closed the connection, which ends the loop.
 			while( !done && ( bytes = socket.Receive( buffer, buffer.Length, SocketFlags.None ) ) != -1 )
 			{
 				if( bytes == 0 )
-					continue;
+					break;
 				chars = ae.GetChars(buffer,0,bytes);
 				string tmp = new String(chars);
 				lb.Write(tmp);

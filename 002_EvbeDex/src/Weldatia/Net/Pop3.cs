@@ -161,12 +161,6 @@ namespace Weldatia.Net
                 lbuf.Write(s);
                 while ((s = lbuf.ReadLine()) != null)
                 {
-                    // handle the "byte stuffing" , as defined in the POP3 spec
-                    //
-                    if (s.Length > 1 && s[0] == '.' && s[1] == '.')
-                    {
-                        s = s.Substring(1);
-                    }
                     m_Pop.FireDebug(s, DebugModes.Verbose);
 
                     // A lone "." line ends the multi-line response; it is not written to the
@@ -180,6 +174,12 @@ namespace Weldatia.Net
                         m_Pop.FireProgress(Message, msgnum, count, bytes, Message.Size);
                         Outputstream.Flush();
                         return;
+                    }
+                    // handle the "byte stuffing" , as defined in the POP3 spec, once the line is
+                    // known not to be the terminator: ".." stands for a line holding one dot.
+                    if (s.Length > 1 && s[0] == '.' && s[1] == '.')
+                    {
+                        s = s.Substring(1);
                     }
                     // WriteLine appends the writer's own line ending to each stored line.
                     Outputstream.WriteLine(s);
@@ -234,7 +234,7 @@ namespace Weldatia.Net
                 foreach (Weldatia.Net.Mime.Message m in m_Messages)
                 {
                     // TOP with 0 body lines asks for the headers only.
-                    SendCommand("TOP " + m.PopID.ToString() + " 0 \r\n");
+                    SendCommand("TOP " + m.PopID.ToString() + " 0\r\n");
                     msg = ReadResponse(ref status);
 
                     if (status)
@@ -321,6 +321,164 @@ namespace Weldatia.Net
             // If the connection closes before the terminator, whatever was read is returned as the
             // headers.
             return (MemoryStream)stream.BaseStream;
+        }
+    }
+}
+
+namespace Weldatia.Net
+{
+    /// <summary>
+    /// POP3 client: connect, log in, then retrieve messages or their headers, cancel deletes
+    /// and quit. The retrievals run their method classes with Timeout seconds per message.
+    /// </summary>
+    public class Pop3
+    {
+        public enum States
+        {
+            NotConnected = 0,
+            Connected,
+            RetrievingMessage,
+            RetrievingHeaders,
+            CancelingDeletes
+        }
+
+        public delegate void StateChangedHandler(Pop3 pop, States state);
+        public delegate void GetStreamHandler(Pop3 pop, Message message, ref Stream stream);
+        public delegate void MessageHandler(Pop3 pop, Message message);
+        public delegate void ProgressHandler(Pop3 pop, Message message, int messageNumber, int count, int bytes, int size);
+
+        public event StateChangedHandler StateChanged;
+        public event DebugEventHandler Debug;
+        public event GetStreamHandler GetStream;
+        public event MessageHandler MessageReceived;
+        public event MessageHandler HeadersReceived;
+        public event ProgressHandler Progress;
+
+        public int Timeout = 30;
+        internal Weldatia.Net.Sockets.Socket m_Socket;
+        private States m_State = States.NotConnected;
+
+        public States State
+        {
+            get { return m_State; }
+        }
+
+        internal void FireStateChanged(States state)
+        {
+            m_State = state;
+            if (StateChanged != null)
+                StateChanged(this, state);
+        }
+
+        internal void FireDebug(string text, DebugModes mode)
+        {
+            if (Debug != null)
+                Debug(this, text, mode);
+        }
+
+        internal void FireGetStream(Message message, ref Stream stream)
+        {
+            if (GetStream != null)
+                GetStream(this, message, ref stream);
+        }
+
+        internal void FireMessageReceived(Message message)
+        {
+            if (MessageReceived != null)
+                MessageReceived(this, message);
+        }
+
+        internal void FireHeadersReceived(Message message)
+        {
+            if (HeadersReceived != null)
+                HeadersReceived(this, message);
+        }
+
+        internal void FireProgress(Message message, int messageNumber, int count, int bytes, int size)
+        {
+            if (Progress != null)
+                Progress(this, message, messageNumber, count, bytes, size);
+        }
+
+        /// <summary>
+        /// Connects and reads the greeting, which must be +OK
+        /// </summary>
+        public void Connect(string host, int port)
+        {
+            string address = EvbeDex.Common.Parser.VerifyIP(host) ? host : EvbeDex.Common.DnsLookup.ResolveHostName(host);
+            m_Socket = new Weldatia.Net.Sockets.Socket();
+            m_Socket.Connect(new System.Net.IPEndPoint(System.Net.IPAddress.Parse(address), port));
+            FireStateChanged(States.Connected);
+            Command(null);
+        }
+
+        /// <summary>
+        /// Logs in with USER and PASS
+        /// </summary>
+        public void Login(string user, string password)
+        {
+            Command("USER " + user + "\r\n");
+            Command("PASS " + password + "\r\n");
+        }
+
+        /// <summary>
+        /// Retrieves the messages (numbered by PopID) whole, into the stream that the GetStream
+        /// event hands over or into memory, and parses each into its Message
+        /// </summary>
+        public void GetMessages(IEnumerable messages)
+        {
+            Run(new RetrieveMessagesMethod(this, messages, Timeout));
+        }
+
+        /// <summary>
+        /// Retrieves the header of each message (TOP n 0) and parses it into its Message
+        /// </summary>
+        public void GetHeaders(IEnumerable messages)
+        {
+            Run(new RetrieveHeadersMethod(this, messages, Timeout));
+        }
+
+        /// <summary>
+        /// Undoes the deletes marked in this session (RSET)
+        /// </summary>
+        public void CancelDeletes()
+        {
+            Run(new CancelDeletesMethod(this, Timeout));
+        }
+
+        public void Quit()
+        {
+            try
+            {
+                Command("QUIT\r\n");
+            }
+            finally
+            {
+                m_Socket.Close();
+                FireStateChanged(States.NotConnected);
+            }
+        }
+
+        private static void Run(TimedMethod method)
+        {
+            method.Start();
+            if (method.Exception != null)
+                throw method.Exception;
+        }
+
+        /// <summary>
+        /// Sends the command (none for the greeting) and requires a +OK reply
+        /// </summary>
+        private string Command(string command)
+        {
+            CommandResponseProtocol protocol = new CommandResponseProtocol(this);
+            if (command != null)
+                protocol.SendCommand(command);
+            bool ok = false;
+            string reply = protocol.ReadResponse(ref ok);
+            if (!ok)
+                throw new ProtocolException(reply, 0);
+            return reply;
         }
     }
 }

@@ -127,6 +127,16 @@ namespace Weldatia.Net
 			}
 		}
 
+		public void Done( Exception e, Smtp.States state )
+		{
+			Done( e, (int)state );
+		}
+
+		public void Done( Exception e, Pop3.States state )
+		{
+			Done( e, (int)state );
+		}
+
 		public Exception Exception
 		{
 			get {return m_Exception;}
