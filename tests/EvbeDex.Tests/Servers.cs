@@ -14,7 +14,14 @@ namespace EvbeDex.Tests
     public sealed class ServerProcess : IDisposable
     {
         private Process process;
+        private readonly System.Text.StringBuilder output = new System.Text.StringBuilder();
         public readonly string Folder;
+
+        /// <summary>What the program has printed so far</summary>
+        public string Output
+        {
+            get { lock (output) return output.ToString(); }
+        }
 
         public ServerProcess()
         {
@@ -59,8 +66,8 @@ namespace EvbeDex.Tests
             if (!File.Exists(program))
                 throw new InvalidOperationException(program + " is missing: install the packages the README lists");
             process = Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Folder });
-            process.OutputDataReceived += (s, e) => { };
-            process.ErrorDataReceived += (s, e) => { };
+            process.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+            process.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
             for (int i = 0; i < 100; i++)

@@ -8,6 +8,11 @@ namespace Weldatia.Net.Sockets
     /// </summary>
     internal class NT_SSPI
 	{
+		internal const int SEC_E_OK = 0;
+		internal const int SEC_I_CONTINUE_NEEDED = 0x00090312;
+		internal const int SEC_E_INCOMPLETE_MESSAGE = unchecked((int)0x80090318);
+		internal const int ISC_RET_EXTENDED_ERROR = 0x00004000;
+
 		#region NativeMethods
 		
 		// DLLImports

@@ -7,6 +7,9 @@ using System.Runtime.Remoting.Messaging;
 
 namespace Weldatia.Net.Sockets
 {
+    // The delegates' BeginInvoke hands back the remoting AsyncResult, not Weldatia.Net's.
+    using AsyncResult = System.Runtime.Remoting.Messaging.AsyncResult;
+
     public class SecureSocket : ProxySocket
     {
         internal delegate void ConnectDelegate(EndPoint EndPoint);

@@ -41,7 +41,7 @@ namespace Weldatia.Net.Sockets
 			// One contiguous block holds all count buffers back to back.
 			securityBufferArray = Marshal.AllocHGlobal(SecurityBuffer.Size * count);
 			for (int index = 0; index < count; index++)
-				Buffers[index].unmanagedCopy(new IntPtr(securityBufferArray.ToInt32() + (Size * index)));
+				Buffers[index].unmanagedCopy(new IntPtr(securityBufferArray.ToInt64() + (Size * index)));
 		}
 
 		/// <summary>
@@ -51,7 +51,7 @@ namespace Weldatia.Net.Sockets
 		{
 			SecurityBufferClass[] Buffers = new SecurityBufferClass[count];
 			for (int index = 0; index < count; index++)
-				Buffers[index] = new SecurityBufferClass(new IntPtr(securityBufferArray.ToInt32() + (Size * index)));
+				Buffers[index] = new SecurityBufferClass(new IntPtr(securityBufferArray.ToInt64() + (Size * index)));
 			return Buffers;
 		}
 	}
