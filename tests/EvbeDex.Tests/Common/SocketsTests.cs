@@ -139,7 +139,7 @@ namespace EvbeDex.Tests.Common
             Directory.CreateDirectory(d + "/store/MY");
             ServerProcess.Run("openssl", "req -x509 -newkey rsa:2048 -nodes -subj /CN=evbedex-client -keyout " + d + "/store/MY/client.key -out " + d + "/store/MY/client.crt -days 3");
             Environment.SetEnvironmentVariable("EVBEDEX_CERT_STORE", d + "/store");
-            Server.Start("/usr/bin/openssl", "s_server -accept 127.0.0.1:" + Port + " -cert " + d + "/server.crt -key " + d + "/server.key -Verify 1 -CAfile "
+            Server.Start("/usr/bin/stdbuf", "-oL openssl s_server -accept 127.0.0.1:" + Port + " -cert " + d + "/server.crt -key " + d + "/server.key -Verify 1 -CAfile "
                 + d + "/store/MY/client.crt -rev", Port);
             front.Start();
             new Thread(Relay) { IsBackground = true }.Start();
@@ -224,7 +224,8 @@ namespace EvbeDex.Tests.Common
             socket.Send(Encoding.ASCII.GetBytes(big));
             Assert.Equal("y" + new string('x', 12000) + "\n", ReadLine(socket));
             socket.Close();
-            Thread.Sleep(200);
+            for (int i = 0; i < 20 && !server.Server.Output.Contains("Peer certificate"); i++)
+                Thread.Sleep(100);
             Assert.Contains("Peer certificate: CN = evbedex-client", server.Server.Output);
         }
 
