@@ -15,6 +15,7 @@ namespace Examples
                 case "events": EventsExample.Run(rest); return 0;
                 case "common": CommonExample.Run(rest); return 0;
                 case "activesync": ActiveSyncExample.Run(rest); return 0;
+                case "signing": SigningExample.Run(rest); return 0;
                 default:
                     Console.Error.WriteLine("usage: Examples.exe events|common|activesync|signing|spam|standards [args]");
                     return 2;

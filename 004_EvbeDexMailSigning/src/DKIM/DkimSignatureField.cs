@@ -75,9 +75,10 @@ namespace EvbeDex.MailSigning.DKIM
         }
         private string GetDateTagValue(DateTime date)
         {
-            // TotalSeconds is a double, so fractional seconds appear in the text and formatting
-            // uses the current culture.
-            return (date - baseDate).TotalSeconds.ToString();
+            // Whole seconds since 1970 UTC, written with the invariant culture; a local time is
+            // turned into UTC first.
+            DateTime utc = date.Kind == DateTimeKind.Local ? date.ToUniversalTime() : date;
+            return ((long)(utc - baseDate).TotalSeconds).ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
         private string GetAlgorithmTagValue()
         {
