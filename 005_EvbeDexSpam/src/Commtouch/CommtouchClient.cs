@@ -85,7 +85,7 @@ namespace EvbeDex.Spam.Commtouch
                     case "X-CTCH-RefID":
                         // The value is rejoined from index 1, so a reference ID that itself
                         // contains colons is kept whole rather than cut at the first one.
-                        sentResult.RefID = tokens.JoinRemainingParts(string.Empty, 1);
+                        sentResult.RefID = tokens.JoinRemainingParts(":", 1);
                         break;
                 }
             }

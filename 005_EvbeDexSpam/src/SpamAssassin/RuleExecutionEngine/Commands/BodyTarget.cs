@@ -14,6 +14,8 @@ namespace EvbeDex.Spam.SpamAssassin.RuleExecutionEngine.Commands
 
         // Raw Body                  = 'rawbody'     = Body with HTML code left in, no decoding of entities, and no 
         //                                             conversion of URLI encodings
-        RawBody
+        RawBody,
+        // Body and URIs                                = the body as above together with the message's URIs
+        RawBodyAndUri
     }
 }

@@ -141,13 +141,13 @@ namespace EvbeDex.Spam.SpamAssassin.RuleExecutionEngine.Commands
                     return string.Empty;
                 }
 
-                // Index 0 is read as "no value", so a header stored at position 0 gives an empty
-                // string.
-                var headerIndex = headerIndexes.FirstOrDefault();
-                if (headerIndex == 0)
+                // The indexes point into Header.Fields, which counts from 0; an empty list means
+                // no value.
+                if (headerIndexes.Count == 0)
                 {
                     return string.Empty;
                 }
+                var headerIndex = headerIndexes[0];
 
                 RFC2822HeaderField valueObj = context.Message.Header.Fields[headerIndex];
                 if (valueObj != null)
