@@ -44,7 +44,8 @@ namespace EvbeDex.Spam.SpamAssassin.RuleParser
 			// adds nothing.
 			string ruleKind = match.Groups[1].Value;
 			string ruleName = match.Groups[2].Value;
-			string ruleDescription = match.Groups[3].Value;
+			// Rule files align their columns with runs of spaces, which are not part of the body.
+			string ruleDescription = match.Groups[3].Value.Trim();
 
 			switch (ruleKind)
 			{

@@ -1,0 +1,136 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using EvbeDex.Spam.SpamAssassin;
+using EvbeDex.Spam.SpamAssassin.RuleExecutionEngine;
+using EvbeDex.Spam.SpamAssassin.RuleExecutionEngine.Commands;
+using EvbeDex.Spam.SpamAssassin.RuleParser;
+using Xunit;
+
+namespace EvbeDex.Tests.Spam
+{
+    /// <summary>The test rule set, read and loaded into the command cache once.</summary>
+    public class LoadedRules
+    {
+        public readonly RuleSet Rules;
+
+        public LoadedRules()
+        {
+            Rules = new RuleReader().GetRules(Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Spam", "Data", "rules"), "*.cf"));
+            CommandCache.Commands.Clear();
+            CommandCache.LoadFromRuleSet(Rules);
+        }
+    }
+
+    public class SpamAssassinTests : IClassFixture<LoadedRules>
+    {
+        private readonly LoadedRules loaded;
+
+        public SpamAssassinTests(LoadedRules loaded)
+        {
+            this.loaded = loaded;
+        }
+
+        private static string Message(string name)
+        {
+            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Spam", "Data", name);
+        }
+
+        [Fact]
+        public void RulesAreReadOrderedAndCompiled()
+        {
+            string[] names = loaded.Rules.Rules.Select(r => r.RuleName).ToArray();
+            Assert.Contains("EVB_SUBJ_MONEY", names);
+            Assert.Contains("EVB_REPLACED", names);
+            Assert.DoesNotContain("EVB_LEFT_OUT", names);
+            Assert.DoesNotContain("EVB_DKIM_ONLY", names);
+            Assert.DoesNotContain("EVB_NO_SCORE", names);
+            Assert.Equal(new[] { "EVB_META_BOTH", "EVB_META_SUM", "EVB_META_NOT" }, loaded.Rules.MetaRules.Select(m => m.RuleName));
+            Assert.All(loaded.Rules.MetaRules, m => Assert.NotNull(m.MetaType));
+
+            CommandBase viagra = CommandCache.Commands.Single(c => c.Rule.RuleName == "EVB_BODY_VIAGRA");
+            Assert.Equal(4.0, viagra.Score);
+            Assert.Equal("Mentions a blue pill", viagra.Description);
+            Assert.IsType<BodyEvalCommand>(CommandCache.Commands.Single(c => c.Rule.RuleName == "EVB_EVAL_TEST"));
+            Assert.IsType<HeaderExistsCommand>(CommandCache.Commands.Single(c => c.Rule.RuleName == "EVB_HAS_XMAILER"));
+            Assert.IsType<MetaCommand>(CommandCache.Commands.Single(c => c.Rule.RuleName == "EVB_META_SUM"));
+        }
+
+        [Fact]
+        public void SpamScoresOverTheThresholdAndHamBelow()
+        {
+            RuleProcessor processor = new RuleProcessor();
+            Dictionary<CommandBase, RuleProcessingContext> results = processor.GetTestResults(new MessageContext(Message("spam.eml")));
+            List<string> hits = processor.GetFailedTestList(results, true);
+            string[] expected = { "1.0 EVB_RETURN_PATH", "2.5 EVB_SUBJ_MONEY Subject talks about free money", "0.5 EVB_HAS_XMAILER", "1.2 EVB_FROM_NAME",
+                "4.0 EVB_BODY_VIAGRA Mentions a blue pill", "0.8 EVB_RAW_FONT", "1.5 EVB_URI_CLICK", "0.7 EVB_MIME_EXE", "1.1 EVB_REPLACED",
+                "1.0 EVB_META_BOTH", "0.5 EVB_META_SUM", "0.1 EVB_META_NOT", "0.0 EVB_NO_LIST_ID" };
+            Assert.Equal(expected.OrderBy(h => h), hits.Select(h => h.TrimEnd()).OrderBy(h => h));
+
+            SpamAssassinResult spam = new RuleProcessor().ProcessAllRules(new MessageContext(Message("spam.eml")));
+            Assert.Equal(14.9, spam.Score, 6);
+            Assert.True(spam.Score > spam.Threshold);
+            Assert.Equal(13, spam.FailedRules.Count);
+
+            SpamAssassinResult ham = new RuleProcessor().ProcessAllRules(new MessageContext(Message("ham.eml")));
+            Assert.Equal(0.1, ham.Score, 6);
+            Assert.True(ham.Score < ham.Threshold);
+        }
+
+        [Fact]
+        public void MessageContextServesTheRules()
+        {
+            MessageContext context = new MessageContext(Message("spam.eml"));
+            Assert.Equal(new[] { 0 }, context.HeaderFieldMap["return-path"]);
+            Assert.Equal("winner@spam.example", context.FromAddress.Address);
+            Assert.Equal("Lottery Winner", context.FromAddress.FriendlyName);
+            Assert.Equal(5, context.LinearParts.Count);
+            Assert.Equal(2, context.KnownTextPartStrings.Count);
+            TextPartStrings html = context.KnownTextPartStrings.Values.Single(v => v.HtmlText.Length > 0);
+            Assert.DoesNotContain("<font", html.PlainText);
+            Assert.Contains("Buy viagra", html.PlainText);
+            Assert.Equal(new[] { "http://click.spam.example/buy" }, context.MessageUris);
+            Assert.StartsWith("Return-Path:", context.RawHeaderText);
+            Assert.StartsWith("--b1", context.RawBody);
+        }
+
+        [Fact]
+        public void PerlRegexesConvertWithTheirFlags()
+        {
+            Regex simple = RegexConverter.ConvertFromPerl("/fr[e3]{2}\\s+money/i");
+            Assert.Equal(RegexOptions.IgnoreCase, simple.Options);
+            Assert.Matches(simple, "FREE  Money");
+            Regex braces = RegexConverter.ConvertFromPerl("m{^a/b.c$}msx");
+            Assert.Equal(RegexOptions.Multiline | RegexOptions.Singleline | RegexOptions.IgnorePatternWhitespace, braces.Options);
+            Assert.Matches(braces, "x\na/b\nc");
+            Regex other = RegexConverter.ConvertFromPerl("m!line\\nnext!o");
+            Assert.Equal(RegexOptions.Compiled, other.Options);
+            Assert.Matches(other, "line\r\nnext");
+            Assert.Matches(other, "line\nnext");
+        }
+
+        [Fact]
+        public void ReplaceTagsExpandWithInterAndPostParts()
+        {
+            ReplacableRuleCache.AddRule("replace_tag EVBT_X [x]", null);
+            ReplacableRuleCache.AddRule("replace_tag EVBT_Y [y]", null);
+            ReplacableRuleCache.AddRule("replace_inter EVBT_SEP [\\s-]?", null);
+            ReplacableRuleCache.AddRule("replace_post EVBT_MORE {1,3}", null);
+            ReplacableRuleCache.AddRule("replace_tag EVBT_X [ignored]", null);
+            Assert.Equal("/[x][y]/", ReplacableRuleCache.ProcessReplacement("/<EVBT_X><EVBT_Y>/"));
+            Assert.Equal("/[x][\\s-]?[y]/", ReplacableRuleCache.ProcessReplacement("/<inter EVBT_SEP><EVBT_X><EVBT_Y>/"));
+            Assert.Equal("/[x]{1,3}[y]{1,3}/", ReplacableRuleCache.ProcessReplacement("/<post EVBT_MORE><EVBT_X><EVBT_Y>/"));
+            Assert.Throws<KeyNotFoundException>(() => ReplacableRuleCache.ProcessReplacement("/<EVBT_NONE>/"));
+        }
+
+        [Fact]
+        public void HtmlConvertsToPlainTextAndBack()
+        {
+            Assert.Equal("Hello world & you", HtmlConverter.HtmlToPlainText("<p>Hello <b>world</b> &amp; you</p>").Trim());
+            Assert.Equal("a & b<br />c", HtmlConverter.PlainTextToHtml(" a &amp; b\r\nc "));
+            Assert.Equal("a   b", HtmlConverter.TrimSpaces("  a   b  ", false));
+        }
+    }
+}
