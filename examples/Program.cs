@@ -16,6 +16,7 @@ namespace Examples
                 case "common": CommonExample.Run(rest); return 0;
                 case "activesync": ActiveSyncExample.Run(rest); return 0;
                 case "signing": SigningExample.Run(rest); return 0;
+                case "spam": SpamExample.Run(rest); return 0;
                 default:
                     Console.Error.WriteLine("usage: Examples.exe events|common|activesync|signing|spam|standards [args]");
                     return 2;
