@@ -17,6 +17,7 @@ namespace Examples
                 case "activesync": ActiveSyncExample.Run(rest); return 0;
                 case "signing": SigningExample.Run(rest); return 0;
                 case "spam": SpamExample.Run(rest); return 0;
+                case "standards": StandardsExample.Run(rest); return 0;
                 default:
                     Console.Error.WriteLine("usage: Examples.exe events|common|activesync|signing|spam|standards [args]");
                     return 2;

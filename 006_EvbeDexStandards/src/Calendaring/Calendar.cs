@@ -614,8 +614,12 @@ namespace EvbeDex.Standards.Calendaring
 				return;
 			// FREQ and INTERVAL are always written first. For example, weekly every 2 gives
 			// "FREQ=WEEKLY;INTERVAL=2".
+			// A rule that does not recur is stored as no rule at all.
 			if(this.frequency == FrequencyTypes.None)
+			{
 				vtv.Text = "";
+				return;
+			}
 			string rrule = "FREQ=" + this.frequency.ToString().ToUpperInvariant() + ";INTERVAL=" + this.interval.ToString();
 			// A count of 0 or less means no limit, and COUNT is left out.
 			if(count > 0)

@@ -89,7 +89,7 @@ namespace EvbeDex.Standards.Calendaring
 			string linetype = "";
 			string[] types = new string[0];
 
-			VCalendarProcessor.Dismantle(line,out linetype, out cardData,out types);
+			VCalendarProcessor.Dismantle(line,ref linetype, ref cardData,ref types);
 
 			switch(linetype)
 			{

@@ -374,7 +374,7 @@ namespace EvbeDex.Standards.Calendaring
             for (int i = this.temp.Count - 1; i >= 0; i--)
             {
                 if ((DateTime)this.temp[i] >= this.realStart)
-                    break;
+                    continue;
                 this.temp.RemoveAt(i);
             }
             // Set them back to their original vaules
