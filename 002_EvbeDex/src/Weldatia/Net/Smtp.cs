@@ -66,9 +66,8 @@ namespace Weldatia.Net
 		/// </summary>
 		public void Connect(string host, int port)
 		{
-			string address = EvbeDex.Common.Parser.VerifyIP(host) ? host : EvbeDex.Common.DnsLookup.ResolveHostName(host);
 			m_Socket = new Weldatia.Net.Sockets.Socket();
-			m_Socket.Connect(new System.Net.IPEndPoint(System.Net.IPAddress.Parse(address), port));
+			m_Socket.Connect(host, port);
 			FireStateChanged(States.Connected);
 			Command(null, 220);
 			string name = System.Net.Dns.GetHostName();

@@ -94,9 +94,8 @@ namespace EvbeDex.Common.FTP
 		/// </summary>
 		public string[] Connect(string host, int port)
 		{
-			string address = Parser.VerifyIP(host) ? host : DnsLookup.ResolveHostName(host);
 			ControlSocket = new Weldatia.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-			ControlSocket.Connect(new IPEndPoint(IPAddress.Parse(address), port));
+			ControlSocket.Connect(host, port);
 			ControlBuffer = new LineBuffer();
 			FireStateChanged(States.Connected);
 			return Expect(ReadResponse(), 220);

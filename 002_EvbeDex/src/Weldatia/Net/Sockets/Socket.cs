@@ -28,6 +28,13 @@ namespace Weldatia.Net.Sockets
 		}
 
 		public virtual void Connect(EndPoint remoteEP) { m_socket.Connect(remoteEP); }
+
+		/// <summary>Connects to a host given by IPv4 address or by name</summary>
+		public void Connect(string host, int port)
+		{
+			string address = EvbeDex.Common.Parser.VerifyIP(host) ? host : EvbeDex.Common.DnsLookup.ResolveHostName(host);
+			Connect(new IPEndPoint(IPAddress.Parse(address), port));
+		}
 		public virtual IAsyncResult BeginConnect(EndPoint remoteEP, AsyncCallback callback, object state) { return m_socket.BeginConnect(remoteEP, callback, state); }
 		public virtual void EndConnect(IAsyncResult ar) { m_socket.EndConnect(ar); }
 

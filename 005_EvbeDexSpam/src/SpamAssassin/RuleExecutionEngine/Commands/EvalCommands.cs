@@ -3,12 +3,12 @@ using EvbeDex.Spam.SpamAssassin.RuleParser;
 namespace EvbeDex.Spam.SpamAssassin.RuleExecutionEngine.Commands
 {
     /// <summary>
-    /// A body eval: rule, calling a check function that this engine does not implement. It is
-    /// logged as unsupported and never fires.
+    /// An eval: rule, calling a check function that this engine does not implement. It is logged
+    /// as unsupported and never fires.
     /// </summary>
-    public class BodyEvalCommand : CommandBase
+    public abstract class EvalCommand : CommandBase
     {
-        public BodyEvalCommand(RuleBase rule, string function, string[] arguments)
+        protected EvalCommand(RuleBase rule, string function, string[] arguments)
             : base(rule)
         {
             Function = function;
@@ -17,8 +17,6 @@ namespace EvbeDex.Spam.SpamAssassin.RuleExecutionEngine.Commands
 
         public string Function { get; private set; }
         public string[] Arguments { get; private set; }
-
-        public override RulePrecedence Precedence { get { return RulePrecedence.BodyEval; } }
 
         public override bool Execute(RuleProcessingContext currentContext)
         {
@@ -27,28 +25,19 @@ namespace EvbeDex.Spam.SpamAssassin.RuleExecutionEngine.Commands
         }
     }
 
-    /// <summary>
-    /// A header eval: rule, calling a check function that this engine does not implement. It is
-    /// logged as unsupported and never fires.
-    /// </summary>
-    public class HeaderEvalCommand : CommandBase
+    /// <summary>A body eval: rule</summary>
+    public class BodyEvalCommand : EvalCommand
     {
-        public HeaderEvalCommand(RuleBase rule, string function, string[] arguments)
-            : base(rule)
-        {
-            Function = function;
-            Arguments = arguments;
-        }
+        public BodyEvalCommand(RuleBase rule, string function, string[] arguments) : base(rule, function, arguments) { }
 
-        public string Function { get; private set; }
-        public string[] Arguments { get; private set; }
+        public override RulePrecedence Precedence { get { return RulePrecedence.BodyEval; } }
+    }
+
+    /// <summary>A header eval: rule</summary>
+    public class HeaderEvalCommand : EvalCommand
+    {
+        public HeaderEvalCommand(RuleBase rule, string function, string[] arguments) : base(rule, function, arguments) { }
 
         public override RulePrecedence Precedence { get { return RulePrecedence.HeaderEval; } }
-
-        public override bool Execute(RuleProcessingContext currentContext)
-        {
-            DebugLogger.LogUnsupportedRule(Rule.Rule, currentContext);
-            return false;
-        }
     }
 }
