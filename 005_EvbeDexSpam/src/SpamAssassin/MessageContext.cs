@@ -54,11 +54,7 @@ namespace EvbeDex.Spam.SpamAssassin
             }
             MimeHeaderField from = Header.GetField("From");
             if (from != null)
-            {
-                string text = from.DecodedValue;
-                int angle = text.LastIndexOf('<');
-                FromAddress = new EmailAddress { Address = EmailParser.GetEmailAddress(text), FriendlyName = angle > 0 ? RFC2822Helper.DeQuote(text.Substring(0, angle).Trim()) : null };
-            }
+                FromAddress = new Weldatia.Net.Mime.EmailAddress { Text = from.DecodedValue };
 
             LinearParts = new List<MimePart>();
             KnownTextPartStrings = new Dictionary<MimePart, TextPartStrings>();

@@ -10,6 +10,7 @@ namespace EvbeDex.ZallaLio.Mime
     public class MimeHeader
     {
         private static readonly Regex ipv4 = new Regex(@"\b(?:\d{1,3}\.){3}\d{1,3}\b");
+        private static readonly Regex bracketedIpv4 = new Regex(@"\[(" + ipv4 + @")\]");
 
         public MimeHeaderFieldCollection Fields = new MimeHeaderFieldCollection();
 
@@ -61,7 +62,7 @@ namespace EvbeDex.ZallaLio.Mime
             string received = this["Received"];
             int by = received.IndexOf(" by ", StringComparison.OrdinalIgnoreCase);
             string from = by == -1 ? received : received.Substring(0, by);
-            Match bracketed = new Regex(@"\[(" + ipv4 + @")\]").Match(from);
+            Match bracketed = bracketedIpv4.Match(from);
             if (bracketed.Success)
                 return bracketed.Groups[1].Value;
             Match any = ipv4.Match(from);
