@@ -9,7 +9,7 @@ namespace Examples
         {
             string which = args.Length > 0 ? args[0] : "";
             string[] rest = new string[Math.Max(0, args.Length - 1)];
-            Array.Copy(args, 1, rest, 0, rest.Length);
+            Array.Copy(args, Math.Min(1, args.Length), rest, 0, rest.Length);
             switch (which)
             {
                 case "events": EventsExample.Run(rest); return 0;
