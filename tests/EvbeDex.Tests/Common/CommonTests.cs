@@ -34,6 +34,9 @@ namespace EvbeDex.Tests.Common
             Assert.True(Match("b?b@*.com", "bob@mail.com"));
             Assert.False(Match("b?b@*.com", "bb@mail.com"));
             Assert.True(Match("a*b*c", "axxbyyc"));
+            Assert.True(Match("inv?ice*", "Invoice"));
+            Assert.True(Match("*r?lex*", "Your free r0lex"));
+            Assert.False(Match("inv?ice?", "Invoice"));
 
             Assert.True(WildCard.SimpleWildCardMatch("a*c", "abc"));
             Assert.True(WildCard.SimpleWildCardMatch("*.example.com", "mail.example.com"));
@@ -41,6 +44,8 @@ namespace EvbeDex.Tests.Common
             Assert.False(WildCard.SimpleWildCardMatch("m??l.*", "mal.example"));
             Assert.False(WildCard.SimpleWildCardMatch("abc", "abcd"));
             Assert.True(WildCard.SimpleWildCardMatch("*", "anything"));
+            Assert.True(WildCard.SimpleWildCardMatch("*.com", "smtp.company.com"));
+            Assert.False(WildCard.SimpleWildCardMatch("ab*bc", "abc"));
         }
 
         [Fact]
@@ -182,12 +187,9 @@ namespace EvbeDex.Tests.Common
         {
             Assert.Equal("400-rue-st-pierre", SeoUrlHelper.MakeUrlFriendlyString("400 rue   st-pierre"));
             Assert.Equal("abcdef", SeoUrlHelper.MakeUrlFriendlyString("ABC&DEF"));
-            string longTitle = "The history of the mail server and the people who ran it in the old days";
-            string url = SeoUrlHelper.MakeUrlFriendlyString(longTitle);
-            Assert.True(url.Length <= 60, url);
-            Assert.DoesNotContain("-of-", url);
-            Assert.StartsWith("the-history-the-mail-server-the-people", url);
-            Assert.Equal("a", SeoUrlHelper.MakeUrlFriendlyString("a b c d", 2, 3));
+            Assert.Equal("complete-guide-to-setting-up-mail-server-small-office",
+                SeoUrlHelper.MakeUrlFriendlyString("The Complete Guide to Setting Up a Mail Server for the Small Office and the Home User"));
+            Assert.Equal("b", SeoUrlHelper.MakeUrlFriendlyString("a b c d", 2, 3));
         }
 
         [Fact]

@@ -105,6 +105,6 @@ namespace EvbeDex.Common
         private static Regex
             rxNonUrlable = new Regex(@"[^-a-zA-Z0-9_: ]", RegexOptions.Singleline | RegexOptions.IgnoreCase | RegexOptions.CultureInvariant),
             rxDashes = new Regex(@"[-_: ]+", RegexOptions.Singleline | RegexOptions.IgnoreCase | RegexOptions.CultureInvariant),
-            rxNoiseWords = new Regex("(?:[-^](?:the|and|or|of|by|in|a|for)[-$])+", RegexOptions.Singleline | RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+            rxNoiseWords = new Regex("(?:(?:-|^)(?:the|and|or|of|by|in|a|for)(?=-|$))+", RegexOptions.Singleline | RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
     }
 }

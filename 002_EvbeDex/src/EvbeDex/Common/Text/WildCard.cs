@@ -119,14 +119,14 @@ namespace EvbeDex.Common.Text
                 return true;
             }
             
-            if (searchIndex >= searchStr.Length)
+            if (searchIndex >= searchStr.Length && patternSplit[patternIndex] != "*")
             {
                 return false;
             }
             
             if (patternSplit[patternIndex].Length == 1 && patternSplit[patternIndex] == "*")
             {
-                if (searchIndex < searchStr.Length)
+                if (searchIndex <= searchStr.Length)
                 {
                     return Match(searchIndex, patternIndex + 1, true);
                 }
@@ -242,10 +242,11 @@ namespace EvbeDex.Common.Text
                     return false;
                 }
 
-                // The following piece is searched right after this one, and index moves to its
-                // start. For "a*c" against "abc": "a" is at 0 and "c" at 2, so index is 2; then
-                // "c" is at 2 and "" at 3, so index is 3, which equals the length and gives true.
-                int nextPos = searchTextLower.IndexOfWithQuestionMark(next, position + match.Length);
+                // The following piece is searched right after this one (the pattern's last piece
+                // at the end of the text), and index moves to its start. For "a*c" against "abc":
+                // "a" is at 0 and "c" at 2, so index is 2; then "c" is at 2 and "" at 3, so index
+                // is 3, which equals the length and gives true.
+                int nextPos = searchTextLower.IndexOfWithQuestionMark(next, i + 2 == searches.Length ? Math.Max(position + match.Length, searchTextLower.Length - next.Length) : position + match.Length);
                 if (nextPos == -1)
                 {
                     //We didn't find the next match string - don't match
