@@ -21,6 +21,7 @@ namespace EvbeDex.Tests.Common
             Assert.Equal("Received", header.Fields[1].Name);
             Assert.Equal("Café menu – today", header.GetField("subject").DecodedValue);
             Assert.Equal("Zoë Ångström <zoe@sender.example>", header.Fields[3].DecodedValue);
+            Assert.Equal("=?x-no-such-charset?B?SGVsbG8=?= tail", new MimeHeaderField("X-Odd: =?x-no-such-charset?B?SGVsbG8=?= tail").DecodedValue);
             Assert.Equal("zoe@sender.example", EvbeDex.Common.Text.EmailParser.GetEmailAddress(header["From"]));
             MimeHeaderField contentType = header.GetField("Content-Type");
             Assert.Single(contentType.ParameterList);

@@ -76,9 +76,20 @@ namespace EvbeDex.Tests.Common
             byte[] small = server.Deliver(Message("one", 3));
             byte[] large = server.Deliver(Message("two", 900));
             List<string> events = new List<string>();
-            Client(POP3ClientAccountSettings.DeleteOptions.DeleteMailAtEndOfSession, events).DoPOPRetrieval();
+            POP3Client client = Client(POP3ClientAccountSettings.DeleteOptions.DeleteMailAtEndOfSession, events);
+            client.DoPOPRetrieval();
             Assert.Equal(new[] { small, large }, Stored());
             Assert.Equal(new[] { "log CMD: PASS ****", "received 1 mine True", "received 2 mine True", "completed True" }, events);
+            Assert.Equal(0, server.Count);
+
+            // A second round on the same client counts and fetches the mail there now.
+            foreach (string file in Directory.GetFiles(store, "*.eml"))
+                File.Delete(file);
+            byte[] third = server.Deliver("\r\n" + Message("three", 3));
+            byte[] fourth = server.Deliver(Message("four", 50));
+            byte[] fifth = server.Deliver(Message("five", 400));
+            client.DoPOPRetrieval();
+            Assert.Equal(new[] { third, fourth, fifth }, Stored());
             Assert.Equal(0, server.Count);
         }
 

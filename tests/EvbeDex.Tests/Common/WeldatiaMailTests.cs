@@ -98,6 +98,8 @@ namespace EvbeDex.Tests.Common
             Assert.Contains("\"from\": \"sender@example.com\"", received[before]);
             Assert.Contains("\"to\": [\"to@example.com\", \"cc@example.com\", \"bcc@example.com\"]", received[before]);
             Assert.Contains("Hello\\r\\n.hidden dot line\\r\\nBye", received[before]);
+            Assert.Contains("CC: cc@example.com", received[before]);
+            Assert.DoesNotContain("bcc@", received[before].Substring(received[before].IndexOf("\"data\"")));
             Assert.Equal(new[] { "Nobody <nobody@example.com>" }, refused);
             Assert.True(lastPosition > 0);
             Assert.Contains("Content-Type: text/plain", received[before + 1]);

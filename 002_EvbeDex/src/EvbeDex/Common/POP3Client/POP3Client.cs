@@ -126,8 +126,7 @@ namespace EvbeDex.Common.POP3Client
 			FirstDot = 2
 		}
 		/// <summary>
-		/// Starts at LineStart because the first data byte after the +OK line begins a line. It is
-		/// never reset, so a leftover state carries over into the next RETR on the same instance.
+		/// Set to LineStart at each RETR because the first data byte after the +OK line begins a line.
 		/// </summary>
 		PopDataState dataState = PopDataState.LineStart;
 
@@ -206,6 +205,7 @@ namespace EvbeDex.Common.POP3Client
 			try
 			{
 				success = false;
+				messageCountRetrieved = false;
 				bool cmdOk = Connect();
 				if (!cmdOk)
 				{
@@ -704,6 +704,7 @@ namespace EvbeDex.Common.POP3Client
 
 			// send the retrieve command
 			SendCommand(retrieveCommand, PopCommandType.Retr);
+			dataState = PopDataState.LineStart;
 
 			byte[] buffer = new byte[1000];
 			bool messageDataStarted = false;

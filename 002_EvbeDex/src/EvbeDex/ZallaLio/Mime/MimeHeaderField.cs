@@ -63,7 +63,7 @@ namespace EvbeDex.ZallaLio.Mime
                     return word.Encoding.GetString(Convert.FromBase64String(word.Text));
                 return word.Encoding.GetString(MimePart.DecodeQuotedPrintable(word.Text.Replace('_', ' ')));
             }
-            catch (FormatException)
+            catch (Exception)
             {
                 return text;
             }

@@ -75,10 +75,11 @@ namespace Weldatia.Net.Mime
 		}
 	}
 
-	/// <summary>A readable stream over the message as written for sending</summary>
+	/// <summary>A readable stream over the message as written for sending, without its BCC header</summary>
 	public class MessageStream : MemoryStream
 	{
-		public MessageStream(Message message) : base(System.Text.Encoding.UTF8.GetBytes(message.ToString()), false)
+		public MessageStream(Message message) : base(System.Text.Encoding.UTF8.GetBytes(System.Text.RegularExpressions.Regex.Replace(message.ToString(),
+			@"\A((?:[^\r\n]+\r?\n)*?)BCC:[^\r\n]*\r?\n(?:[ \t][^\r\n]*\r?\n)*", "$1", System.Text.RegularExpressions.RegexOptions.IgnoreCase)), false)
 		{
 		}
 	}
