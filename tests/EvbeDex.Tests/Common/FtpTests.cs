@@ -26,6 +26,7 @@ namespace EvbeDex.Tests.Common
             Directory.CreateDirectory(Pub);
             Directory.CreateDirectory(Path.Combine(d, "empty"));
             File.WriteAllBytes(Path.Combine(Pub, "data.bin"), Binary);
+            File.WriteAllBytes(Path.Combine(Pub, "big.bin"), new byte[6 << 20]);
             ServerProcess.Run("chmod", "755 " + d);
             ServerProcess.Run("chmod", "555 " + Path.Combine(d, "root"));
             ServerProcess.Run("chown", "-R ftp " + Pub);
@@ -35,7 +36,7 @@ namespace EvbeDex.Tests.Common
                 "write_enable=YES", "anon_upload_enable=YES", "anon_mkdir_write_enable=YES", "anon_other_write_enable=YES", "anon_umask=022",
                 "secure_chroot_dir=" + d + "/empty", "pasv_enable=YES", "pasv_address=127.0.0.1", "pasv_min_port=" + passive,
                 "pasv_max_port=" + (passive + 20), "seccomp_sandbox=NO", "xferlog_enable=YES", "vsftpd_log_file=" + d + "/vsftpd.log",
-                "log_ftp_protocol=YES", "pam_service_name=vsftpd", ""));
+                "log_ftp_protocol=YES", "pam_service_name=vsftpd", "async_abor_enable=YES", ""));
             server.Start("/usr/sbin/vsftpd", d + "/vsftpd.conf", Port);
         }
 
@@ -111,10 +112,20 @@ namespace EvbeDex.Tests.Common
 
             ProtocolException refused = Assert.Throws<ProtocolException>(() => ftp.DeleteFile("pub/renamed-" + name));
             Assert.Equal(550, refused.Code);
+
+            // An upload whose data connection the server drops fails with the socket error.
+            ManualResetEvent started = new ManualResetEvent(false), release = new ManualResetEvent(false);
+            ftp.Progress += (f, bytes) => { started.Set(); release.WaitOne(); };
+            System.Threading.Tasks.Task upload = System.Threading.Tasks.Task.Run(() => ftp.PutFile("pub/" + name, new MemoryStream(new byte[8 << 20]), false));
+            Assert.True(started.WaitOne(5000));
+            ftp.Abort();
+            release.Set();
+            Assert.IsType<System.Net.Sockets.SocketException>(Assert.Throws<AggregateException>(() => upload.Wait()).InnerException);
+            Assert.Equal("/", ftp.GetCurrentDirectory());
         }
 
         [Fact]
-        public void RawCommandsReturnMultiLineRepliesAndAbortNeedsATransfer()
+        public void RawCommandsReturnMultiLineRepliesAndAbortEndsATransfer()
         {
             string[] feat = ftp.SendCommand("FEAT");
             Assert.StartsWith("211-", feat[0]);
@@ -123,6 +134,16 @@ namespace EvbeDex.Tests.Common
             ProtocolException idle = Assert.Throws<ProtocolException>(() => ftp.Abort());
             Assert.Equal(225, idle.Code);
             Assert.StartsWith("200", ftp.SendCommand("NOOP")[0]);
+
+            // Abort during a download: the transfer ends as aborted and the connection goes on.
+            ManualResetEvent started = new ManualResetEvent(false), release = new ManualResetEvent(false);
+            ftp.Progress += (f, bytes) => { started.Set(); release.WaitOne(); };
+            IAsyncResult ar = ftp.BeginGetFile("pub/big.bin", new MemoryStream(), null, null);
+            Assert.True(started.WaitOne(5000));
+            ftp.Abort();
+            release.Set();
+            Assert.Equal(426, Assert.Throws<ProtocolException>(() => ftp.EndGetFile(ar)).Code);
+            Assert.Equal("/", ftp.GetCurrentDirectory());
         }
 
         [Fact]

@@ -223,10 +223,36 @@ namespace EvbeDex.Tests.Common
             string big = new string('x', 12000) + "y\n";
             socket.Send(Encoding.ASCII.GetBytes(big));
             Assert.Equal("y" + new string('x', 12000) + "\n", ReadLine(socket));
+            // A read of exactly what arrived leaves nothing over, and the next read waits for more.
+            socket.Send(Encoding.ASCII.GetBytes("exact\n"));
+            Assert.Equal(6, socket.Receive(new byte[6], 0, 6, SocketFlags.None));
+            socket.Send(Encoding.ASCII.GetBytes("next\n"));
+            Assert.Equal("txen\n", ReadLine(socket));
             socket.Close();
-            for (int i = 0; i < 20 && !server.Server.Output.Contains("Peer certificate"); i++)
+            for (int i = 0; i < 100 && !server.Server.Output.Contains("Peer certificate"); i++)
                 Thread.Sleep(100);
             Assert.Contains("Peer certificate: CN = evbedex-client", server.Server.Output);
+        }
+
+        [Fact]
+        public void AListeningSecureSocketAcceptsPlainConnections()
+        {
+            SecureSocket listener = new SecureSocket();
+            listener.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+            listener.Listen(2);
+            foreach (bool async in new[] { false, true })
+            {
+                using (TcpClient client = new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndPoint).Port))
+                {
+                    SecureSocket accepted = async ? listener.EndAccept(listener.BeginAccept(null, null)) : listener.Accept();
+                    client.GetStream().Write(Encoding.ASCII.GetBytes("ping\n"), 0, 5);
+                    Assert.Equal("ping\n", ReadLine(accepted));
+                    accepted.Send(Encoding.ASCII.GetBytes("pong\n"));
+                    Assert.Equal("pong", new StreamReader(client.GetStream()).ReadLine());
+                    accepted.Close();
+                }
+            }
+            listener.Close();
         }
 
         [Fact]

@@ -47,6 +47,13 @@ namespace EvbeDex.Common.FTP
 				charCommand = command.ToCharArray();
 				byteCommand = new byte[charCommand.Length];
 				asen.GetBytes(charCommand, 0, charCommand.Length, byteCommand, 0);
+				// RFC 959 4.1.3: Telnet IP, then the Synch (IAC as urgent data, then DM), then ABOR,
+				// so that a server busy with a transfer sees it. The running transfer leaves the
+				// replies to this method.
+				m_FtpClient.Aborting = true;
+				m_FtpClient.ControlSocket.Send(new byte[] { 255, 244 });
+				m_FtpClient.ControlSocket.Send(new byte[] { 255 }, SocketFlags.OutOfBand);
+				m_FtpClient.ControlSocket.Send(new byte[] { 242 });
 				m_FtpClient.ControlSocket.Send(byteCommand);
 				int code = 0;
 				string response = "";

@@ -48,6 +48,8 @@ namespace EvbeDex.Common.FTP
             // can arrive over several chunks. The connection keeps one buffer, so lines that came
             // in the same read as an earlier reply are parsed first.
             received = 0;
+            // One reader at a time: Abort may read while a transfer method waits for its reply.
+            lock (lineBuffer)
             do
             {
                 {

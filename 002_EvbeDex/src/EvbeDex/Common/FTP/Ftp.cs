@@ -50,6 +50,8 @@ namespace EvbeDex.Common.FTP
 		internal Weldatia.Net.Sockets.Socket m_DataSocket;
 		/// <summary>Reply text received on the control connection and not yet parsed</summary>
 		internal LineBuffer ControlBuffer = new LineBuffer();
+		/// <summary>Set by Abort; a transfer that ends then leaves the control replies to it</summary>
+		internal volatile bool Aborting;
 		private States m_State = States.NotConnected;
 
 		public States State

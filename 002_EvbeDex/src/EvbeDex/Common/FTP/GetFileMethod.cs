@@ -62,6 +62,7 @@ namespace EvbeDex.Common.FTP
             // After a normal finish or a non-fatal error, the client returns to Connected.
             Ftp.States prevstate = Ftp.States.Connected;
             m_FtpClient.FireStateChanged(Ftp.States.GettingFile);
+            m_FtpClient.Aborting = false;
 
             try
             {
@@ -97,6 +98,8 @@ namespace EvbeDex.Common.FTP
                 string reply = "";
 
                 ReadFile();
+                if (m_FtpClient.Aborting)
+                    throw new Weldatia.Net.ProtocolException("Transfer aborted", 426);
                 // The final reply is read only after the data socket is drained and closed; the
                 // server sends it when the transfer ends.
                 ReadResponse(ref reply, ref code);

@@ -116,21 +116,18 @@ namespace EvbeDex.Common.FTP
 					case 10054:
 					case 10057:
 						Done(se, Ftp.States.NotConnected);
-						break;
+						return;
 					default:
 						Done(se, Ftp.States.Connected);
-						break;
+						return;
 				}
 			}
 			catch (Exception ex)
 			{
 				Done(ex, Ftp.States.Connected);
-				exception = ex;
+				return;
 			}
-			finally
-			{
-				Done(exception, Ftp.States.Connected);
-			}
+			Done(exception, Ftp.States.Connected);
 		}
 
 		internal void WriteFile()

@@ -236,7 +236,7 @@ namespace Weldatia.Net.Sockets
                     return 0;
 
                 int rcvcnt = Size - Offset;
-                if (dummy.Length < rcvcnt)
+                if (dummy.Length <= rcvcnt)
                 {
                     Array.Copy(dummy, 0, Buffer, Offset, dummy.Length);
                     return dummy.Length;

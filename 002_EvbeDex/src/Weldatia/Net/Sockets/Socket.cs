@@ -58,6 +58,25 @@ namespace Weldatia.Net.Sockets
 		public virtual int Available { get { return m_socket.Available; } }
 		public bool IsConnected { get { return m_socket.Connected; } }
 
+		public virtual void Bind(EndPoint localEP) { m_socket.Bind(localEP); }
+		public virtual void Listen(int backlog) { m_socket.Listen(backlog); }
+		public virtual IAsyncResult BeginAccept(AsyncCallback callback, object state) { return m_socket.BeginAccept(callback, state); }
+
+		/// <summary>The next connection of a listening socket</summary>
+		public Socket Accept()
+		{
+			Socket s = new Socket();
+			Accept(s);
+			return s;
+		}
+
+		public Socket EndAccept(IAsyncResult ar)
+		{
+			Socket s = new Socket();
+			EndAccept(ar, s);
+			return s;
+		}
+
 		/// <summary>Takes the next connection of a listening socket into newSocket</summary>
 		internal void Accept(Socket newSocket)
 		{
