@@ -30,7 +30,7 @@ namespace EvbeDex.Spam.Commtouch
         {
             // Log writes only after this writer exists; the parameterless EnableLogging sets the
             // flag but leaves logWriter null, so Log writes nothing there.
-            logWriter = new StreamWriter(toWhat);
+            logWriter = new StreamWriter(toWhat) { AutoFlush = true };
             loggingEnabled = true;
             Log("Commtouch Logging Enabled");
         }

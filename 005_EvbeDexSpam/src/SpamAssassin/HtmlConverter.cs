@@ -14,7 +14,7 @@ namespace EvbeDex.Spam.SpamAssassin
         {
             // The img tag is replaced by its captured alt text before the general tag stripping,
             // so the alt text survives as plain text.
-            Regex regexGetIMGAlts = new Regex(@"\<img.*?alt=(?:'|""){0,1}(?<g1>[^"".]*){0,1}(?:'|""){0,1}.*?/{0,1}\>");
+            Regex regexGetIMGAlts = new Regex(@"\<img.*?alt=(?:'|""){0,1}(?<g1>[^""']*){0,1}(?:'|""){0,1}.*?/{0,1}\>");
             html = regexGetIMGAlts.Replace(html, "${g1}");
             html = HtmlToPlainText(html);
             return html;

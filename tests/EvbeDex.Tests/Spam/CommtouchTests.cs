@@ -214,6 +214,9 @@ namespace EvbeDex.Tests.Spam
                 CommtouchMessageResult result = client.ProcessMessage(new MimeReader(path));
                 Assert.Equal(CommtouchAntiSpamLevel.Confirmed, result.AntiSpamLevel);
                 Assert.Matches("^str=0001\\.[0-9A-F]{8}:[0-9A-F]{8}:3$", result.RefID);
+                string logged = System.Text.Encoding.UTF8.GetString(log.ToArray());
+                Assert.StartsWith("Commtouch Logging Enabled", logged);
+                Assert.Contains("X-CTCH-RefID", logged);
             }
             string ham = daemon.Write("ham.eml", "From: a@example.org\r\nSubject: lunch\r\n\r\nNoon?\r\n");
             using (CommtouchClient client = new CommtouchClient("127.0.0.1", port))

@@ -47,7 +47,9 @@ namespace EvbeDex.Tests.Spam
             Assert.DoesNotContain("EVB_LEFT_OUT", names);
             Assert.DoesNotContain("EVB_DKIM_ONLY", names);
             Assert.DoesNotContain("EVB_NO_SCORE", names);
-            Assert.Equal(new[] { "EVB_META_BOTH", "EVB_META_SUM", "EVB_META_NOT" }, loaded.Rules.MetaRules.Select(m => m.RuleName));
+            Assert.DoesNotContain("EVB_ZEROED", names);
+            Assert.Equal(new[] { "EVB_META_BOTH", "EVB_META_SUM", "EVB_META_NOT", "EVB_META_MIXED", "EVB_META_MIXED_NOT", "EVB_META_TENS",
+                "__EVB_META_LOW", "__EVB_META_MID", "EVB_META_TOP" }, loaded.Rules.MetaRules.Select(m => m.RuleName));
             Assert.All(loaded.Rules.MetaRules, m => Assert.NotNull(m.MetaType));
 
             CommandBase viagra = CommandCache.Commands.Single(c => c.Rule.RuleName == "EVB_BODY_VIAGRA");
@@ -66,13 +68,14 @@ namespace EvbeDex.Tests.Spam
             List<string> hits = processor.GetFailedTestList(results, true);
             string[] expected = { "1.0 EVB_RETURN_PATH", "2.5 EVB_SUBJ_MONEY Subject talks about free money", "0.5 EVB_HAS_XMAILER", "1.2 EVB_FROM_NAME",
                 "4.0 EVB_BODY_VIAGRA Mentions a blue pill", "0.8 EVB_RAW_FONT", "1.5 EVB_URI_CLICK", "0.7 EVB_MIME_EXE", "1.1 EVB_REPLACED",
-                "1.0 EVB_META_BOTH", "0.5 EVB_META_SUM", "0.1 EVB_META_NOT", "0.0 EVB_NO_LIST_ID" };
+                "1.0 EVB_META_BOTH", "0.5 EVB_META_SUM", "0.1 EVB_META_NOT", "0.0 EVB_NO_LIST_ID", "0.3 EVB_SUBJ_BRACES", "0.2 EVB_MIME_COMMAS",
+                "0.4 EVB_META_MIXED", "0.6 EVB_META_TENS", "0.8 EVB_META_TOP" };
             Assert.Equal(expected.OrderBy(h => h), hits.Select(h => h.TrimEnd()).OrderBy(h => h));
 
             SpamAssassinResult spam = new RuleProcessor().ProcessAllRules(new MessageContext(Message("spam.eml")));
-            Assert.Equal(14.9, spam.Score, 6);
+            Assert.Equal(17.2, spam.Score, 6);
             Assert.True(spam.Score > spam.Threshold);
-            Assert.Equal(13, spam.FailedRules.Count);
+            Assert.Equal(20, spam.FailedRules.Count);
 
             SpamAssassinResult ham = new RuleProcessor().ProcessAllRules(new MessageContext(Message("ham.eml")));
             Assert.Equal(0.1, ham.Score, 6);
@@ -131,6 +134,8 @@ namespace EvbeDex.Tests.Spam
             Assert.Equal("Hello world & you", HtmlConverter.HtmlToPlainText("<p>Hello <b>world</b> &amp; you</p>").Trim());
             Assert.Equal("a & b<br />c", HtmlConverter.PlainTextToHtml(" a &amp; b\r\nc "));
             Assert.Equal("a   b", HtmlConverter.TrimSpaces("  a   b  ", false));
+            Assert.Equal("Big Sale", HtmlConverter.HtmlToPlainTextSaveImgAltText("<img alt='Big Sale'>").Trim());
+            Assert.Equal("Only 9.99 today", HtmlConverter.HtmlToPlainTextSaveImgAltText("<img alt=\"Only 9.99 today\" />").Trim());
         }
     }
 }

@@ -114,7 +114,7 @@ namespace EvbeDex.Spam.SpamAssassin.RuleParser
             string headerValueToCheck = isPositive ? Rule.Substring(0, Rule.IndexOf("=~")).Trim() : Rule.Substring(0, Rule.IndexOf("!~")).Trim();
             // The pattern is everything after the operator, including any trailing [if-unset: ...]
             // text.
-            string perlRegex = Rule.Substring(Rule.IndexOf(isPositive ? "=~" : "!~") + 2, Rule.Length - (Rule.IndexOf(isPositive ? "=~" : "!~") + 2));
+            string perlRegex = Rule.Substring(Rule.IndexOf(isPositive ? "=~" : "!~") + 2, Rule.Length - (Rule.IndexOf(isPositive ? "=~" : "!~") + 2)).Trim();
             if (IsReplaceable)
             {
                 // Tag substitution must run before Perl conversion, since the tags are not valid

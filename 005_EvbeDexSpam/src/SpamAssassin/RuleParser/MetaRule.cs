@@ -78,7 +78,8 @@ namespace EvbeDex.Spam.SpamAssassin.RuleParser
             // We need to allow for an optional whitespace prior to the actual rule (our grouping).
             // We're not interested in capturing this group, so we indicate (?:... to not capture this.
             //
-            // We can then capture the Aa-Zz, 0-9, _ (a rule a-z 0-9 or _ only group.
+            // We can then capture a rule name: Aa-Zz or _ first, then Aa-Zz, 0-9 or _; numbers are
+            // not operands.
             //
             // Finally, we need to indicate the optional whitespace after the text (hence the space unless
             // we get an == or != which isn't possible as we've already got an initial matching rule.
@@ -88,7 +89,7 @@ namespace EvbeDex.Spam.SpamAssassin.RuleParser
             // the lookahead in the regex engine but don't put in the capturing group inside our match
             // collection.
             return Regex.Matches(rule, @"(?<!(?:<=|=|>=|!=|>|<)\s*)(?:\s?)" +
-                                                    @"(?:[a-zA-Z0-9_]+)" +
+                                                    @"(?:[a-zA-Z_][a-zA-Z0-9_]*)" +
                                                     @"(?:\s*)(?=\+|\-|\/|\*|&&|\|\||>|<|\)|\()?");
         }
         #endregion

@@ -27,7 +27,7 @@ namespace EvbeDex.Spam.SpamAssassin.RuleParser
                 isRaw = headerValueToCheckParts[1] == "raw";
             }
 
-            string perlRegex = mainChunks[1];
+            string perlRegex = mainChunks[1].Trim();
             var regexFromPerl = RegexConverter.ConvertFromPerl(perlRegex);
 
             var mimeHeaderCommand = new MimeHeaderCommand(isRaw, fieldToValue, regexFromPerl.ToString(), regexFromPerl.Options, this);

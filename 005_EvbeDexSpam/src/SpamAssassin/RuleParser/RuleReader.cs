@@ -76,6 +76,7 @@ namespace EvbeDex.Spam.SpamAssassin.RuleParser
 				RuleSet overridingRules = ReadRulesFromFile(localCf);
 
 				result.OverrideRulesWith(overridingRules);
+				result.StripScorelessRules();
 			}
 
 			return result;
@@ -280,9 +281,11 @@ namespace EvbeDex.Spam.SpamAssassin.RuleParser
 					ReturnType = new CodeTypeReference(typeof(int)),
 				};
 
-			// Maps meta logic onto integer bitwise operators; "!" becomes "2+~", so for an operand
-			// of 0 or 1, !0 gives 2+(-1)=1 and !1 gives 2+(-2)=0.
-			executeMethod.Statements.Add(new CodeSnippetExpression(string.Format(@"return Convert.ToInt32(" + rule.Rule.Replace("&&", "&").Replace("!", "2+~").Replace("||", "|") + ");")));
+			// The expression runs on MetaValue locals that shadow the int fields, so comparisons,
+			// sums and logic mix as they do in SpamAssassin.
+			foreach (var operand in metaOperands.Distinct())
+				executeMethod.Statements.Add(new CodeSnippetStatement(typeof(MetaValue).FullName + " " + operand + " = this." + operand + ";"));
+			executeMethod.Statements.Add(new CodeSnippetStatement("return (int)(" + typeof(MetaValue).FullName + ")(" + rule.Rule + ");"));
 			executeMethod.Attributes = MemberAttributes.Override | MemberAttributes.Public;
 
 			List<string> addedMembers = new List<string>();

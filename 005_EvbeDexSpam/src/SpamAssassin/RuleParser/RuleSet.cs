@@ -38,20 +38,21 @@ namespace EvbeDex.Spam.SpamAssassin.RuleParser
 			List<MetaRule> newOrderedMetaRules = new List<MetaRule>();
 
 			foreach (var metaRule in metaRules)
-			{
-				int lastDependencyOffset = newOrderedMetaRules.Count;
-
-				for (int i = newOrderedMetaRules.Count - 1; i >= 0; i--)
-				{
-					var operands = newOrderedMetaRules[i].GetMetaOperands();
-					if (operands.Contains(metaRule.RuleName))
-						lastDependencyOffset = i;
-				}
-
-				newOrderedMetaRules.Insert(lastDependencyOffset, metaRule);
-			}
+				PlaceAfterItsOperands(metaRule, newOrderedMetaRules, new HashSet<MetaRule>());
 
 			metaRules = newOrderedMetaRules;
+		}
+
+		// Places the meta rules that a meta rule names first, then the rule itself; a rule already
+		// on the way (a loop) is not placed again.
+		private void PlaceAfterItsOperands(MetaRule metaRule, List<MetaRule> ordered, HashSet<MetaRule> onTheWay)
+		{
+			if (ordered.Contains(metaRule) || !onTheWay.Add(metaRule))
+				return;
+			foreach (string operand in metaRule.GetMetaOperands())
+				foreach (var dependency in metaRules.Where(m => m.RuleName == operand))
+					PlaceAfterItsOperands(dependency, ordered, onTheWay);
+			ordered.Add(metaRule);
 		}
 
 		/// <summary>
@@ -167,7 +168,7 @@ namespace EvbeDex.Spam.SpamAssassin.RuleParser
 				{
 					List<string> operands = r.GetMetaOperands();
 					if (operands.Any(o => o.EqualsInvariant("obsolete"))
-						|| operands.Count == 1 && operands[0].Trim(new[] {'(', ')'}) == "0")
+						|| r.Rule.Trim(new[] {'(', ')'}) == "0")
 						return true;
 
 					return false;
