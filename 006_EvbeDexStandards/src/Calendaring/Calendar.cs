@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using System.Collections;
+using System.Linq;
 using EvbeDex.Standards.Contacts;
 
 namespace EvbeDex.Standards.Calendaring
@@ -855,8 +856,9 @@ namespace EvbeDex.Standards.Calendaring
 			if(rev.usebyDay)
 			{
 				ArrayList tm = new ArrayList();
+				// A weekday that BYDAY gives with a number (2TU) belongs to the numbered days only.
 				for(int i=0;i<7; i++)
-					if(rev.byDay[i])
+					if(rev.byDay[i] && Enumerable.Range(0, 55).All(when => rev.byDayMonthly[i, when] == 0))
 						tm.Add((DayOfWeek)i);
 				this.days = (DayOfWeek[])tm.ToArray(typeof(DayOfWeek));
 			}

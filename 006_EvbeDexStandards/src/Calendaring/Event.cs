@@ -478,8 +478,9 @@ namespace EvbeDex.Standards.Calendaring
       //  occur within the window
       TimeSpan[] OutlyingTriggers = FindOutlyingAlarmTriggers();
 
-      // Here dates are scanned in ascending order and the alarm time itself is returned, not the
+      // Every alarm of every date is scanned and the earliest alarm time itself is returned, not the
       // occurrence start.
+      DateTime Next = DateTime.MinValue;
       DateTime[] Dates = DatesInRange(start.Subtract(OutlyingTriggers[0]), end.Subtract(OutlyingTriggers[1]), VCal, new System.TimeSpan(0));
       foreach (DateTime ThisDate in Dates)
         foreach (Alarm ThisAlarm in AlarmList)
@@ -491,8 +492,8 @@ namespace EvbeDex.Standards.Calendaring
             // loop through the repeats
             for (int o = 0; o <= ThisAlarm.Repeat; o++)
             {
-              if (St >= start && St <= end)
-                return St;
+              if (St >= start && St <= end && (Next == DateTime.MinValue || St < Next))
+                Next = St;
 
               St = St.Add(ThisAlarm.Duration);
             }
@@ -503,8 +504,8 @@ namespace EvbeDex.Standards.Calendaring
             // loop through the repeats
             for (int o = 0; o <= ThisAlarm.Repeat; o++)
             {
-              if (St >= start && St <= end)
-                return St;
+              if (St >= start && St <= end && (Next == DateTime.MinValue || St < Next))
+                Next = St;
 
               St = St.Add(ThisAlarm.Duration);
             }
@@ -512,7 +513,7 @@ namespace EvbeDex.Standards.Calendaring
         }
 
       // DateTime.MinValue signals that no alarm falls in the range.
-      return DateTime.MinValue;
+      return Next;
     }
 
     /// <summary>
@@ -589,10 +590,18 @@ namespace EvbeDex.Standards.Calendaring
         start = DateTime.MinValue;
       }
 
-      // The recurrence rule expands from the event's adjusted start, not the window start, and
-      // returns dates between the widened start and end.
-      DateTime[] ret2 = RRule.GetDates(MyStart, start, end);
-      return ret2;
+      // The recurrence rule expands from the event's start in its own wall-clock time, over the
+      // window moved back by the first occurrence's offset and a day wider, and each occurrence is
+      // adjusted on its own date, so one after a daylight-saving change keeps its wall-clock time.
+      TimeSpan offset = MyStart - DateStart.Date;
+      List<DateTime> ret2 = new List<DateTime>();
+      foreach (DateTime wallClock in RRule.GetDates(DateStart.Date, start == DateTime.MinValue ? start : start.Subtract(offset).AddDays(-1), end.Subtract(offset).AddDays(1)))
+      {
+        DateTime adjusted = VCal.Adjust(new DateTimeZone(wallClock, DateStart.TimeZone), UserTimeZoneBias);
+        if (adjusted >= start && adjusted <= end)
+          ret2.Add(adjusted);
+      }
+      return ret2.ToArray();
     }
 
     /// <summary>

@@ -76,11 +76,11 @@ namespace EvbeDex.Standards.Calendaring
         using (StreamReader sr = new StreamReader(filePath))
         {
           string line = VCalendarProcessor.GetNextLineUnfolded(sr);
-          // Reading stops at the first empty line or end of stream, so any content after a blank
-          // line is ignored.
-          while (line != "")
+          // Blank lines are skipped, as Parse does; reading stops at the end of the stream.
+          while (line != "" || sr.Peek() != -1)
           {
-            ProcessLine(line);
+            if (line != "")
+              ProcessLine(line);
             line = VCalendarProcessor.GetNextLineUnfolded(sr);
           }
         }

@@ -146,6 +146,7 @@ namespace EvbeDex.Standards.Calendaring
 				case "EXRULE":
 				case "EXDATE":
 				case "RDATE":
+				case "FREEBUSY":
 				{
 					// These properties may repeat, so each occurrence gets its own numbered key
 					// such as ATTENDEE1, ATTENDEE2; the Attendees collection relies on this

@@ -370,10 +370,11 @@ namespace EvbeDex.Standards.Calendaring
             {
                 GetDatesR(ref this.temp, crStart, this.endDate, this.interval ,_depth);
             }
-            // Clear out any dates prior to the actual start date which may have been added due to BY* conditions
+            // Clear out any dates prior to the actual start date which may have been added due to BY* conditions,
+            // and any past the end, which was widened by a day above
             for (int i = this.temp.Count - 1; i >= 0; i--)
             {
-                if ((DateTime)this.temp[i] >= this.realStart)
+                if ((DateTime)this.temp[i] >= this.realStart && (oldEnd.Ticks == 0 || (DateTime)this.temp[i] <= oldEnd))
                     continue;
                 this.temp.RemoveAt(i);
             }
@@ -545,6 +546,7 @@ namespace EvbeDex.Standards.Calendaring
                     start = this.addLesserOf(start, start.AddDays(1 - start.Day).AddMonths(monthInterval), depth);
                     if (start >= periodEnd)
                     {
+                        simpleMonths = false;
                         this.AddDates(ref al, ref tempAL, 1);
                         periodStart = this.addGreaterOf(start, this.AddInterval(periodStart, interval, depth), depth);
                         periodEnd = this.AddInterval(periodStart, 1, depth);
@@ -1253,7 +1255,9 @@ namespace EvbeDex.Standards.Calendaring
             if (obj != null)
             {
                 this.useuntil = true;
-				this.endDate = new EvbeDex.Standards.Contacts.VCardDate((string)data["UNTIL"], null).Date;
+				DateTime until = new EvbeDex.Standards.Contacts.VCardDate((string)data["UNTIL"], null).Date;
+				if (this.endDate.Ticks == 0 || until < this.endDate)
+					this.endDate = until;
             }
             if (this.interval < 1)
                 this.interval = 1;

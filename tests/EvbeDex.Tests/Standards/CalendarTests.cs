@@ -21,6 +21,12 @@ namespace EvbeDex.Tests.Standards
             return new DateTime(year, month, day, hour, minute, 0);
         }
 
+        /// <summary>The test calendar (with its America/New_York zone) and one more event, its third</summary>
+        private static VCalendar WithEvent(params string[] lines)
+        {
+            return VCalendar.Parse(File.ReadAllText(DataFile("calendar.ics")).Replace("END:VCALENDAR", "BEGIN:VEVENT\r\n" + string.Join("\r\n", lines) + "\r\nEND:VEVENT\r\nEND:VCALENDAR"));
+        }
+
         [Fact]
         public void CalendarsParseSaveAndParseAgain()
         {
@@ -53,6 +59,24 @@ namespace EvbeDex.Tests.Standards
             }
             Assert.Null(calendar.EventList[2]);
             Assert.Equal(0, VCalendar.Parse("nothing here").EventList.Count);
+
+            // A blank line doesn't end a loaded file; repeated FREEBUSY lines all stay; an edited
+            // numbered weekday stays numbered.
+            string text = "BEGIN:VCALENDAR\r\nBEGIN:VEVENT\r\nSUMMARY:1\r\nEND:VEVENT\r\n\r\nBEGIN:VEVENT\r\nSUMMARY:2\r\nEND:VEVENT\r\n"
+                + "BEGIN:VEVENT\r\nSUMMARY:3\r\nDTSTART:20240109T070000Z\r\nRRULE:FREQ=MONTHLY;BYDAY=2TU;COUNT=5\r\nEND:VEVENT\r\nBEGIN:VFREEBUSY\r\n"
+                + "FREEBUSY:20240304T140000Z/PT1H,20240305T090000Z/PT2H\r\nFREEBUSY;FBTYPE=BUSY-TENTATIVE:20240306T130000Z/20240306T150000Z\r\nEND:VFREEBUSY\r\nEND:VCALENDAR\r\n";
+            File.WriteAllText(file, text);
+            VCalendar blank = VCalendar.Load(file);
+            File.Delete(file);
+            Assert.Equal(VCalendar.Parse(text).EventList.Count, blank.EventList.Count);
+            Assert.Equal(3, blank.EventList.Count);
+            string busy = blank.FreeBusyList[0].ToString();
+            Assert.Contains("FREEBUSY:20240304T140000Z/PT1H,20240305T090000Z/PT2H", busy);
+            Assert.Contains("FREEBUSY;FBTYPE=BUSY-TENTATIVE:20240306T130000Z/20240306T150000Z", busy);
+            blank.EventList[2].RRule.Count = 6;
+            string rrule = blank.ToString().Split(new[] { "\r\n" }, StringSplitOptions.None).Single(l => l.StartsWith("RRULE:"));
+            Assert.Contains("COUNT=6", rrule);
+            Assert.EndsWith(";BYDAY=2TU", rrule);
         }
 
         [Fact]
@@ -124,6 +148,23 @@ namespace EvbeDex.Tests.Standards
             Assert.Equal(all.Skip(2).Take(2), calendar.EventList[0].DatesInRange(new DateTime(2024, 1, 9), new DateTime(2024, 1, 12), calendar, TimeSpan.Zero));
             Assert.Equal("Weekly", meeting.RecurringFrequency);
             Assert.Equal("Once", calendar.EventList[1].RecurringFrequency);
+
+            // UNTIL ends the series, the window's end ends it sooner, and every other year keeps its month.
+            DateTime from = new DateTime(2023, 12, 1), to = new DateTime(2024, 2, 1);
+            VCalendar until = WithEvent("DTSTART:20240101T090000Z", "RRULE:FREQ=DAILY;INTERVAL=3;UNTIL=20240110T000000Z");
+            Assert.Equal(new[] { Utc(2024, 1, 1, 9), Utc(2024, 1, 4, 9), Utc(2024, 1, 7, 9) }, until.EventList[2].DatesInRange(from, to, until, TimeSpan.Zero));
+            VCalendar window = WithEvent("DTSTART:20240126T150000Z", "RRULE:FREQ=MONTHLY;BYDAY=-1FR;UNTIL=20240628T150000Z");
+            Assert.Equal(new[] { Utc(2024, 2, 23, 15), Utc(2024, 3, 29, 15) }, window.EventList[2].RRule.GetDates(Utc(2024, 1, 26, 15), new DateTime(2024, 2, 1), new DateTime(2024, 3, 31)));
+            RecurringRule everyOtherYear = new RecurringRule(RecurringRule.FrequencyTypes.Yearly, 2, 3);
+            Assert.Equal(new[] { 2024, 2026, 2028 }, everyOtherYear.GetDates(new DateTime(2024, 6, 15, 10, 0, 0)).Select(d => d.Year));
+
+            // Each occurrence keeps 10:00 in New York across the change to daylight-saving time.
+            VCalendar newYork = WithEvent("DTSTART;TZID=America/New_York:20240220T100000", "RRULE:FREQ=WEEKLY;BYDAY=TU,TH;COUNT=8");
+            DateTime[] spring = { Utc(2024, 2, 20, 15), Utc(2024, 2, 22, 15), Utc(2024, 2, 27, 15), Utc(2024, 2, 29, 15), Utc(2024, 3, 5, 15), Utc(2024, 3, 7, 15),
+                Utc(2024, 3, 12, 14), Utc(2024, 3, 14, 14) };
+            Assert.Equal(spring, newYork.EventList[2].DatesInRange(new DateTime(2024, 2, 1), new DateTime(2024, 4, 1), newYork, TimeSpan.Zero));
+            newYork.EventList[2].PreloadDates(new DateTime(2024, 2, 1), new DateTime(2024, 4, 1), newYork, TimeSpan.Zero);
+            Assert.Equal(spring.Skip(5), newYork.EventList[2].DatesInRange(new DateTime(2024, 3, 7), new DateTime(2024, 3, 20), newYork, TimeSpan.Zero));
         }
 
         [Fact]
@@ -149,6 +190,11 @@ namespace EvbeDex.Tests.Standards
             launch.GetAlertsInRange(Utc(2024, 3, 15, 7), Utc(2024, 3, 15, 13), calendar, ref alerts);
             Assert.Equal(new object[] { Utc(2024, 3, 15, 12) }, alerts.Keys.Cast<object>());
             Assert.Equal("DISPLAY", ((Alarm)alerts.GetByIndex(0)).Action);
+
+            // The next alert is the earliest one, whatever the order of the alarms.
+            VCalendar two = WithEvent("DTSTART;TZID=America/New_York:20240220T100000", "RRULE:FREQ=WEEKLY;BYDAY=TU,TH;COUNT=8",
+                "BEGIN:VALARM", "ACTION:DISPLAY", "TRIGGER:-PT10M", "END:VALARM", "BEGIN:VALARM", "ACTION:DISPLAY", "TRIGGER:-PT1H", "END:VALARM");
+            Assert.Equal(Utc(2024, 2, 20, 14), two.EventList[2].GetNextAlertInRange(new DateTime(2024, 2, 20), new DateTime(2024, 2, 21), two));
         }
 
         [Fact]
