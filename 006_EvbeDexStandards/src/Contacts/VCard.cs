@@ -233,7 +233,8 @@ namespace EvbeDex.Standards.Contacts
                 {
                     v = this["BDAY"].ToDate();
                 }
-                return v.Date;
+                // A date without a "Z" is the date written, not turned into universal time.
+                return v.IsUTC ? v.Date : v.DateLocal;
             }
             set
             {
@@ -586,6 +587,8 @@ namespace EvbeDex.Standards.Contacts
                     }
                 }
             }
+            else
+                m_empty = true;
         }
 
         /// <summary>

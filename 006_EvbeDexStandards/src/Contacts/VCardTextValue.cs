@@ -203,7 +203,7 @@ namespace EvbeDex.Standards.Contacts
 						types[name]=value2;
 					}
 				}
-				else
+				else if(type2!="")
 				{
 					types[type2]="TRUE";
 				}

@@ -254,11 +254,12 @@ namespace EvbeDex.Tests.Standards
             Assert.Equal("+1-555-0199", card.CellPhone.TelephoneNumber);
             Assert.Equal(new[] { "1 Main St", "Springfield", "62701" }, new[] { card.WorkAddress.StreetAddress, card.WorkAddress.City, card.WorkAddress.PostalCode });
             Assert.Equal(new[] { "Example Corp", "Research" }, new[] { card.Org.Name, card.Org.Department });
-            Assert.Equal(new DateTime(1980, 4, 5), card.BDay.ToLocalTime().Date);
+            Assert.Equal(new DateTime(1980, 4, 5), card.BDay);
 
             card.Title = "Director";
             card.Note = "Edited";
             card.AllEmails.Add(new Email("jq@work.example"));
+            card.BDay = new DateTime(1975, 11, 30);
             string file = Path.GetTempFileName();
             card.Save(file);
             VCard again = VCard.Parse(File.ReadAllText(file));
@@ -267,9 +268,12 @@ namespace EvbeDex.Tests.Standards
             Assert.Equal("Edited", again.Note);
             Assert.Equal(3, again.AllEmails.Count);
             Assert.Equal("Dr. Jane Q. Doe", again.FormattedName);
-            Assert.Equal(new DateTime(1980, 4, 5), again.BDay.ToLocalTime().Date);
+            Assert.Equal(new DateTime(1975, 11, 30), again.BDay);
+            Assert.Contains("\r\nEMAIL:jq@work.example\r\n", again.ToString());
+            Assert.Equal("jq@work.example", again.AllEmails[2].EmailAddress);
 
             Assert.True(VCard.Parse("no card here").IsEmpty);
+            Assert.True(VCard.Load(file).IsEmpty);
             Assert.False(VCard.Parse("BEGIN:VCARD\r\nVERSION:3.0\r\nEND:VCARD\r\n").IsEmpty);
         }
     }
