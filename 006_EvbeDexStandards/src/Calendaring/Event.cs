@@ -594,8 +594,17 @@ namespace EvbeDex.Standards.Calendaring
       // window moved back by the first occurrence's offset and a day wider, and each occurrence is
       // adjusted on its own date, so one after a daylight-saving change keeps its wall-clock time.
       TimeSpan offset = MyStart - DateStart.Date;
+      // UNTIL is universal time: the wall-clock expansion runs on a copy of the rule whose UNTIL
+      // is moved into the event's zone.
+      RecurringRule rule = RRule;
+      TimeSpan untilOffset = rule.Until.Ticks == 0 ? TimeSpan.Zero : VCal.Adjust(new DateTimeZone(rule.Until, DateStart.TimeZone), TimeSpan.Zero) - rule.Until;
+      if (untilOffset != TimeSpan.Zero)
+      {
+        rule = new RecurringRule(new EvbeDex.Standards.Contacts.VCardTextValue(((EvbeDex.Standards.Contacts.VCardTextValue)e.Data["RRULE1"]).Text, null));
+        rule.Until = rule.Until.Subtract(untilOffset);
+      }
       List<DateTime> ret2 = new List<DateTime>();
-      foreach (DateTime wallClock in RRule.GetDates(DateStart.Date, start == DateTime.MinValue ? start : start.Subtract(offset).AddDays(-1), end.Subtract(offset).AddDays(1)))
+      foreach (DateTime wallClock in rule.GetDates(DateStart.Date, start == DateTime.MinValue ? start : start.Subtract(offset).AddDays(-1), end.Subtract(offset).AddDays(1)))
       {
         DateTime adjusted = VCal.Adjust(new DateTimeZone(wallClock, DateStart.TimeZone), UserTimeZoneBias);
         if (adjusted >= start && adjusted <= end)

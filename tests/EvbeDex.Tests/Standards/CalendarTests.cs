@@ -165,6 +165,8 @@ namespace EvbeDex.Tests.Standards
             Assert.Equal(spring, newYork.EventList[2].DatesInRange(new DateTime(2024, 2, 1), new DateTime(2024, 4, 1), newYork, TimeSpan.Zero));
             newYork.EventList[2].PreloadDates(new DateTime(2024, 2, 1), new DateTime(2024, 4, 1), newYork, TimeSpan.Zero);
             Assert.Equal(spring.Skip(5), newYork.EventList[2].DatesInRange(new DateTime(2024, 3, 7), new DateTime(2024, 3, 20), newYork, TimeSpan.Zero));
+            VCalendar untilNewYork = WithEvent("DTSTART;TZID=America/New_York:20240220T100000", "RRULE:FREQ=DAILY;UNTIL=20240222T120000Z");
+            Assert.Equal(spring.Take(1).Concat(new[] { Utc(2024, 2, 21, 15) }), untilNewYork.EventList[2].DatesInRange(new DateTime(2024, 2, 1), new DateTime(2024, 4, 1), untilNewYork, TimeSpan.Zero));
         }
 
         [Fact]
