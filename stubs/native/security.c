@@ -31,6 +31,7 @@
 #define SECPKG_ATTR_STREAM_SIZES 4
 #define TLS_HEADER 5
 #define TLS_TRAILER 2048
+#define TLS_MAXIMUM_MESSAGE 16384
 
 typedef struct { uint32_t cbBuffer; uint32_t BufferType; void *pvBuffer; } SecBuffer;
 typedef struct { uint32_t ulVersion; uint32_t cBuffers; SecBuffer *pBuffers; } SecBufferDesc;
@@ -81,7 +82,18 @@ static uint32_t take_output(Context *c, SecBufferDesc *output)
     return output->pBuffers[0].cbBuffer;
 }
 
-/* The first call passes 0 for the context and the input (as 32-bit ints), later calls pointers. */
+/* How many bytes of the buffer are whole TLS records. */
+static uint32_t whole_records(const unsigned char *bytes, uint32_t length)
+{
+    uint32_t whole = 0;
+    while (whole + TLS_HEADER <= length && whole + TLS_HEADER + ((bytes[whole + 3] << 8) | bytes[whole + 4]) <= length)
+        whole += TLS_HEADER + ((bytes[whole + 3] << 8) | bytes[whole + 4]);
+    return whole;
+}
+
+/* The first call passes 0 for the context and the input (as 32-bit ints), later calls pointers.
+ * As Schannel does, only whole records of the input token are taken: with none, nothing is taken
+ * and the answer is SEC_E_INCOMPLETE_MESSAGE; bytes after them come back as an extra buffer. */
 int InitializeSecurityContextW(int64_t *credential, void *contextIn, const uint16_t *target, int requirements,
                                int reserved1, int representation, void *input, int reserved2,
                                int64_t *contextOut, SecBufferDesc *output, int *attributes, int64_t *expiry)
@@ -103,16 +115,20 @@ int InitializeSecurityContextW(int64_t *credential, void *contextIn, const uint1
     }
     if ((uint32_t)(uintptr_t)input != 0) {
         SecBufferDesc *in = input;
-        for (uint32_t i = 0; i < in->cBuffers; i++)
-            if (in->pBuffers[i].BufferType == SECBUFFER_TOKEN && in->pBuffers[i].cbBuffer > 0)
-                BIO_write(c->in, in->pBuffers[i].pvBuffer, in->pBuffers[i].cbBuffer);
+        SecBuffer *token = &in->pBuffers[0];
+        uint32_t whole = whole_records(token->pvBuffer, token->cbBuffer);
+        if (whole == 0)
+            return SEC_E_INCOMPLETE_MESSAGE;
+        BIO_write(c->in, token->pvBuffer, whole);
+        if (whole < token->cbBuffer && in->cBuffers > 1)
+            in->pBuffers[1] = (SecBuffer){ token->cbBuffer - whole, SECBUFFER_EXTRA, (unsigned char *)token->pvBuffer + whole };
     }
     int done = SSL_do_handshake(c->ssl);
-    uint32_t written = take_output(c, output);
+    take_output(c, output);
     if (done == 1)
         return SEC_E_OK;
     if (SSL_get_error(c->ssl, done) == SSL_ERROR_WANT_READ)
-        return written > 0 ? SEC_I_CONTINUE_NEEDED : SEC_E_INCOMPLETE_MESSAGE;
+        return SEC_I_CONTINUE_NEEDED;
     ERR_clear_error();
     return SEC_E_INTERNAL_ERROR;
 }
@@ -125,7 +141,7 @@ int QueryContextAttributes(int64_t *context, int attribute, void *buffer)
     StreamSizes *sizes = buffer;
     sizes->cbHeader = TLS_HEADER;
     sizes->cbTrailer = TLS_TRAILER;
-    sizes->cbMaximumMessage = 16384;
+    sizes->cbMaximumMessage = TLS_MAXIMUM_MESSAGE;
     sizes->cBuffers = 4;
     sizes->cbBlockSize = 16;
     return SEC_E_OK;
@@ -146,7 +162,7 @@ int EncryptMessage(int64_t *context, int quality, SecBufferDesc *message, int se
     Context *c = (Context *)(intptr_t)*context;
     SecBuffer *header = find(message, SECBUFFER_STREAM_HEADER), *data = find(message, SECBUFFER_DATA),
               *trailer = find(message, SECBUFFER_STREAM_TRAILER);
-    if (!header || !data || !trailer)
+    if (!header || !data || !trailer || data->cbBuffer > TLS_MAXIMUM_MESSAGE)
         return SEC_E_INVALID_TOKEN;
     if (data->cbBuffer > 0 && SSL_write(c->ssl, data->pvBuffer, data->cbBuffer) <= 0)
         return SEC_E_INTERNAL_ERROR;
@@ -169,9 +185,7 @@ int DecryptMessage(int64_t *context, SecBufferDesc *message, int sequence, int q
     if (message->cBuffers < 4 || message->pBuffers[0].BufferType != SECBUFFER_DATA)
         return SEC_E_INVALID_TOKEN;
     const unsigned char *bytes = message->pBuffers[0].pvBuffer;
-    uint32_t length = message->pBuffers[0].cbBuffer, whole = 0;
-    while (whole + TLS_HEADER <= length && whole + TLS_HEADER + ((bytes[whole + 3] << 8) | bytes[whole + 4]) <= length)
-        whole += TLS_HEADER + ((bytes[whole + 3] << 8) | bytes[whole + 4]);
+    uint32_t length = message->pBuffers[0].cbBuffer, whole = whole_records(bytes, length);
     if (whole == 0)
         return SEC_E_INCOMPLETE_MESSAGE;
     BIO_write(c->in, bytes, whole);

@@ -135,11 +135,11 @@ namespace EvbeDex.Tests.Common
             CsvWriter writer = new CsvWriter(stream);
             writer.Headers.AddRange(new[] { "Name", "Count" });
             writer.WriteHeader();
-            writer.Write(new List<string> { "a,b", "say \"hi\"", "plain" });
+            writer.Write(new List<string> { "a,b", "say \"hi\"", "plain", "two\nlines" });
             writer.Write(new Row { Name = "x", Count = 3 });
             writer.Close();
             string nl = Environment.NewLine;
-            Assert.Equal("Name,Count" + nl + "\"a,b\",\"say \"\"hi\"\"\",plain" + nl + "x,3" + nl, Encoding.UTF8.GetString(stream.ToArray()));
+            Assert.Equal("Name,Count" + nl + "\"a,b\",\"say \"\"hi\"\"\",plain,\"two\nlines\"" + nl + "x,3" + nl, Encoding.UTF8.GetString(stream.ToArray()));
         }
 
         [Fact]

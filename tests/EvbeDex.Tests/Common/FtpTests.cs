@@ -144,6 +144,14 @@ namespace EvbeDex.Tests.Common
             release.Set();
             Assert.Equal(426, Assert.Throws<ProtocolException>(() => ftp.EndGetFile(ar)).Code);
             Assert.Equal("/", ftp.GetCurrentDirectory());
+            // A server that closes the control connection before it replies: Connect fails, even with no timer.
+            System.Net.Sockets.TcpListener closing = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            closing.Start();
+            System.Threading.Tasks.Task.Run(() => closing.AcceptTcpClient().Close());
+            System.Threading.Tasks.Task connect = System.Threading.Tasks.Task.Run(() => new Ftp { Timeout = 0 }.Connect("127.0.0.1", ((System.Net.IPEndPoint)closing.LocalEndpoint).Port));
+            Assert.True(((IAsyncResult)connect).AsyncWaitHandle.WaitOne(5000));
+            Assert.True(connect.IsFaulted);
+            closing.Stop();
         }
 
         [Fact]

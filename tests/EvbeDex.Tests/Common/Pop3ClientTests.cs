@@ -2,7 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Threading.Tasks;
 using EvbeDex.Common.POP3Client;
 using EvbeDex.Common.SmtpClient;
 using Xunit;
@@ -151,6 +156,38 @@ namespace EvbeDex.Tests.Common
             Assert.NotEqual("", connection.SessionID);
             connection.Close();
             Assert.False(connection.IsConnected);
+        }
+
+        [Fact]
+        public void ClientConnectionReadsTlsRepliesAcrossRecordsAndRefusesAWrongName()
+        {
+            string key = Path.ChangeExtension(server.CertificatePath, ".key"), p12 = Path.ChangeExtension(server.CertificatePath, ".p12");
+            ServerProcess.Run("openssl", "pkcs12 -export -in " + server.CertificatePath + " -inkey " + key + " -out " + p12
+                + " -passout pass: -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1");
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task peer = Task.Run(() =>
+            {
+                using (TcpClient client = listener.AcceptTcpClient())
+                using (SslStream tls = new SslStream(client.GetStream()))
+                {
+                    tls.AuthenticateAsServer(new X509Certificate2(p12, ""));
+                    // Two records sent together: the second one waits inside the client's SslStream.
+                    tls.Write(Encoding.ASCII.GetBytes("+OK hel"));
+                    tls.Write(Encoding.ASCII.GetBytes("lo\r\n"));
+                    tls.ReadByte();
+                }
+            });
+            ClientConnection connection = new ClientConnection("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port) { UseSSL = true, hostName = "localhost" };
+            Assert.True(connection.Connect(1));
+            string line;
+            Assert.True(connection.ReadLineFromSocket(3000, out line));
+            Assert.Equal("+OK hello\r\n", line);
+            connection.Close();
+            listener.Stop();
+
+            ClientConnection wrongName = new ClientConnection("127.0.0.1", server.TlsPort) { UseSSL = true, hostName = "other.example" };
+            Assert.False(wrongName.Connect(1));
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -159,23 +160,27 @@ namespace EvbeDex.Tests.Common
                     byte[] ready = Encoding.ASCII.GetBytes("220 ready\r\n");
                     plain.Write(ready, 0, ready.Length);
                     TcpClient tls = new TcpClient("127.0.0.1", Port);
-                    Pipe(plain, tls.GetStream());
-                    Pipe(tls.GetStream(), plain);
+                    Pipe(plain, tls.GetStream(), 8192);
+                    // The server's side trickles in small pieces, so its handshake records come split.
+                    Pipe(tls.GetStream(), plain, 100);
                 }
             }
             catch (SocketException) { }
         }
 
-        private static void Pipe(Stream from, Stream to)
+        private static void Pipe(Stream from, Stream to, int piece)
         {
             new Thread(() =>
             {
-                byte[] buffer = new byte[8192];
+                byte[] buffer = new byte[piece];
                 int n;
                 try
                 {
                     while ((n = from.Read(buffer, 0, buffer.Length)) > 0)
+                    {
                         to.Write(buffer, 0, n);
+                        Thread.Sleep(piece < 8192 ? 5 : 0);
+                    }
                 }
                 catch (IOException) { }
                 catch (ObjectDisposedException) { }
@@ -223,9 +228,19 @@ namespace EvbeDex.Tests.Common
             string big = new string('x', 12000) + "y\n";
             socket.Send(Encoding.ASCII.GetBytes(big));
             Assert.Equal("y" + new string('x', 12000) + "\n", ReadLine(socket));
-            // A read of exactly what arrived leaves nothing over, and the next read waits for more.
+            // More than one TLS record holds goes out in several.
+            socket.Send(Encoding.ASCII.GetBytes(string.Concat(Enumerable.Repeat("abcdefghi\n", 2000))));
+            StringBuilder reversed = new StringBuilder();
+            byte[] chunk = new byte[4096];
+            while (reversed.Length < 20000)
+                reversed.Append(Encoding.ASCII.GetString(chunk, 0, socket.Receive(chunk)));
+            Assert.Equal(string.Concat(Enumerable.Repeat("ihgfedcba\n", 2000)), reversed.ToString());
+            // A read of exactly what arrived leaves nothing over, and the next read waits for more;
+            // the size counts from the offset.
             socket.Send(Encoding.ASCII.GetBytes("exact\n"));
-            Assert.Equal(6, socket.Receive(new byte[6], 0, 6, SocketFlags.None));
+            byte[] wide = new byte[14];
+            Assert.Equal(6, socket.Receive(wide, 8, 6, SocketFlags.None));
+            Assert.Equal("tcaxe\n", Encoding.ASCII.GetString(wide, 8, 6));
             socket.Send(Encoding.ASCII.GetBytes("next\n"));
             Assert.Equal("txen\n", ReadLine(socket));
             socket.Close();

@@ -84,17 +84,21 @@ namespace EvbeDex.Common
 		/// </summary>
 		public Thread Add(ThreadStart threadStart)
 		{
-			int freeThread = GetFreeThreadIndex();
-			if(freeThread < 0 || freeThread >= threadPool.Length)
+			// The slot is taken, filled and started under the lock, so no rescan sees it free meanwhile.
+			lock (lockObj)
 			{
-				return null;
+				int freeThread = GetFreeThreadIndex();
+				if(freeThread < 0 || freeThread >= threadPool.Length)
+				{
+					return null;
+				}
+				threadPool[freeThread] = new Thread(threadStart);
+				threadPool[freeThread].Priority = ThreadPriority.Normal;
+				// A new Thread's Name is null, so this yields "ThreadPool_".
+				threadPool[freeThread].Name = "ThreadPool_" + threadPool[freeThread].Name;
+				threadPool[freeThread].Start();
+				return threadPool[freeThread];
 			}
-			threadPool[freeThread] = new Thread(threadStart);
-			threadPool[freeThread].Priority = ThreadPriority.Normal;
-            // A new Thread's Name is null, so this yields "ThreadPool_".
-            threadPool[freeThread].Name = "ThreadPool_" + threadPool[freeThread].Name;
-			threadPool[freeThread].Start();
-			return threadPool[freeThread];
 		}
 		
 		private int GetFreeThreadIndex()

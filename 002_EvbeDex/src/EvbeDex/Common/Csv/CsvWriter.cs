@@ -79,7 +79,7 @@ namespace EvbeDex.Common.Csv
         /// <returns></returns>
         private static string GetCsvFormattedItem(string input)
         {
-            if (input.IndexOf(',') == -1 && input.IndexOf('"') == -1)
+            if (input.IndexOfAny(new char[] { ',', '"', '\r', '\n' }) == -1)
             {
                 return input;
             }
@@ -88,8 +88,8 @@ namespace EvbeDex.Common.Csv
             if (input.IndexOf('"') > -1)
                 input = input.Replace("\"", "\"\"");
 
-            //wrap data holding commas or quotes
-            if (input.IndexOf(',') > -1 || input.IndexOf('"') > -1)
+            //wrap data holding commas, quotes or line breaks
+            if (input.IndexOfAny(new char[] { ',', '"', '\r', '\n' }) > -1)
                 input = String.Format("\"{0}\"", input);
 
             return input;

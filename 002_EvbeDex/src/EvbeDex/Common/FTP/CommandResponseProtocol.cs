@@ -78,7 +78,7 @@ namespace EvbeDex.Common.FTP
                     }
                 }
             }
-            while (!lastLineRead && (received = m_FtpClient.ControlSocket.Receive(buffer, buffer.Length, SocketFlags.None)) != -1);
+            while (!lastLineRead && (received = m_FtpClient.ControlSocket.Receive(buffer, buffer.Length, SocketFlags.None)) > 0);
 
             // The code is taken from the first line only. If no line was read, lines[0] throws.
             response = (string)lines[0];

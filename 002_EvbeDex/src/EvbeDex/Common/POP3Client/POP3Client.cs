@@ -461,17 +461,20 @@ namespace EvbeDex.Common.POP3Client
 		/// <summary>
 		/// Message numbers run from 1 to the STAT count. With DeleteMailAsItDownloads, each message
 		/// is deleted right after it downloads. If a delete fails, the session is torn down and
-		/// rebuilt, and the same number is deleted once more. The outcome of that retry is ignored.
+		/// rebuilt, and the same message is deleted once more. The outcome of that retry is ignored.
+		/// The QUIT of that session removed the messages before it, so from then on message i is
+		/// number i - renumbered.
 		/// </summary>
 		private bool RetrieveAllMessages()
 		{
+			uint renumbered = 0;
 			//get number of messages in mailbox from STAT command
 			if (MessageCount > 0)
 			{
 				//each message that is retrieved will trigger a new RETR to be sent until we have retrieved all the messages
 				for(uint i = 1; i <= MessageCount; i++)
 				{
-					if (!RetrieveMessage(i))
+					if (!RetrieveMessage(i - renumbered))
 					{
 						if (POP3DownloadFailEvent != null)
 						{
@@ -483,7 +486,7 @@ namespace EvbeDex.Common.POP3Client
 					if (settings.deleteOption == POP3ClientAccountSettings.DeleteOptions.DeleteMailAsItDownloads)
 					{
 						// if the delete fails, quit and log back in...
-						if (!DeleteMessage(i))
+						if (!DeleteMessage(i - renumbered))
 						{
 							bool loggedInAgain = false;
 							try
@@ -503,7 +506,8 @@ namespace EvbeDex.Common.POP3Client
 							}
 							if (loggedInAgain)
 							{
-								DeleteMessage(i);
+								renumbered = i - 1;
+								DeleteMessage(i - renumbered);
 							}
 						}
 					}
@@ -516,8 +520,9 @@ namespace EvbeDex.Common.POP3Client
 		/// <summary>
 		/// Downloads only the uids not listed in the history file. The history is rewritten when
 		/// new mail arrived or when the server count differs from the stored count, for example
-		/// after mail was removed elsewhere. A failed RETR is reported, but the uid is still
-		/// written as known, so that message is not fetched again.
+		/// after mail was removed elsewhere. A failed RETR is reported and ends the downloads, since
+		/// the connection may be out of step; that uid and the new ones after it stay unknown, so
+		/// they are fetched next time.
 		/// </summary>
 		private bool RetrieveNewMessages()
 		{
@@ -557,6 +562,9 @@ namespace EvbeDex.Common.POP3Client
 						{
 							POP3DownloadFailEvent(string.Format("Failed to download message index {0}", uidle.index), settings);
 						}
+						uidlList.RemoveAll(u => u.index >= uidle.index && !uidlHT.ContainsKey(u.uid));
+						NewMessages = true;
+						break;
 					}
 
 					NewMessages = true;

@@ -130,6 +130,9 @@ namespace EvbeDex.Common.SmtpClient
             catch (Exception e)
             {
                 String s = e.Message;
+                // A failed TLS handshake leaves no connection to go on with.
+                if (socket != null && UseSSL)
+                    socket.Close();
             }
 
             if (socket == null)
@@ -204,7 +207,7 @@ namespace EvbeDex.Common.SmtpClient
         }
 
         /// <summary>
-        /// Returns true once the data ends in CRLF and nothing more is waiting. On timeout it
+        /// Returns true once the data ends in CRLF and, without TLS, nothing more is waiting. On timeout it
         /// returns false, and line still holds whatever arrived.
         /// </summary>
         public bool ReadLineFromSocket(int commandTimeOut, out string line)
@@ -222,12 +225,25 @@ namespace EvbeDex.Common.SmtpClient
 
             while(true)
             {
-                if(socket.Available > 0)
+                // SslStream may hold decrypted data that the socket no longer shows, so it is read
+                // with the timeout instead of waiting for the socket.
+                if(UseSSL || socket.Available > 0)
                 {
                     if (UseSSL)
                     {
                         receiveBytes = new Byte[8192];
-                        bytesRead = sslStream.Read(receiveBytes, 0, 8192);
+                        sslStream.ReadTimeout = commandTimeOut;
+                        try
+                        {
+                            bytesRead = sslStream.Read(receiveBytes, 0, 8192);
+                        }
+                        catch (IOException)
+                        {
+                            break;
+                        }
+                        // 0: the server closed the connection
+                        if (bytesRead == 0)
+                            break;
                     }
                     else
                     {
@@ -250,7 +266,7 @@ namespace EvbeDex.Common.SmtpClient
                       receiveData.Position = receiveData.Length - 2;
                       receiveData.Read(bufSentence, 0, 2);
                       checkLineEnd = Encoding.Default.GetString(bufSentence);
-                      if((socket.Available == 0)&&(checkLineEnd.IndexOf("\r\n")!=-1))
+                      if((UseSSL || socket.Available == 0)&&(checkLineEnd.IndexOf("\r\n")!=-1))
                       {
                         lineFound = true;
                         break;

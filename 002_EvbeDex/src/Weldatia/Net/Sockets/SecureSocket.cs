@@ -184,7 +184,7 @@ namespace Weldatia.Net.Sockets
 
                 if (m_ReceiveLeftover != null)
                 {
-                    if (m_ReceiveLeftover.Length <= Size - Offset)
+                    if (m_ReceiveLeftover.Length <= Size)
                     {
                         RecvByteCount = m_ReceiveLeftover.Length;
                         Array.Copy(m_ReceiveLeftover, 0, Buffer, Offset, RecvByteCount);
@@ -193,7 +193,7 @@ namespace Weldatia.Net.Sockets
                     }
                     else
                     {
-                        RecvByteCount = Size - Offset;
+                        RecvByteCount = Size;
                         Array.Copy(m_ReceiveLeftover, 0, Buffer, Offset, RecvByteCount);
                         result = new byte[m_ReceiveLeftover.Length - RecvByteCount];
                         Array.Copy(m_ReceiveLeftover, RecvByteCount, result, 0, result.Length);
@@ -203,7 +203,7 @@ namespace Weldatia.Net.Sockets
                 }
 
                 int retval = 0;
-                byte[] InBuffer = new byte[Size - Offset];
+                byte[] InBuffer = new byte[Size];
 
                 byte[] dummy = null;
 
@@ -221,6 +221,9 @@ namespace Weldatia.Net.Sockets
                     if (dummy == null || dummy.Length == 0)
                     {
                         cnt = m_socket.Receive(InBuffer);
+                        // The peer has closed the connection: nothing more will come.
+                        if (cnt == 0)
+                            return 0;
                         retval = SecureDataReceived(InBuffer, 0, cnt, ref dummy);
                         if (retval != 0 && retval != NT_SSPI.SEC_E_INCOMPLETE_MESSAGE)
                         {
@@ -228,14 +231,14 @@ namespace Weldatia.Net.Sockets
                         }
                     }
                     if (retval == 0)
-                        if (dummy == null || dummy.Length >= Size - Offset)
+                        if (dummy == null || dummy.Length >= Size)
                             break;
                 }
 
                 if (dummy == null)
                     return 0;
 
-                int rcvcnt = Size - Offset;
+                int rcvcnt = Size;
                 if (dummy.Length <= rcvcnt)
                 {
                     Array.Copy(dummy, 0, Buffer, Offset, dummy.Length);
@@ -322,7 +325,7 @@ namespace Weldatia.Net.Sockets
                 throw (new Exception("Could not find certificate " + m_CertificateName + " in store"));
             }
 
-            m_Credentials = new Credentials(m_CertContext, SecureProtocols.ANY);
+            m_Credentials = new Credentials(m_CertContext, m_SecureProtocol);
             m_CredentialsHandle = m_Credentials.AcquireCredentialsHandle();
 
             if (m_CredentialsHandle == 0)
@@ -338,6 +341,14 @@ namespace Weldatia.Net.Sockets
 
             NT_SSPI.SecPkgContext_StreamSizes Sizes = new NT_SSPI.SecPkgContext_StreamSizes();
             retval = NT_SSPI.QueryContextAttributes(ref m_SecurityContext, SECPKG_ATTR_STREAM_SIZES, ref Sizes);
+
+            // One message holds at most cbMaximumMessage bytes, so a larger buffer goes out in pieces.
+            if (Size > Sizes.cbMaximumMessage)
+            {
+                for (int sent = 0; sent < Size; sent += Sizes.cbMaximumMessage)
+                    SecureSend(Buffer, Offset + sent, Math.Min(Sizes.cbMaximumMessage, Size - sent), flags);
+                return Size;
+            }
 
             SecurityBufferDescriptor Message = new SecurityBufferDescriptor(
                 new SecurityBufferClass[]
@@ -519,9 +530,13 @@ namespace Weldatia.Net.Sockets
             long TimeStamp;
             long NewContext;
             int RetCode;
+            int Kept = 0;	// Bytes at the start of Buf that the last round left unprocessed
             do
             {
-                BytesRecv = m_socket.Receive(Buf);
+                BytesRecv = m_socket.Receive(Buf, Kept, Buf.Length - Kept, SocketFlags.None);
+                if (BytesRecv == 0)
+                    throw new Exception("The server closed the connection during the handshake");
+                BytesRecv += Kept;
                 string unk = Encoding.ASCII.GetString(Buf);
                 Stc = new SecurityBufferDescriptor(new SecurityBufferClass[]
                 {
@@ -548,6 +563,19 @@ namespace Weldatia.Net.Sockets
                     ref ContextAttributes,
                     ref TimeStamp);
 
+                // An unfinished record is not taken: it is handed in again with the bytes that complete it.
+                if (RetCode == NT_SSPI.SEC_E_INCOMPLETE_MESSAGE)
+                {
+                    Kept = BytesRecv;
+                    if (Kept == Buf.Length)
+                        Array.Resize(ref Buf, Buf.Length * 2);
+                    continue;
+                }
+                // Bytes the call left over (the start of the next record, or data after the handshake) come first in the next round.
+                SecurityBufferClass[] Input = Stc.MarshallBuffers();
+                Kept = Input[1].type == (int)SecurityBufferTypes.Extra ? Input[1].size : 0;
+                Array.Copy(Buf, BytesRecv - Kept, Buf, 0, Kept);
+
                 if (RetCode == NT_SSPI.SEC_E_OK ||
                     RetCode == NT_SSPI.SEC_I_CONTINUE_NEEDED ||
                     ((RetCode & 0x80000000) != 0 && ((ContextAttributes & NT_SSPI.ISC_RET_EXTENDED_ERROR) != 0)))
@@ -560,7 +588,7 @@ namespace Weldatia.Net.Sockets
                             NT_SSPI.FreeContextBuffer(Sbd.securityBufferArray);
                             m_socket.Send(secClass.token);
                         }
-                        else
+                        else if (RetCode != NT_SSPI.SEC_I_CONTINUE_NEEDED)
                         {
                             break;
                         }
@@ -586,6 +614,12 @@ namespace Weldatia.Net.Sockets
                 if (Buffers.Length >= 1)
                 {
                     NT_SSPI.FreeContextBuffer(Stc.securityBufferArray);
+                }
+                // Data the server sent right after the handshake is decrypted by the first Receive.
+                if (Kept > 0)
+                {
+                    m_Extra = new byte[Kept];
+                    Array.Copy(Buf, 0, m_Extra, 0, Kept);
                 }
 
             }
