@@ -147,11 +147,9 @@ namespace EvbeDex.Spam.Commtouch
             // body or to Content-Length.
             string returnPath = returnPathValue.IsNullOrEmpty() ? string.Empty : string.Format("X-CTCH-MailFrom: {0}\r\n", returnPathValue);
             string sendersIPValue = message.Header.SendersIP;
-            // The sender IP header ends with a blank line, which separates the classifier headers
-            // from the message that follows.
-            string sendersIP = sendersIPValue.IsNullOrEmpty() ? string.Empty : string.Format("X-CTCH-SenderIP: {0}\r\n\r\n", sendersIPValue);
-            //Content-Length: 1020\r\n
-            sb.AppendFormat("Content-Length:{0}\r\n", reader.BaseStream.Length + X_CTCH_PVer.Length + returnPath.Length + sendersIP.Length);
+            string sendersIP = sendersIPValue.IsNullOrEmpty() ? string.Empty : string.Format("X-CTCH-SenderIP: {0}\r\n", sendersIPValue);
+            //Content-Length: 1020\r\n (the 2 of the blank line below included)
+            sb.AppendFormat("Content-Length:{0}\r\n", reader.BaseStream.Length + X_CTCH_PVer.Length + returnPath.Length + sendersIP.Length + 2);
             //\r\n
             sb.AppendLine();
             //X-CTCH-PVer: 0000001\r\n
@@ -159,7 +157,8 @@ namespace EvbeDex.Spam.Commtouch
             sb.Append(returnPath);
             //X-CTCH-SenderIP: 192.168.169.33\r\n
             sb.Append(sendersIP);
-            //\r\n
+            // A blank line separates the classifier headers from the message that follows.
+            sb.Append("\r\n");
             return sb.ToString();
         }
         private string ReadResultFromSocket()

@@ -14,7 +14,7 @@ namespace EvbeDex.Spam.SpamAssassin
         {
             // The img tag is replaced by its captured alt text before the general tag stripping,
             // so the alt text survives as plain text.
-            Regex regexGetIMGAlts = new Regex(@"\<img.*?alt=(?:'|""){0,1}(?<g1>[^""']*){0,1}(?:'|""){0,1}.*?/{0,1}\>");
+            Regex regexGetIMGAlts = new Regex(@"\<img[^>]*?alt=(?:'|""){0,1}(?<g1>[^""'>]*){0,1}(?:'|""){0,1}[^>]*?/{0,1}\>");
             html = regexGetIMGAlts.Replace(html, "${g1}");
             html = HtmlToPlainText(html);
             return html;
@@ -187,12 +187,13 @@ namespace EvbeDex.Spam.SpamAssassin
         {
             if (text == null) text = "";
             text = text.Trim();
+            // Encoding happens before the breaks are inserted, so the text's own '<', '&' and
+            // quotes become entities and the inserted "<br />" stays markup.
+            text = HttpUtility.HtmlEncode(text);
             text = text.Replace("\r\n", "\n");
             text = text.Replace("\r", "\n");
             text = text.Replace("\n", "<br />");
-            // Decoding happens after the breaks are inserted, so entities in the text become
-            // literal characters. The inserted "<br />" contains no entities.
-            return HttpUtility.HtmlDecode(text);
+            return text;
         }
 
         /// <summary>

@@ -35,7 +35,7 @@ namespace EvbeDex.Spam.SpamAssassin
             //
             // If rule already has \r defined, then don't make this change.
             //   Example:  RCVD_FAKE_STRING_001 
-            if(baseRegex.IndexOf(@"\n") > 0 && 
+            if(baseRegex.IndexOf(@"\n") != -1 && 
                 baseRegex.IndexOf(@"\r") == -1)
             {
                 baseRegex = baseRegex.Replace(@"\n", @"(?:\r\n|\n)");

@@ -220,7 +220,13 @@ namespace EvbeDex.Tests.Spam
             }
             string ham = daemon.Write("ham.eml", "From: a@example.org\r\nSubject: lunch\r\n\r\nNoon?\r\n");
             using (CommtouchClient client = new CommtouchClient("127.0.0.1", port))
+            {
+                // With no sender address, a blank line still ends the classifier headers.
+                MemoryStream log = new MemoryStream();
+                client.EnableLogging(log);
                 Assert.Equal(CommtouchAntiSpamLevel.Nonspam, client.ProcessMessage(new MimeReader(ham)).AntiSpamLevel);
+                Assert.Contains("X-CTCH-PVer: 0000001\r\n\r\n", System.Text.Encoding.UTF8.GetString(log.ToArray()));
+            }
 #pragma warning restore 618
         }
     }

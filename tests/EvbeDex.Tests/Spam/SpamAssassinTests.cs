@@ -58,6 +58,19 @@ namespace EvbeDex.Tests.Spam
             Assert.IsType<BodyEvalCommand>(CommandCache.Commands.Single(c => c.Rule.RuleName == "EVB_EVAL_TEST"));
             Assert.IsType<HeaderExistsCommand>(CommandCache.Commands.Single(c => c.Rule.RuleName == "EVB_HAS_XMAILER"));
             Assert.IsType<MetaCommand>(CommandCache.Commands.Single(c => c.Rule.RuleName == "EVB_META_SUM"));
+            Assert.DoesNotContain(CommandCache.Commands, c => c.Rule.RuleName == "EVB_MIME_NOT");
+
+            // Quoted eval arguments keep their commas.
+            Assert.Equal(new[] { "a,b", "c" }, ((EvalCommand)new HeaderRule("EVB_H", "eval:check_it('a,b', 'c')", "", "", "").GetCommand()).Arguments);
+            Assert.Equal(new[] { "a,b", "c" }, ((EvalCommand)new BodyRule("EVB_B", "eval:check_it('a,b', 'c')", "", "", "").GetCommand()).Arguments);
+
+            // A meta rule that doesn't compile is reported with the compiler's words.
+            string folder = Path.Combine(Path.GetTempPath(), "evbedex-rules-" + Guid.NewGuid().ToString("n"));
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "50_bad.cf"), "header EVB_A Subject =~ /a/\nscore EVB_A 1\nmeta EVB_BAD EVB_A &&\nscore EVB_BAD 1\n");
+            InvalidOperationException failed = Assert.Throws<InvalidOperationException>(() => new RuleReader().GetRules(Directory.GetFiles(folder)));
+            Assert.StartsWith("Meta rules did not compile: ", failed.Message);
+            Directory.Delete(folder, true);
         }
 
         [Fact]
@@ -112,6 +125,7 @@ namespace EvbeDex.Tests.Spam
             Assert.Equal(RegexOptions.Compiled, other.Options);
             Assert.Matches(other, "line\r\nnext");
             Assert.Matches(other, "line\nnext");
+            Assert.Matches(RegexConverter.ConvertFromPerl("/\\n\\nfoo/"), "a\r\n\r\nfoo");
         }
 
         [Fact]
@@ -125,6 +139,7 @@ namespace EvbeDex.Tests.Spam
             Assert.Equal("/[x][y]/", ReplacableRuleCache.ProcessReplacement("/<EVBT_X><EVBT_Y>/"));
             Assert.Equal("/[x][\\s-]?[y]/", ReplacableRuleCache.ProcessReplacement("/<inter EVBT_SEP><EVBT_X><EVBT_Y>/"));
             Assert.Equal("/[x]{1,3}[y]{1,3}/", ReplacableRuleCache.ProcessReplacement("/<post EVBT_MORE><EVBT_X><EVBT_Y>/"));
+            Assert.Equal("/x[x]{1,3}[\\s-]?[y]{1,3}/", ReplacableRuleCache.ProcessReplacement("/<post EVBT_MORE>x<inter EVBT_SEP><EVBT_X><EVBT_Y>/"));
             Assert.Throws<KeyNotFoundException>(() => ReplacableRuleCache.ProcessReplacement("/<EVBT_NONE>/"));
         }
 
@@ -132,10 +147,12 @@ namespace EvbeDex.Tests.Spam
         public void HtmlConvertsToPlainTextAndBack()
         {
             Assert.Equal("Hello world & you", HtmlConverter.HtmlToPlainText("<p>Hello <b>world</b> &amp; you</p>").Trim());
-            Assert.Equal("a & b<br />c", HtmlConverter.PlainTextToHtml(" a &amp; b\r\nc "));
+            Assert.Equal("a &amp; b &lt; c<br />d", HtmlConverter.PlainTextToHtml(" a & b < c\r\nd "));
             Assert.Equal("a   b", HtmlConverter.TrimSpaces("  a   b  ", false));
             Assert.Equal("Big Sale", HtmlConverter.HtmlToPlainTextSaveImgAltText("<img alt='Big Sale'>").Trim());
             Assert.Equal("Only 9.99 today", HtmlConverter.HtmlToPlainTextSaveImgAltText("<img alt=\"Only 9.99 today\" />").Trim());
+            Assert.Equal("Hello there", HtmlConverter.HtmlToPlainTextSaveImgAltText("<img src='x.gif'> Hello <b alt='y'>there</b>").Trim());
+            Assert.Equal("Sale now x", HtmlConverter.HtmlToPlainTextSaveImgAltText("<img alt=Sale> now <b>x</b>").Trim());
         }
     }
 }

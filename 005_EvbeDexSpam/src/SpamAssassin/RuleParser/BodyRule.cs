@@ -68,8 +68,8 @@ namespace EvbeDex.Spam.SpamAssassin.RuleParser
                     else if (check2.StartsWith("'") && !check2.EndsWith("'")) //This is cases where there is a comma inside a parameter
                     {
                         int paramStart = i;
-                        // The pieces are joined without the commas that split them, so 'a,b'
-                        // becomes "ab".
+                        // The pieces are joined again with the commas that split them, so 'a,b'
+                        // stays "a,b".
                         while (!parms[i].EndsWith("'") && i < parms.Length)
                         {
                             i++;
@@ -80,6 +80,8 @@ namespace EvbeDex.Spam.SpamAssassin.RuleParser
                             var actualParm = new StringBuilder();
                             for (int copyIndex = paramStart; copyIndex <= paramEnd; copyIndex++)
                             {
+                                if (copyIndex > paramStart)
+                                    actualParm.Append(',');
                                 actualParm.Append(parms[copyIndex]);
                             }
                             paramList.Add(actualParm.ToString().Replace("'", ""));

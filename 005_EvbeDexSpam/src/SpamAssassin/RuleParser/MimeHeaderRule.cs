@@ -3,7 +3,7 @@ using EvbeDex.Spam.SpamAssassin.RuleExecutionEngine.Commands;
 namespace EvbeDex.Spam.SpamAssassin.RuleParser
 {
     /// <summary>
-    /// MIME header rule; only the "=~" form is handled.
+    /// MIME header rule; only the "=~" form is handled, any other is unsupported.
     /// </summary>
     public class MimeHeaderRule : RuleBase
     { 
@@ -14,8 +14,10 @@ namespace EvbeDex.Spam.SpamAssassin.RuleParser
 
         public override CommandBase GetCommand()
         {
-            // With no "=~", mainChunks has one element and reading mainChunks[1] throws.
             string[] mainChunks = Rule.Split(new[] {"=~"}, System.StringSplitOptions.RemoveEmptyEntries);
+            // Without "=~" (a "!~" test, say) there is no pattern to take.
+            if (mainChunks.Length < 2)
+                return new UnsupportedCommand(this);
             string fieldToValue = mainChunks[0].Trim();
             bool isRaw = false;
             // "Name:raw" checks the undecoded value first; any other suffix is dropped and decoded

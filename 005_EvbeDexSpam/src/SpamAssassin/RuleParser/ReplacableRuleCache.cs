@@ -131,7 +131,7 @@ namespace EvbeDex.Spam.SpamAssassin.RuleParser
 
 				// Skips whole "<post ...>" and "<inter ...>" tags; their bodies are emitted beside
 				// the plain tags instead of where they appear.
-				while ((i < inputRule.Length) && (inputRule.Substring(i + 1).StartsWith("post") || inputRule.Substring(i + 1).StartsWith("inter")))
+				while ((i < inputRule.Length) && inputRule[i] == '<' && (inputRule.Substring(i + 1).StartsWith("post") || inputRule.Substring(i + 1).StartsWith("inter")))
 				{
 					while (inputRule[i] != '>')
 					{
@@ -146,6 +146,13 @@ namespace EvbeDex.Spam.SpamAssassin.RuleParser
 					result.Append(inputRule[i]);
 					loop++;
 					i++;
+				}
+
+				// Literal text may stand before another post or inter tag: go round again to skip it.
+				if ((i < inputRule.Length) && (inputRule.Substring(i + 1).StartsWith("post") || inputRule.Substring(i + 1).StartsWith("inter")))
+				{
+					i--;
+					continue;
 				}
 
 				StringBuilder replaceTagToProcess = new StringBuilder();

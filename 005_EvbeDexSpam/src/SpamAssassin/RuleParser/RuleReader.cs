@@ -64,8 +64,7 @@ namespace EvbeDex.Spam.SpamAssassin.RuleParser
 			result.FixMetaRuleOrder();
 			result.StripScorelessRules();
 			result.StripObsoleteMetaRules();
-			// GetMetaRuleTypes returns null when compilation fails, and FillMetaTypes then throws
-			// on the null dictionary.
+			// GetMetaRuleTypes throws with the compiler's errors when a meta rule doesn't compile.
 			result.FillMetaTypes(GetMetaRuleTypes(result.MetaRules));
 
 			// Only the first path ending in local.cf is used; its meta rules are applied after
@@ -223,7 +222,7 @@ namespace EvbeDex.Spam.SpamAssassin.RuleParser
 
 		/// <summary>
 		/// Compiles one class per meta rule into an in-memory assembly and maps class names to
-		/// types; returns null on any compile error.
+		/// types; throws with the compiler's errors on any compile error.
 		/// </summary>
 		public static Dictionary<string, Type> GetMetaRuleTypes(List<MetaRule> metaRules)
 		{
@@ -247,9 +246,10 @@ namespace EvbeDex.Spam.SpamAssassin.RuleParser
 			CodeDomProvider provider = System.CodeDom.Compiler.CodeDomProvider.CreateProvider("c#");
 			CompilerResults results = provider.CompileAssemblyFromDom(cp, cu);
 
-			if (results == null || results.Errors.Count > 0)
+			if (results.Errors.HasErrors)
 			{
-				return null; //then there was a problem
+				throw new InvalidOperationException("Meta rules did not compile: "
+					+ string.Join(" ", results.Errors.Cast<CompilerError>().Select(e => e.ErrorText).ToArray()));
 			}
 
 			Dictionary<string, Type> result = new Dictionary<string, Type>();

@@ -180,10 +180,9 @@ namespace EvbeDex.Spam.SpamAssassin.RuleParser
 			foreach (var metaType in metaTypes)
 			{
 				MetaRule rule = metaRules.FirstOrDefault(m => m.RuleName == metaType.Key);
-				// Stops at the first compiled type with no matching meta rule, leaving later rules
-				// without a MetaType.
+				// A compiled type with no meta rule left is passed over.
 				if (rule == null)
-					return;
+					continue;
 				rule.MetaType = metaType.Value;
 			}
 		}

@@ -23,8 +23,8 @@ namespace EvbeDex.Spam.SpamAssassin.RuleExecutionEngine.Commands
 		private readonly Regex _regEx;
 
 		/// <summary>
-		/// A RawBody rule tries the raw body first. Every rule then tries each known text part,
-		/// then the raw header text, and the first match wins.
+		/// A RawBody rule tries the raw body first. Every rule then tries each known text part, and
+		/// the first match wins; the headers are not part of the body.
 		/// </summary>
 		public override bool Execute(RuleProcessingContext currentContext)
 		{
@@ -39,7 +39,7 @@ namespace EvbeDex.Spam.SpamAssassin.RuleExecutionEngine.Commands
 			    if ((html.HasValue() && _regEx.Match(html).Success) || (plain.HasValue() && _regEx.Match(plain).Success))
                     return true;
 			}
-		    return _regEx.Match(currentContext.Message.RawHeaderText).Success;
+		    return false;
 		}
 	}
 }
