@@ -310,6 +310,7 @@ namespace EvbeDex.Events
     /// <summary>
     /// Specific type of EventCondition that is used to check double variables against
     /// </summary>
+    [Serializable()]
     public class EventConditionDouble : EventCondition
     {
         public enum Conditional { Equals, DoesNotEqual, Between, LessThan, GreaterThan }

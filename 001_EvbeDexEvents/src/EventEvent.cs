@@ -97,11 +97,9 @@ namespace EvbeDex.Events
     /// <summary>
     /// A required condition of double type for a hook action to occur
     /// </summary>
+    [Serializable()]
     public class EventArgumentDouble : EventArgument
     {
-        /// <summary>
-        /// This class has no [Serializable] attribute, unlike the other argument types.
-        /// </summary>
         public double Value = 0;
 
         /// <summary>

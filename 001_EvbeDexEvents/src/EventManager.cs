@@ -803,8 +803,9 @@ namespace EvbeDex.Events
         /// <param name="conditions"></param>
         public void SetConditions(List<EventCondition> conditions)
         {
-            // Taken by reference. ConditionsByKey, once built, is not rebuilt by this call.
+            // Taken by reference; ConditionsByKey is built again from it on its next read.
             Conditions = conditions;
+            _byKey = null;
         }
         /// <summary>
         /// Condinitions by key collection
@@ -917,6 +918,7 @@ namespace EvbeDex.Events
         public void AddCondition(EventCondition cond)
         {
             Conditions.Add(cond);
+            _byKey = null;
             IsCurrent = false;
         }
         /// <summary>
@@ -926,6 +928,7 @@ namespace EvbeDex.Events
         public void AddAction(EventAction action)
         {
             Actions.Add(action);
+            _actionsByKey = null;
             IsCurrent = false;
         }
         /// <summary>

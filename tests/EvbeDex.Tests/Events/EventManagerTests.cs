@@ -133,6 +133,20 @@ namespace EvbeDex.Tests.Events
             Assert.True(new EventConditionDateTime("w", noon, EventConditionDateTime.Conditional.GreaterThan).Check(new EventArgumentDateTime("w", noon)));
             Assert.False(new EventConditionDateTime("w", noon, noon.AddHours(1)).Check(new EventArgumentDateTime("w", noon.AddHours(2))));
             Assert.IsType<EventConditionString>(EventCondition.ConditionFactory("unknown", "", "k", "v", "", "Equals"));
+
+            // Double conditions and arguments serialize like the other types.
+            System.Runtime.Serialization.Formatters.Binary.BinaryFormatter formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+            MemoryStream stream = new MemoryStream();
+            formatter.Serialize(stream, new object[] { new EventConditionDouble("d", 1, 2), new EventArgumentDouble("d", 1.5) });
+            stream.Position = 0;
+            object[] copies = (object[])formatter.Deserialize(stream);
+            Assert.True(((EventConditionDouble)copies[0]).Check((EventArgumentDouble)copies[1]));
+
+            // A condition added after the hook's conditions were looked up is checked too.
+            EventHook hook = NewHook("h", new EventConditionInt("percent", 90, EventConditionInt.Conditional.GreaterThan), TimeSpan.Zero);
+            Assert.True(hook.ConditionsByKey.ContainsKey("percent"));
+            hook.AddCondition(new EventConditionString("drive", "C:", EventConditionString.Conditional.Equals));
+            Assert.True(hook.ConditionsByKey.ContainsKey("drive"));
         }
 
         [Fact]
