@@ -4,6 +4,7 @@ namespace EvbeDex.ActiveSync
     /// Status and type default to 0. That is Unknown for AttendeeStatus but has no named member in
     /// AttendeeType.
     /// </summary>
+    [System.Serializable]
     public class Attendee
     {
         public string Email;

@@ -3,6 +3,7 @@ namespace EvbeDex.ActiveSync
     /// <summary>
     /// Unset numeric fields read as 0, and Until is kept as the raw string.
     /// </summary>
+    [System.Serializable]
     public class Recurrence
     {
         public RecurrenceType Type;

@@ -68,12 +68,13 @@ namespace EvbeDex.ActiveSync
                         break;
                     case XmlNodeType.Element:
                         byte token;
+                        // The code pages hold local names, so a prefixed element (e:Subject) is found too.
                         //write code page switch if needed
                         if (reader.NamespaceURI.EqualsInvariant(currentCodePage.Name) &&
-                            currentCodePage.words.ContainsKey(reader.Name))
+                            currentCodePage.words.ContainsKey(reader.LocalName))
                         {
                             //if the word is on the same code page, we're done
-                            token = currentCodePage.words[reader.Name];
+                            token = currentCodePage.words[reader.LocalName];
                         }
                         else
                         {
@@ -83,9 +84,9 @@ namespace EvbeDex.ActiveSync
                                 // into an exception.
                                 currentCodePage = SwitchCodePage(reader.NamespaceURI);
                             }
-                            if (currentCodePage == null || !currentCodePage.words.ContainsKey(reader.Name))
+                            if (currentCodePage == null || !currentCodePage.words.ContainsKey(reader.LocalName))
                             {
-                                throw new Exception("Could not find code page containing word '" + reader.Name + "'");
+                                throw new Exception("Could not find code page containing word '" + reader.LocalName + "'");
                             }
 
                             // 0x00 is the page-switch token, followed by the page's byte from
@@ -99,23 +100,23 @@ namespace EvbeDex.ActiveSync
                             // namespace skip the switch.
                             wbXml.Add(tokens.wordMap[currentCodePage]);
 
-                            if (!currentCodePage.words.ContainsKey(reader.Name))
+                            if (!currentCodePage.words.ContainsKey(reader.LocalName))
                             {
-                                throw new Exception("Could not find token for '" + reader.Name + "'");
+                                throw new Exception("Could not find token for '" + reader.LocalName + "'");
                             }
-                            token = currentCodePage.words[reader.Name];
+                            token = currentCodePage.words[reader.LocalName];
                         }
 
                         // Bit 0x40 marks an element with content, so the matching end token 0x01
                         // is expected later.
                         if (!reader.IsEmptyElement)
                         {
-                            writer.WriteStartElement(reader.Name, currentCodePage.Name);
+                            writer.WriteStartElement(reader.LocalName, currentCodePage.Name);
                             wbXml.Add((byte)(token | 64));
                         }
                         else
                         {
-                            writer.WriteElementString(reader.Name, currentCodePage.Name, "");
+                            writer.WriteElementString(reader.LocalName, currentCodePage.Name, "");
                             // Empty elements get the bare token and no end token; the reader
                             // reports no EndElement for them.
                             wbXml.Add(token);

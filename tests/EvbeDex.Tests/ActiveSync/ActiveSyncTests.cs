@@ -168,6 +168,17 @@ namespace EvbeDex.Tests.ActiveSync
             Assert.StartsWith("03 01 6A 00 45 5C 4F 4B 03 32 00 01 52 03 35 00 01 4E 03 31 00 01 56 47 4D 03 35 3A 31 00 01 5D 00 02 ", hex);
             Assert.EndsWith(" 00 01 01 01 01 01 01 01", hex);
             Assert.Contains(new string('s', 30) + "...", readable);
+            // A prefixed element of the second namespace is the same word.
+            readable = sync.Replace("<Sync xmlns=\"AirSync\">", "<Sync xmlns=\"AirSync\" xmlns:e=\"Email\">").Replace("<Subject xmlns=\"Email\">", "<e:Subject>").Replace("</Subject>", "</e:Subject>");
+            Assert.Equal(hex, Hex(new WbXmlWriter().Translate(ref readable)));
+
+            // Sync state with a recurrence is saved by binary serialization.
+            SyncApplicationData data = new SyncApplicationData { Recurrence = new Recurrence { Interval = 2 } };
+            System.Runtime.Serialization.Formatters.Binary.BinaryFormatter formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+            System.IO.MemoryStream saved = new System.IO.MemoryStream();
+            formatter.Serialize(saved, data);
+            saved.Position = 0;
+            Assert.Equal(2, ((SyncApplicationData)formatter.Deserialize(saved)).Recurrence.Interval);
 
             readable = "<Ping xmlns=\"Ping\"><Status>2</Status><Folders><Folder>5</Folder></Folders></Ping>";
             Assert.Equal("03 01 6A 00 00 0D 45 47 03 32 00 01 49 4A 03 35 00 01 01 01", Hex(new WbXmlWriter().Translate(ref readable)));
