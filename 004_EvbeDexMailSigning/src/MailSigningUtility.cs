@@ -177,8 +177,8 @@ namespace EvbeDex.MailSigning
                 // window remains, so the last line can reach 66 characters.
                 if (end >= headerValue.Length - 1)
                 {
-                    // The tail always gets fwsIndent and two spaces, even when start is still 0.
-                    sb.AppendFormat("{0}  {1}", fwsIndent, headerValue.Substring(start));
+                    // The tail gets fwsIndent and two spaces unless it is the first line.
+                    sb.AppendFormat("{0}{1}", start == 0 ? "" : fwsIndent + "  ", headerValue.Substring(start));
                     break;
                 }
 

@@ -122,14 +122,15 @@ namespace EvbeDex.MailSigning
                 }
             }
 
-            // A message with no header lines leaves only the initial 0, so the whole header span
-            // is added as one item; items without a colon are dropped in AddHeaderFieldItem.
+            // Items without a colon are dropped in AddHeaderFieldItem. A message that is empty or
+            // starts with the blank line records no start, and so has no header fields.
             for (int x = 1; x < headerFieldStartIndices.Count; x++)
             {
                 AddHeaderFieldItem(ref messageText, headerFieldStartIndices[x - 1], headerFieldStartIndices[x]);
             }
             int lastIndex = headerFieldStartIndices.Count - 1;
-            AddHeaderFieldItem(ref messageText, headerFieldStartIndices[lastIndex], bodyTextStartIndex);
+            if (lastIndex >= 0)
+                AddHeaderFieldItem(ref messageText, headerFieldStartIndices[lastIndex], bodyTextStartIndex);
         }
         // returns: next line start index
         private int GetNextLineInfo(ref string messageText, int lineStartIndex, out MessageInfoParseLineType lineType)

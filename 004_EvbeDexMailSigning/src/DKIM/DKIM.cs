@@ -79,12 +79,12 @@ namespace EvbeDex.MailSigning.DKIM
                 signatureField.signature = MailSigningUtility.GetSignature(
                     ref canonicalizedHeader, rsa, signatureField.hashAlgorithm);
 
-                // Any exception during signing is swallowed and reported as false, so callers
-                // cannot tell why signing failed.
+                // Any exception during signing is logged and reported as false.
                 return true;
             }
-            catch
+            catch (Exception ex)
             {
+                LogError(ex);
             }
 
             return false;

@@ -138,7 +138,7 @@ namespace EvbeDex.MailSigning.DKIM
         {
             string dkimHeader = headerText.Replace("\r", "").Replace("\n", "").Trim();
             if(dkimHeader.StartsWith("DKIM-Signature:", StringComparison.InvariantCultureIgnoreCase))
-                dkimHeader = headerText.Substring(15);
+                dkimHeader = headerText.TrimStart().Substring(15);
             string[] dkimHeaderTags = dkimHeader.Split(';');
             foreach (string tagItem in dkimHeaderTags)
             {

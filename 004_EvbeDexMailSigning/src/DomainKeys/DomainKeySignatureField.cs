@@ -177,10 +177,10 @@ Signature Data = {7}", keyType, hashAlgorithm, queryMethod, canonicalizationAlgo
             // strip off the header name of it's included
             if (foldedText.StartsWith("DomainKey-Signature:", StringComparison.InvariantCultureIgnoreCase) == true)
             {
-                // This substring is taken from headerText, not from the cleaned foldedText, so
-                // line breaks stay in the tag values and RemoveFoldedWhiteSpace deals with them
-                // per tag.
-                foldedText = headerText.Substring("DomainKey-Signature:".Length);
+                // This substring is taken from headerText (less its leading white space), not from
+                // the cleaned foldedText, so line breaks stay in the tag values and
+                // RemoveFoldedWhiteSpace deals with them per tag.
+                foldedText = headerText.TrimStart().Substring("DomainKey-Signature:".Length);
             }
 
             // Load a tag items

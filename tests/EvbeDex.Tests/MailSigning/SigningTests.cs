@@ -117,6 +117,8 @@ namespace EvbeDex.Tests.MailSigning
             Assert.Equal(VerificationResult.NoSignature, VerifyDkim(Message));
             string unknownSelector = SignDkim(Message, HashAlgorithm.SHA256, CanonicalizationAlgorithm.Relaxed, CanonicalizationAlgorithm.Relaxed, new MessageSigningArgs(), "gone");
             Assert.Equal(VerificationResult.NonParticipant, VerifyDkim(unknownSelector));
+            // A message that starts with the blank line has no header fields, and is signed all the same.
+            SignDkim("\r\nHello Bob\r\n", HashAlgorithm.SHA256, CanonicalizationAlgorithm.Relaxed, CanonicalizationAlgorithm.Relaxed, new MessageSigningArgs());
         }
 
         [Fact]
