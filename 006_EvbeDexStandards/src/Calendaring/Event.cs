@@ -95,9 +95,10 @@ namespace EvbeDex.Standards.Calendaring
     {
       get
       {
-        // A missing TRANSP property reads as Transparent, and so does any unrecognised value.
+        // A missing TRANSP property reads as Opaque, the standard's default, and so does any
+        // unrecognised value.
         if (e.Data["TRANSP"] == null)
-          return Transparencies.Transparent;
+          return Transparencies.Opaque;
 
         switch (e["TRANSP"].Text)
         {
@@ -108,7 +109,7 @@ namespace EvbeDex.Standards.Calendaring
             return Transparencies.Opaque;
         }
 
-        return Transparencies.Transparent;
+        return Transparencies.Opaque;
       }
 
       // Writes the enum name upper-cased, so Transparencies.Opaque becomes "OPAQUE", matching the

@@ -30,9 +30,9 @@ namespace EvbeDex.Standards.Calendaring
 			else
 				s = "P";
 
-			// Whole weeks with nothing else use the W form; 14 days gives "P2W" and any remaining
-			// hours are then dropped, so 14 days and 1 hour also gives "P2W".
-			if (ts.Days > 0 && (ts.Days % 7) == 0)
+			// Whole weeks with nothing else use the W form; 14 days gives "P2W", while 14 days and
+			// 1 hour gives "P14DT1H".
+			if (ts.Days > 0 && (ts.Days % 7) == 0 && ts.Ticks % TimeSpan.TicksPerDay == 0)
 			{
 				s += String.Format("{0}W",ts.Days / 7);
 				return s;

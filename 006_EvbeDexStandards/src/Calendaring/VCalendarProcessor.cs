@@ -245,7 +245,7 @@ namespace EvbeDex.Standards.Calendaring
         else if (typeString.StartsWith(";"))
           typeString = typeString.Substring(1);
 
-        typeString.Replace(",", ";");
+        typeString = typeString.Replace(",", ";");
 
         // With no parameters typeArr keeps whatever the caller passed in.
         if (typeString.Length == 0)
@@ -274,8 +274,6 @@ namespace EvbeDex.Standards.Calendaring
         //now do we have to convert it?
         if (isQP)
         {
-          // Underscores become spaces before the '=' hex escapes are decoded.
-          textVal = textVal.Replace('_', ' ');
           if (isUTF8)
           {
             List<byte> charList = new List<byte>();

@@ -487,9 +487,9 @@ namespace EvbeDex.Standards.Calendaring
         {
             if (depth >= this.realDepth)
                 return fakeInterval;
-            // Below the real depth, step forward by the real interval instead
+            // Below the real depth, the step is the lesser of that and the real interval
             DateTime high = this.AddInterval(start, this.realInterval, this.realDepth); 
-            return high;
+            return high < fakeInterval ? high : fakeInterval;
         }
         #endregion
 
@@ -627,8 +627,9 @@ namespace EvbeDex.Standards.Calendaring
                     int dayInterval = 0;
                     start = this.AddInterval(start, 1 ,2);
                     startWeek = startWeek % maxWeeksInYear + 1;
+					// A week number this year doesn't have (53 in a year of 52) is looked for one round at most.
 					while(((this.byWeekNo[startWeek] & 1) != 1) && 
-						 ((this.byWeekNo[maxWeeksInYear - (startWeek - 1)] & 2) != 2))
+						 ((this.byWeekNo[maxWeeksInYear - (startWeek - 1)] & 2) != 2) && dayInterval <= maxWeeksInYear * 7)
 					{
                         dayInterval += 7;
 						startWeek = startWeek % maxWeeksInYear + 1;
@@ -661,8 +662,9 @@ namespace EvbeDex.Standards.Calendaring
                     }
                     int dayInterval = 1;
                     int yearDay = start.DayOfYear % maxDaysInYear + 1;
+					// A day this year doesn't have (366 in a year of 365) is looked for one round at most.
 					while(((this.byYearDay[yearDay] & 1) != 1) && 
-						((this.byYearDay[maxDaysInYear - (yearDay - 1)] & 2) != 2))
+						((this.byYearDay[maxDaysInYear - (yearDay - 1)] & 2) != 2) && dayInterval <= maxDaysInYear)
 					{
                         dayInterval++;
 						yearDay = yearDay % (maxDaysInYear) + 1;

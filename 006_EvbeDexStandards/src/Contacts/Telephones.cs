@@ -26,9 +26,8 @@ namespace EvbeDex.Standards.Contacts
             data.Keys.CopyTo(keys, 0);
             foreach (string key in keys)
             {
-                // Every non-subcard entry is assumed to be a VCardTextValue; a nested VCard stored
-                // under a "VCARD" key would make this cast fail.
-                if (((VCardTextValue)data[key]).Type == "TEL")
+                // Nested cards stored under "VCARD" keys are not VCardTextValue, so they are passed over.
+                if (!key.StartsWith("VCARD") && ((VCardTextValue)data[key]).Type == "TEL")
                 {
                     data.Remove(key);
                 }

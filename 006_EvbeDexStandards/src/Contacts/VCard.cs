@@ -224,10 +224,8 @@ namespace EvbeDex.Standards.Contacts
                 {
                     v = new VCardDate();
                     v.Type = "BDAY";
-                    // Year 1 stands for "no birthday"; reading the property stores this
-                    // placeholder entry, so it is written out on the next save.
+                    // Year 1 stands for "no birthday"; the placeholder is not stored in the card.
                     v.Date = new DateTime(01, 01, 0001); //This is an unrealistic value
-                    data["BDAY"] = v;
                 }
                 else
                 {
@@ -578,11 +576,11 @@ namespace EvbeDex.Standards.Contacts
                 using (StreamReader reader = new StreamReader(filePath))
                 {
                     string tmp = VCardProcessor.GetNextLineUnfolded(reader);
-                    // An empty string from the unfolding reader is treated as end of input, so
-                    // reading also stops early at the first blank line.
-                    while (tmp != "")
+                    // Blank lines are skipped; reading stops at the end of the stream.
+                    while (tmp != "" || reader.Peek() != -1)
                     {
-                        ProcessLine(tmp);
+                        if (tmp != "")
+                            ProcessLine(tmp);
                         tmp = VCardProcessor.GetNextLineUnfolded(reader);
                     }
                 }
@@ -950,14 +948,15 @@ namespace EvbeDex.Standards.Contacts
                     }
                 }
             }
-            // When nothing matches, a fresh "kindN" entry is added in the first free slot; it has
-            // no type, so a later lookup for the same type will not find it again.
+            // When nothing matches, a fresh "kindN" entry of that type is added in the first free
+            // slot, so a later lookup for the same type finds it again.
             for (int i = 1;; i++)
             {
                 if (data[kind + i] == null)
                 {
                     tval = new VCardTextValue();
                     tval.Type = kind;
+                    tval[type] = "TRUE";
                     data[kind + i] = tval;
                     return tval;
                 }

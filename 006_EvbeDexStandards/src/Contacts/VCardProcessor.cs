@@ -24,8 +24,8 @@ namespace EvbeDex.Standards.Contacts
 
 			bool quotedPrintable = false;
 
-			// At end of stream this returns an empty string, not null.
-			if (l == null)
+			// At end of stream, and for a blank line, this returns an empty string, not null.
+			if (l == null || l.Length == 0)
 				return "";
 
 			string[] lineArr = l.Split(':');
@@ -174,8 +174,6 @@ namespace EvbeDex.Standards.Contacts
 
 				if (quotedPrintable)
 				{
-					// Underscores are read as spaces before the hex escapes are decoded.
-					textVal = textVal.Replace('_',' ');
 					if (utf8)
 					{
 						System.Collections.Generic.List<byte> bArr = new System.Collections.Generic.List<byte>();
@@ -278,7 +276,7 @@ namespace EvbeDex.Standards.Contacts
 					// escape, so an escape is never split across lines.
 					if (q > 75 || (!printable && q >= 73))
 					{
-						sb.Append("=\r\n ");
+						sb.Append("=\r\n");
 						q = 0;
 					}
 
@@ -356,8 +354,8 @@ namespace EvbeDex.Standards.Contacts
 					bool printable = c >= '!' && c <= '<' || c >= '>' && c <= '~';
 					if (q > 75 || (!printable && q >= 73))
 					{
-						// Unlike UTF8QPEncode, the soft break here has no leading space on the
-						// following line.
+						// As in UTF8QPEncode, the soft break has no leading space on the following
+						// line, since the unfolding keeps it as data.
 						sb.Append("=\r\n");
 						q = 0;
 					}

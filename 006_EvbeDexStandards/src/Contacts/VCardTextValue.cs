@@ -300,9 +300,8 @@ namespace EvbeDex.Standards.Contacts
 		{
 			get
 			{
-				// The getter returns encoded text, so reading Text and assigning it back doubles
-				// backslashes each time.
-				return EncodeIfNeccesary(text);
+				// The text is encoded once, by ToString.
+				return text;
 			}
 			set
 			{
@@ -353,7 +352,8 @@ namespace EvbeDex.Standards.Contacts
       // The "Z" is checked before dashes are stripped; the seconds substring never includes it.
       if(time.EndsWith("Z")){UTC=true;}
       date=date.Replace("-","");
-      time=time.Replace("-","");
+      // The extended form's colons (10:30:00) are dropped like the dashes.
+      time=time.Replace("-","").Replace(":","");
       try{
       dt=new DateTime(Convert.ToInt32(date.Substring(0,4)),Convert.ToInt32(date.Substring(4,2)),Convert.ToInt32(date.Substring(6,2)),
         Convert.ToInt32(time.Substring(0,2)),Convert.ToInt32(time.Substring(2,2)),Convert.ToInt32(time.Substring(4,2)) );
@@ -428,7 +428,7 @@ namespace EvbeDex.Standards.Contacts
 		{
 			get
 			{
-				return EncodeIfNeccesary(text);
+				return text;
 			}
 			set
 			{
@@ -491,7 +491,8 @@ namespace EvbeDex.Standards.Contacts
 					this.prefixes.Text,
 					this.suffixes.Text);
 
-				return EncodeIfNeccesary(text);
+				// The text is encoded once, by ToString.
+				return text;
 			}
 			set
 			{
@@ -542,7 +543,8 @@ namespace EvbeDex.Standards.Contacts
 					text+=V.Text+";";
 				}
 				text=text.TrimEnd(new char[]{';'});
-				return EncodeIfNeccesary(text);
+				// The text is encoded once, by ToString.
+				return text;
 			}
 			set
 			{
@@ -798,10 +800,11 @@ namespace EvbeDex.Standards.Contacts
 			
 
 			// The comparison is case-insensitive, so an existing "home" blocks adding Home again.
+			// A type read from a card comes as NAME=TRUE, so the name before '=' is compared.
 			string[] Vals=types.Split(';',',');
 			foreach(string s in Vals)
 			{
-				if(s.ToUpperInvariant()==AT.ToString().ToUpperInvariant())
+				if(s.Split('=')[0].ToUpperInvariant()==AT.ToString().ToUpperInvariant())
 				{
 					return;
 				}
@@ -816,7 +819,7 @@ namespace EvbeDex.Standards.Contacts
 			this.types="";
 			foreach(string s in Vals)
 			{
-				if(s!="" && s.ToUpperInvariant()!=AT.ToString().ToUpperInvariant())
+				if(s!="" && s.Split('=')[0].ToUpperInvariant()!=AT.ToString().ToUpperInvariant())
 				{
 					this.types+=","+s;
 				}
@@ -928,9 +931,8 @@ namespace EvbeDex.Standards.Contacts
 			data.Keys.CopyTo(keys,0);
 			foreach(string s in keys)
 			{
-				// All entries in the shared table are cast to VCardTextValue, so any other kind of
-				// value there would make this throw.
-				if(((VCardTextValue)data[s]).Type=="ADR")
+				// Nested cards stored under "VCARD" keys are not VCardTextValue, so they are passed over.
+				if(!s.StartsWith("VCARD") && ((VCardTextValue)data[s]).Type=="ADR")
 				{
 					data.Remove(s);
 				}

@@ -106,6 +106,15 @@ namespace EvbeDex.Tests.Standards
             Assert.Equal("", read.ToString().Split('\n').Where(l => l.StartsWith("RRULE")).Select(l => l.Trim()).DefaultIfEmpty("").Single());
             Assert.Equal(new[] { Utc(2024, 5, 1, 8) }, read.DatesInRange(new DateTime(2024, 1, 1), new DateTime(2025, 1, 1), copy, TimeSpan.Zero));
             Assert.Equal("Once", read.RecurringFrequency);
+
+            // Whole weeks and an hour keep the hour; an event with no TRANSP is opaque.
+            read.Duration = new TimeSpan(14, 1, 0, 0);
+            Assert.Equal(new TimeSpan(14, 1, 0, 0), VCalendar.Parse(copy.ToString()).EventList[0].Duration);
+            Assert.Equal(Transparencies.Opaque, read.Transparent);
+
+            // Parameters separated by commas are each read; a quoted-printable underscore stays one.
+            VCalendar encoded = WithEvent("DTSTART:20240101T090000Z", "SUMMARY;ENCODING=QUOTED-PRINTABLE,CHARSET=UTF-8:caf=C3=A9_au_lait");
+            Assert.Equal("caf\u00e9_au_lait", encoded.EventList[2].Summary);
         }
 
         [Fact]
@@ -167,6 +176,12 @@ namespace EvbeDex.Tests.Standards
             Assert.Equal(spring.Skip(5), newYork.EventList[2].DatesInRange(new DateTime(2024, 3, 7), new DateTime(2024, 3, 20), newYork, TimeSpan.Zero));
             VCalendar untilNewYork = WithEvent("DTSTART;TZID=America/New_York:20240220T100000", "RRULE:FREQ=DAILY;UNTIL=20240222T120000Z");
             Assert.Equal(spring.Take(1).Concat(new[] { Utc(2024, 2, 21, 15) }), untilNewYork.EventList[2].DatesInRange(new DateTime(2024, 2, 1), new DateTime(2024, 4, 1), untilNewYork, TimeSpan.Zero));
+
+            // A daily rule limited to a month steps by the day; a year day a year lacks is looked for in the next.
+            VCalendar january = WithEvent("DTSTART:20240101T090000Z", "RRULE:FREQ=DAILY;BYMONTH=1;COUNT=3");
+            Assert.Equal(new[] { Utc(2024, 1, 1, 9), Utc(2024, 1, 2, 9), Utc(2024, 1, 3, 9) }, january.EventList[2].DatesInRange(from, to, january, TimeSpan.Zero));
+            VCalendar leapDay = WithEvent("DTSTART:20240101T090000Z", "RRULE:FREQ=YEARLY;BYYEARDAY=366");
+            Assert.Equal(new[] { Utc(2024, 12, 31, 9), Utc(2028, 12, 31, 9) }, leapDay.EventList[2].DatesInRange(from, new DateTime(2029, 6, 1), leapDay, TimeSpan.Zero));
         }
 
         [Fact]
@@ -277,6 +292,32 @@ namespace EvbeDex.Tests.Standards
             Assert.True(VCard.Parse("no card here").IsEmpty);
             Assert.True(VCard.Load(file).IsEmpty);
             Assert.False(VCard.Parse("BEGIN:VCARD\r\nVERSION:3.0\r\nEND:VCARD\r\n").IsEmpty);
+
+            // A blank line, a nested card and a quoted-printable underscore are read; a typed entry
+            // looked up twice is one entry; an address's type from the card is removed; no birthday is stored.
+            File.WriteAllText(file, "BEGIN:VCARD\r\nVERSION:2.1\r\nFN:Al\r\n\r\nNOTE;ENCODING=QUOTED-PRINTABLE:snake_case\r\nTEL;TYPE=WORK:1\r\n"
+                + "BEGIN:VCARD\r\nFN:Agent\r\nEND:VCARD\r\nADR;TYPE=WORK:;;1 Main St;Town;;1;US\r\nEND:VCARD\r\n");
+            VCard loaded = VCard.Load(file);
+            File.Delete(file);
+            Assert.Equal("snake_case", loaded.Note);
+            Assert.Equal(1, loaded.AllTelephones.Count);
+            loaded.AllTelephones.Clear();
+            Assert.Equal(0, loaded.AllTelephones.Count);
+            Assert.Equal("", loaded.HomePhone.TelephoneNumber + loaded.HomePhone.TelephoneNumber);
+            Assert.Equal(1, loaded.AllTelephones.Count);
+            Address work = loaded.WorkAddress;
+            work.RemoveType(AddressTypes.Work);
+            Assert.DoesNotContain("WORK", work.Types);
+            Assert.Equal(new DateTime(1, 1, 1), loaded.BDay);
+            Assert.DoesNotContain("BDAY", loaded.ToString());
+
+            // A value is encoded once; a long quoted-printable one comes back without added spaces;
+            // a date in the extended form is read.
+            Assert.Equal("CATEGORIES:a\\\\b", new VCardTextValueList("a\\b", null) { Type = "CATEGORIES" }.ToString());
+            string note = "line one\r\n" + string.Join(" ", Enumerable.Repeat("word", 40));
+            loaded.Note = note;
+            Assert.Equal(note, VCard.Parse(loaded.ToString()).Note);
+            Assert.Equal(new DateTime(2024, 1, 5, 10, 30, 0), new VCardDate("2024-01-05T10:30:00Z", null).Date);
         }
     }
 }
