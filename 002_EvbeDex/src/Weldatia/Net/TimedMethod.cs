@@ -61,10 +61,14 @@ namespace Weldatia.Net
 
 		protected void RestartTimer()
 		{
-			if( m_Timer == null )
-				return;
-			m_Timer.Stop();
-			m_Timer.Start();
+			// Under the lock Done holds, so a timer Done has just cleared is not used.
+			lock(this)
+			{
+				if( m_Timer == null )
+					return;
+				m_Timer.Stop();
+				m_Timer.Start();
+			}
 		}
 
 		private void OnTimeout( object source, ElapsedEventArgs e )

@@ -63,6 +63,9 @@ namespace EvbeDex.Common.Logging
                 DateTime currentTime = DateTime.Now;
                 lock (bufferLock)
                 {
+                    // Checked again under the lock, since another thread may have filled the buffer.
+                    if (bufferPosition + 2 > MAX_BUFFER_SIZE)
+                        return;
                     // The time text is formatted only when the second changes, not on every call.
                     if (timeLastSecond != (int)currentTime.TimeOfDay.TotalSeconds)
                     {

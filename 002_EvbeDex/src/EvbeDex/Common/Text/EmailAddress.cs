@@ -90,8 +90,7 @@ namespace EvbeDex.Common.Text
                     string encFriendlyName = Encoder.EncodeHeaderString(FriendlyName, encoding, "").text;
                     return String.Format("\"{0}\" <{1}>", encFriendlyName, encAddress);
                 }
-                // When there is no friendly name the address goes out unencoded.
-                return "<" + Address + ">";
+                return "<" + encAddress + ">";
             }
             string encFriendlyNameOnly = Encoder.EncodeHeaderString(FriendlyName, encoding, "").text;
             return "\"" + encFriendlyNameOnly + "\"";
