@@ -142,6 +142,108 @@ namespace EvbeDex.Tests.Common
             Assert.Equal(0, server.Count);
         }
 
+        private string[] StoredSubjects()
+        {
+            // A refused RETR leaves its empty file behind.
+            return Directory.GetFiles(store, "*.eml").Select(File.ReadAllText).Where(t => t.Length > 0).Select(t => t.Substring(9, 1)).OrderBy(x => x).ToArray();
+        }
+
+        [Fact]
+        public void RefusedDeletesAndDownloadsLoseNoMessage()
+        {
+            // After a refused DELE the client logs on again; the QUIT has removed the messages before it.
+            using (RefusingPop3 pop = new RefusingPop3("a", "b", "c") { RefuseDele = "b" })
+            {
+                POP3ClientAccountSettings settings = new POP3ClientAccountSettings("127.0.0.1", pop.Port, "alice", "secret");
+                settings.deleteOption = POP3ClientAccountSettings.DeleteOptions.DeleteMailAsItDownloads;
+                new POP3Client(settings, store).DoPOPRetrieval();
+                Assert.Equal(new[] { "a", "b", "c" }, StoredSubjects());
+                Assert.Empty(pop.Mailbox);
+            }
+            foreach (string file in Directory.GetFiles(store))
+                File.Delete(file);
+
+            // A message that fails to download is fetched in the next round.
+            using (RefusingPop3 pop = new RefusingPop3("a", "b", "c") { RefuseRetr = "b" })
+            {
+                POP3ClientAccountSettings settings = new POP3ClientAccountSettings("127.0.0.1", pop.Port, "alice", "secret");
+                settings.deleteOption = POP3ClientAccountSettings.DeleteOptions.LeaveMailOnServer;
+                new POP3Client(settings, store).DoPOPRetrieval();
+                new POP3Client(settings, store).DoPOPRetrieval();
+                Assert.Equal(new[] { "a", "b", "c" }, StoredSubjects());
+            }
+        }
+
+        /// <summary>
+        /// A POP3 server of the test's own on 127.0.0.1, for what dovecot doesn't do on request: it
+        /// refuses the DELE or RETR of one message the first time, and renumbers the mailbox at QUIT.
+        /// </summary>
+        private sealed class RefusingPop3 : IDisposable
+        {
+            public readonly List<KeyValuePair<string, string>> Mailbox = new List<KeyValuePair<string, string>>();
+            public string RefuseDele, RefuseRetr;
+            private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            public int Port { get { return ((IPEndPoint)listener.LocalEndpoint).Port; } }
+
+            public RefusingPop3(params string[] uids)
+            {
+                foreach (string uid in uids)
+                    Mailbox.Add(new KeyValuePair<string, string>(uid, "Subject: " + uid + "\r\n\r\nbody\r\n"));
+                listener.Start();
+                new System.Threading.Thread(Serve) { IsBackground = true }.Start();
+            }
+
+            private void Serve()
+            {
+                try
+                {
+                    while (true)
+                        using (TcpClient client = listener.AcceptTcpClient())
+                        {
+                            StreamReader reader = new StreamReader(client.GetStream());
+                            StreamWriter writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
+                            HashSet<string> deleted = new HashSet<string>();
+                            writer.WriteLine("+OK ready");
+                            string line;
+                            while ((line = reader.ReadLine()) != null && line != "QUIT")
+                            {
+                                string[] words = line.Split(' ');
+                                int n;
+                                int.TryParse(words.Length > 1 ? words[1] : "", out n);
+                                string uid = n > 0 && n <= Mailbox.Count ? Mailbox[n - 1].Key : null;
+                                if (words[0] == "STAT")
+                                    writer.WriteLine("+OK " + Mailbox.Count + " 100");
+                                else if (words[0] == "UIDL")
+                                    writer.Write("+OK\r\n" + string.Concat(Mailbox.Select((m, i) => (i + 1) + " " + m.Key + "\r\n")) + ".\r\n");
+                                else if ((words[0] == "RETR" || words[0] == "DELE") && (uid == null || uid == (words[0] == "RETR" ? RefuseRetr : RefuseDele)))
+                                {
+                                    RefuseRetr = RefuseDele = null;
+                                    writer.WriteLine("-ERR not now");
+                                }
+                                else if (words[0] == "RETR")
+                                    writer.Write("+OK\r\n" + Mailbox[n - 1].Value + ".\r\n");
+                                else
+                                {
+                                    if (words[0] == "DELE")
+                                        deleted.Add(uid);
+                                    writer.WriteLine("+OK");
+                                }
+                            }
+                            Mailbox.RemoveAll(m => deleted.Contains(m.Key));
+                            writer.WriteLine("+OK bye");
+                        }
+                }
+                catch (SocketException) { }
+                catch (IOException) { }
+                catch (ObjectDisposedException) { }
+            }
+
+            public void Dispose()
+            {
+                listener.Stop();
+            }
+        }
+
         [Fact]
         public void ClientConnectionSendsAndReadsLines()
         {
