@@ -34,7 +34,7 @@ namespace EvbeDex.Events
         /// <summary>
         /// Retrieves the value of the condition
         /// </summary>
-        /// <returns>a Coonditions value in an object</returns>
+        /// <returns>a Conditions value in an object</returns>
         public virtual string GetValue() { return ""; }
 
         /// <summary>

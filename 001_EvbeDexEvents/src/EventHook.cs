@@ -687,7 +687,7 @@ namespace EvbeDex.Events
         /// <summary>
         /// The collection of conditions by their key
         /// </summary>
-        private Dictionary<string, EventCondition> _byKey = null;
+        private Dictionary<string, EventCondition> _conditionsByKey = null;
         /// <summary>
         /// Gets or sets the time at which this hook is allowed to repeat again, given that
         /// <see cref="Repeating"/> is set to true
@@ -805,10 +805,10 @@ namespace EvbeDex.Events
         {
             // Taken by reference; ConditionsByKey is built again from it on its next read.
             Conditions = conditions;
-            _byKey = null;
+            _conditionsByKey = null;
         }
         /// <summary>
-        /// Condinitions by key collection
+        /// Conditions by key collection
         /// </summary>
         public Dictionary<string, EventCondition> ConditionsByKey
         {
@@ -816,15 +816,15 @@ namespace EvbeDex.Events
             {
                 lock (lockObj)
                 {
-                    if (_byKey == null)
+                    if (_conditionsByKey == null)
                     {
-                        _byKey = new Dictionary<string, EventCondition>();
+                        _conditionsByKey = new Dictionary<string, EventCondition>();
                         // Keys are lower-cased so argument keys match ignoring case. With
                         // duplicate keys the later condition wins.
                         foreach (EventCondition cond in Conditions)
-                            _byKey[cond.Key.ToLowerInvariant()] = cond;
+                            _conditionsByKey[cond.Key.ToLowerInvariant()] = cond;
                     }
-                    return _byKey;
+                    return _conditionsByKey;
                 }
             }
         }
@@ -918,7 +918,7 @@ namespace EvbeDex.Events
         public void AddCondition(EventCondition cond)
         {
             Conditions.Add(cond);
-            _byKey = null;
+            _conditionsByKey = null;
             IsCurrent = false;
         }
         /// <summary>
@@ -1236,9 +1236,9 @@ namespace EvbeDex.Events
             int val;
             // Accepts integer arguments, or string arguments holding an integer. Anything else, or
             // an unparsable string, fails the check.
-            EventArgumentInt int32 = argumentBase as EventArgumentInt;
-            if (int32 != null)
-                val = int32.Value;
+            EventArgumentInt intArgument = argumentBase as EventArgumentInt;
+            if (intArgument != null)
+                val = intArgument.Value;
             else
             {
                 EventArgumentString str = argumentBase as EventArgumentString;
