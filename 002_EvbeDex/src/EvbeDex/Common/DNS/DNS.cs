@@ -58,7 +58,7 @@ namespace EvbeDex.Common.DNS
 	{
 		[DllImport("dnsapi.dll", EntryPoint="DnsQuery_A")]
 		private static extern uint DnsQuery([MarshalAs(UnmanagedType.LPStr)] string lpstrName, [MarshalAs(UnmanagedType.U2)] ushort wType, 
-			[MarshalAs(UnmanagedType.U4)] uint fOptions, [MarshalAs(UnmanagedType.U4)] uint t1, ref IntPtr prr, [MarshalAs(UnmanagedType.U4)] uint t3);
+			[MarshalAs(UnmanagedType.U4)] uint fOptions, [MarshalAs(UnmanagedType.U4)] uint extra, ref IntPtr results, [MarshalAs(UnmanagedType.U4)] uint reserved);
 
 		/// <summary>
 		/// Performs dns lookup on the current domain

@@ -93,7 +93,7 @@ namespace Weldatia.Net.Sockets
             return s;
         }
 
-        internal new void Accept(SecureSocket newsocket)
+        internal void Accept(SecureSocket newsocket)
         {
             base.Accept(newsocket);
         }
@@ -105,7 +105,7 @@ namespace Weldatia.Net.Sockets
             return s;
         }
 
-        internal new void EndAccept(IAsyncResult ar, SecureSocket newsocket)
+        internal void EndAccept(IAsyncResult ar, SecureSocket newsocket)
         {
             base.EndAccept(ar, newsocket);
         }
@@ -113,8 +113,7 @@ namespace Weldatia.Net.Sockets
         public override IAsyncResult BeginConnect(EndPoint remoteEP, AsyncCallback callback, object state)
         {
             ConnectDelegate caller = new ConnectDelegate(this.Connect);
-            IAsyncResult result = caller.BeginInvoke(remoteEP, callback, state);
-            return result;
+            return caller.BeginInvoke(remoteEP, callback, state);
         }
         public override void EndConnect(IAsyncResult ar)
         {
@@ -152,8 +151,7 @@ namespace Weldatia.Net.Sockets
         public override IAsyncResult BeginReceive(byte[] buffer, int offset, int size, SocketFlags flags, AsyncCallback callback, object state)
         {
             ReceiveDelegate caller = new ReceiveDelegate(Receive);
-            IAsyncResult result = caller.BeginInvoke(buffer, offset, size, flags, callback, state);
-            return result;
+            return caller.BeginInvoke(buffer, offset, size, flags, callback, state);
         }
         public override int EndReceive(IAsyncResult ar)
         {
@@ -266,8 +264,7 @@ namespace Weldatia.Net.Sockets
         public override IAsyncResult BeginSend(byte[] buffer, int offset, int size, SocketFlags flags, AsyncCallback callback, object state)
         {
             SendDelegate caller = new SendDelegate(Send);
-            IAsyncResult result = caller.BeginInvoke(buffer, offset, size, flags, callback, state);
-            return result;
+            return caller.BeginInvoke(buffer, offset, size, flags, callback, state);
         }
         public override int EndSend(IAsyncResult ar)
         {
@@ -537,7 +534,6 @@ namespace Weldatia.Net.Sockets
                 if (BytesRecv == 0)
                     throw new Exception("The server closed the connection during the handshake");
                 BytesRecv += Kept;
-                string unk = Encoding.ASCII.GetString(Buf);
                 Stc = new SecurityBufferDescriptor(new SecurityBufferClass[]
                 {
                     new SecurityBufferClass(Buf, 0, BytesRecv, SecurityBufferTypes.Token),
