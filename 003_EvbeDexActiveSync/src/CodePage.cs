@@ -25,11 +25,9 @@ namespace EvbeDex.ActiveSync
         /// </summary>
         public void CreateReverse()
         {
-            string comboKey;
             foreach (byte by in tokens.Keys)
             {
-                comboKey = tokens[by];
-                words[comboKey] = by;
+                words[tokens[by]] = by;
             }
         }
     }

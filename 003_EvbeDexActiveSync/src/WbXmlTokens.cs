@@ -24,7 +24,7 @@ namespace EvbeDex.ActiveSync
         /// Reverse of codePageMap, from a CodePage object back to its code page number. It is
         /// filled only by the loop in the constructor.
         /// </summary>
-        public Dictionary<CodePage, Byte> wordMap = new Dictionary<CodePage, Byte>();
+        public Dictionary<CodePage, Byte> pageNumberMap = new Dictionary<CodePage, Byte>();
         public Dictionary<Byte, CodePage> codePageMap = new Dictionary<Byte, CodePage>();
         /// <summary>
         /// The dictionary keys are the code page numbers used on the wire, so changing a number
@@ -56,11 +56,11 @@ namespace EvbeDex.ActiveSync
             codePageMap[20] = DefineItemOperations();
 
             // This must run after every page is assigned and after each Define method has filled
-            // its tokens. Otherwise wordMap and each page's reverse table would miss entries.
-            foreach (Byte byteKeys in codePageMap.Keys)
+            // its tokens. Otherwise pageNumberMap and each page's reverse table would miss entries.
+            foreach (Byte pageNumber in codePageMap.Keys)
             {
-                CodePage cp = codePageMap[byteKeys];
-                wordMap[cp] = byteKeys;
+                CodePage cp = codePageMap[pageNumber];
+                pageNumberMap[cp] = pageNumber;
                 // CreateReverse runs after the page's tokens are complete, so any token added to a
                 // page later is not covered by it.
                 cp.CreateReverse();

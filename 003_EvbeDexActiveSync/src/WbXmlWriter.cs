@@ -48,7 +48,7 @@ namespace EvbeDex.ActiveSync
             }
             // wbXml is never cleared, so a second Translate call on the same instance appends
             // after the first result.
-            return wbXml.ToArray<byte>();
+            return wbXml.ToArray();
         }
 
         /// <summary>
@@ -90,15 +90,15 @@ namespace EvbeDex.ActiveSync
                             }
 
                             // 0x00 is the page-switch token, followed by the page's byte from
-                            // wordMap.
+                            // pageNumberMap.
                             wbXml.Add(0x00);//add in code page switcher
-                            if (!tokens.wordMap.ContainsKey(currentCodePage))
+                            if (!tokens.pageNumberMap.ContainsKey(currentCodePage))
                             {
                                 throw new Exception("Could not find word for '" + currentCodePage + "'");
                             }
                             // currentCodePage stays set after this, so later elements in the same
                             // namespace skip the switch.
-                            wbXml.Add(tokens.wordMap[currentCodePage]);
+                            wbXml.Add(tokens.pageNumberMap[currentCodePage]);
 
                             if (!currentCodePage.words.ContainsKey(reader.LocalName))
                             {
@@ -166,7 +166,7 @@ namespace EvbeDex.ActiveSync
 
         private CodePage SwitchCodePage(string name)
         {
-            foreach (CodePage page in tokens.wordMap.Keys)
+            foreach (CodePage page in tokens.pageNumberMap.Keys)
             {
                 if (name.EqualsInvariant(page.Name))
                 {
@@ -178,7 +178,7 @@ namespace EvbeDex.ActiveSync
 
         private CodePage FindCodePage(string word)
         {
-            foreach (CodePage page in tokens.wordMap.Keys)
+            foreach (CodePage page in tokens.pageNumberMap.Keys)
             {
                 foreach (string p in page.words.Keys)
                 {
