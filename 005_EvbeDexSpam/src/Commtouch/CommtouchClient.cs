@@ -67,11 +67,11 @@ namespace EvbeDex.Spam.Commtouch
 
 
             CommtouchMessageResult sentResult = new CommtouchMessageResult();
-            var reader2 = new StringReader(result);
+            var resultReader = new StringReader(result);
             // Peek returns -1 at the end of the reply, which stops the loop.
-            while (reader2.Peek() > 0)
+            while (resultReader.Peek() > 0)
             {
-                string line = reader2.ReadLine();
+                string line = resultReader.ReadLine();
                 // tokens[1] is indexed for the spam header, so an "X-CTCH-Spam" line with no colon
                 // value would throw here.
                 string[] tokens = line.SplitAndTrim(':');
@@ -164,17 +164,16 @@ namespace EvbeDex.Spam.Commtouch
         private string ReadResultFromSocket()
         {
             //Read the result from the socket
-            byte[] reader = new byte[1024];
-            int avail = socket.Receive(reader);
+            byte[] buffer = new byte[1024];
+            int avail = socket.Receive(buffer);
             StringBuilder result = new StringBuilder();
             StringWriter writer = new StringWriter(result);
             // Reads until Receive returns 0, meaning the server closed its side, so the reply is
             // complete only once the connection is shut down.
             while (avail > 0)
             {
-                string readString = Encoding.ASCII.GetString(reader, 0, avail);
-                writer.Write(readString);
-                avail = socket.Receive(reader);
+                writer.Write(Encoding.ASCII.GetString(buffer, 0, avail));
+                avail = socket.Receive(buffer);
             }
             socket.Disconnect(true);
             return result.ToString();
@@ -186,21 +185,20 @@ namespace EvbeDex.Spam.Commtouch
                 byte[] headerBytes = Encoding.ASCII.GetBytes(header);
                 sender.Write(headerBytes, 0, headerBytes.Length);
                 Log(header);
-                byte[] read = new byte[1024];
+                byte[] buffer = new byte[1024];
                 int total = 0;
                 // Loops on the stream length instead of stopping when Read returns 0, so the
                 // stream has to report its true length.
                 while (total < input.Length)
                 {
-                    int read2 = input.Read(read, 0, read.Length);
-                    total += read2;
-                    sender.Write(read, 0, read2);
+                    int bytesRead = input.Read(buffer, 0, buffer.Length);
+                    total += bytesRead;
+                    sender.Write(buffer, 0, bytesRead);
                     // Converting each chunk to text costs work, so it is done only when logging is
                     // on.
                     if (loggingEnabled)
                     {
-                        string temp = Encoding.ASCII.GetString(read, 0, read2);
-                        Log(temp);
+                        Log(Encoding.ASCII.GetString(buffer, 0, bytesRead));
                     }
                 }
                 sender.Flush();

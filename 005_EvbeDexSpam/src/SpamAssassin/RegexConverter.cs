@@ -88,8 +88,7 @@ namespace EvbeDex.Spam.SpamAssassin
                 }
             }
 
-            Regex toReturn = new Regex(baseRegex, toBePassed);
-            return toReturn;
+            return new Regex(baseRegex, toBePassed);
         }
     }
 }

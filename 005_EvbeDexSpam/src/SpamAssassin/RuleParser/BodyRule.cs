@@ -59,13 +59,13 @@ namespace EvbeDex.Spam.SpamAssassin.RuleParser
             {
                 for (int i = 0; i < parms.Length; i++)
                 {
-                    string check2 = parms[i].Trim();
-                    if (check2.StartsWith("'") && check2.EndsWith("'"))
+                    string parm = parms[i].Trim();
+                    if (parm.StartsWith("'") && parm.EndsWith("'"))
                     {
                         // Every quote is stripped, including quotes inside the value.
-                        paramList.Add(check2.Replace("'", ""));
+                        paramList.Add(parm.Replace("'", ""));
                     }
-                    else if (check2.StartsWith("'") && !check2.EndsWith("'")) //This is cases where there is a comma inside a parameter
+                    else if (parm.StartsWith("'") && !parm.EndsWith("'")) //This is cases where there is a comma inside a parameter
                     {
                         int paramStart = i;
                         // The pieces are joined again with the commas that split them, so 'a,b'
@@ -112,9 +112,7 @@ namespace EvbeDex.Spam.SpamAssassin.RuleParser
             // URIs.
             BodyTarget bodyTarget = RawRule.StartsWith("rawbody") ? BodyTarget.RawBody : BodyTarget.RawBodyAndUri;
 
-            CommandBase returnCommand = new BodyRegexCommand(this, regexFromPerl.ToString(), regexFromPerl.Options, bodyTarget);
-
-            return returnCommand;
+            return new BodyRegexCommand(this, regexFromPerl.ToString(), regexFromPerl.Options, bodyTarget);
         }
         #endregion
 

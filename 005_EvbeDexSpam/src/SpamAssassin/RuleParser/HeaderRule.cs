@@ -68,13 +68,13 @@ namespace EvbeDex.Spam.SpamAssassin.RuleParser
             {
                 for (int i = 0; i < parms.Length; i++)
                 {
-                    string check2 = parms[i].Trim();
-                    if (check2.StartsWith("'") && check2.EndsWith("'"))
+                    string parm = parms[i].Trim();
+                    if (parm.StartsWith("'") && parm.EndsWith("'"))
                     {
                         // Every quote is stripped, including quotes inside the value.
-                        paramList.Add(check2.Replace("'", ""));
+                        paramList.Add(parm.Replace("'", ""));
                     }
-                    else if (check2.StartsWith("'") && !check2.EndsWith("'")) //This is cases where there is a comma inside a parameter
+                    else if (parm.StartsWith("'") && !parm.EndsWith("'")) //This is cases where there is a comma inside a parameter
                     {
                         int paramStart = i;
                         // The pieces are joined again with the commas that split them, so 'a,b'

@@ -28,8 +28,7 @@ namespace EvbeDex.Spam.SpamAssassin.RuleParser
 			Regex rx = RegexConverter.ConvertFromPerl(pattern);
 			// Hands over the converted pattern text and options rather than the Regex itself, so
 			// the command builds its own instance.
-			CommandBase output = new UriCommand(this, rx.ToString(), rx.Options);
-			return output;
+			return new UriCommand(this, rx.ToString(), rx.Options);
 		}
 	}
 }
