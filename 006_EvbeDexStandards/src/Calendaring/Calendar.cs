@@ -110,8 +110,7 @@ namespace EvbeDex.Standards.Calendaring
 					txt.Type = "ORGANIZER";
 					e.Data["ORGANIZER"] = txt;
 				}
-				Organizer o = new Organizer(txt);
-				return o;
+				return new Organizer(txt);
 			}
 			set{
 				VCardTextValue txt = (VCardTextValue)e.Data["ORGANIZER"];
@@ -184,8 +183,7 @@ namespace EvbeDex.Standards.Calendaring
 					txt.Type = "REQUEST-STATUS";
 					e.Data["REQUEST-STATUS"] = txt;
 				}
-				RStatus r = new RStatus(txt);
-				return r;
+				return new RStatus(txt);
 			}
 			set{
 				VCardTextValue txt = (VCardTextValue)e.Data["REQUEST-STATUS"];

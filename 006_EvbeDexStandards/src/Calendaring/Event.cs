@@ -22,7 +22,7 @@ namespace EvbeDex.Standards.Calendaring
     /// Duration captured when the cache was filled, so a cached lookup widens its start the same
     /// way the fresh calculation did.
     /// </summary>
-    TimeSpan __cachedDur;
+    TimeSpan cachedDuration;
 
     /// <summary>
     /// Initializes an event, including the VEVENT tag.
@@ -536,7 +536,7 @@ namespace EvbeDex.Standards.Calendaring
 
         // Cached dates are matched from start minus the cached duration so occurrences that began
         // earlier but still run into the range are kept, as the uncached path does.
-        DateTime St = start.Subtract(__cachedDur);
+        DateTime St = start.Subtract(cachedDuration);
         int foundFirst = -1;
         int foundLast = -1;
         for (int i = 0; i < preloadeddates.Length; i++)
@@ -604,14 +604,14 @@ namespace EvbeDex.Standards.Calendaring
         rule = new RecurringRule(new EvbeDex.Standards.Contacts.VCardTextValue(((EvbeDex.Standards.Contacts.VCardTextValue)e.Data["RRULE1"]).Text, null));
         rule.Until = rule.Until.Subtract(untilOffset);
       }
-      List<DateTime> ret2 = new List<DateTime>();
+      List<DateTime> dates = new List<DateTime>();
       foreach (DateTime wallClock in rule.GetDates(DateStart.Date, start == DateTime.MinValue ? start : start.Subtract(offset).AddDays(-1), end.Subtract(offset).AddDays(1)))
       {
         DateTime adjusted = VCal.Adjust(new DateTimeZone(wallClock, DateStart.TimeZone), UserTimeZoneBias);
         if (adjusted >= start && adjusted <= end)
-          ret2.Add(adjusted);
+          dates.Add(adjusted);
       }
-      return ret2.ToArray();
+      return dates.ToArray();
     }
 
     /// <summary>
@@ -670,7 +670,7 @@ namespace EvbeDex.Standards.Calendaring
 
       // The duration is captured before the dates so both cache fields describe the same state of
       // the event.
-      __cachedDur = Duration;
+      cachedDuration = Duration;
       preloadeddates = DatesInRange(start, end, VCal, UserTimeZoneBias);
       preloadedstart = start;
       preloadedend = end;

@@ -329,8 +329,7 @@ namespace EvbeDex.Standards.Contacts
                 {
                     v = this["N"].ToName();
                 }
-                FullName res = new FullName(v);
-                return res;
+                return new FullName(v);
             }
             set
             {
@@ -500,8 +499,7 @@ namespace EvbeDex.Standards.Contacts
             get
             {
                 VCardAddress v = GetAddressType("WORK");
-                Address res = new Address(v);
-                return res;
+                return new Address(v);
             }
             set
             {
@@ -533,8 +531,7 @@ namespace EvbeDex.Standards.Contacts
             get
             {
                 VCardAddress v = GetAddressType("HOME");
-                Address res = new Address(v);
-                return res;
+                return new Address(v);
             }
             set
             {
