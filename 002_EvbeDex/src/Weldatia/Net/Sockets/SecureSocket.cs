@@ -475,7 +475,7 @@ namespace Weldatia.Net.Sockets
             SecurityBufferClass securityBuffer = new SecurityBufferClass(0, SecurityBufferTypes.Token);
             SecurityBufferDescriptor Sbd = new SecurityBufferDescriptor(securityBuffer);
 
-            int InBufferSize = 0xC11C;
+            int Requirements = (int)(ContextFlags.ReplayDetect | ContextFlags.SequenceDetect | ContextFlags.Confidentiality | ContextFlags.AllocateMemory | ContextFlags.ExtendedError | ContextFlags.Stream);
             int ContextAttributes = 0;
             long SecurityContext = 0;
             long TimeStamp = 0;
@@ -485,7 +485,7 @@ namespace Weldatia.Net.Sockets
                 ref m_CredentialsHandle,
                 0,
                 Target,
-                InBufferSize,
+                Requirements,
                 0,
                 SECURITY_NATIVE_DREP,
                 0,
@@ -517,11 +517,11 @@ namespace Weldatia.Net.Sockets
         {
             FireDebug("Receiving SecureSecureHello", DebugModes.Verbose);
             SecurityBufferDescriptor Sbd, Stc;
-            const int ATTR_ASC_REQ_FLAGS = 16;
+            const int SECURITY_NATIVE_DREP = 0x10;
 
             byte[] Buf = new byte[0x2000];
             int BytesRecv;	// Bytes received on the wire
-            int InBufferSize = 0xC11C;
+            int Requirements = (int)(ContextFlags.ReplayDetect | ContextFlags.SequenceDetect | ContextFlags.Confidentiality | ContextFlags.AllocateMemory | ContextFlags.ExtendedError | ContextFlags.Stream);
 
             int ContextAttributes; /* how INITIADE_SECURITY handled/negotiated the request */
             long TimeStamp;
@@ -549,9 +549,9 @@ namespace Weldatia.Net.Sockets
                     ref m_CredentialsHandle,
                     ref m_SecurityContext,
                     null,
-                    InBufferSize,
+                    Requirements,
                     0,
-                    ATTR_ASC_REQ_FLAGS,
+                    SECURITY_NATIVE_DREP,
                     ref Stc,
                     0,
                     ref NewContext,
