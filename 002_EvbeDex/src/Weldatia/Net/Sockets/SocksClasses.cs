@@ -39,8 +39,8 @@ namespace Weldatia.Net.Sockets
         {
             // Byte 0 is the version; byte 8 zero means an empty user id, so a fresh buffer
             // serialises to 9 bytes.
-            m_Buffer[0] = (byte)4;
-            m_Buffer[8] = (byte)0;
+            m_Buffer[0] = 4;
+            m_Buffer[8] = 0;
         }
 
 		/// <summary>
@@ -192,9 +192,9 @@ namespace Weldatia.Net.Sockets
         public Socks5_Buffer()
         {
             // Version 5, reserved byte zero, address type 1 (IPv4).
-            m_Buffer[0] = (byte)5;
-            m_Buffer[2] = (byte)0;
-			m_Buffer[3] = (byte)1;
+            m_Buffer[0] = 5;
+            m_Buffer[2] = 0;
+			m_Buffer[3] = 1;
         }
 
 		/// <summary>
