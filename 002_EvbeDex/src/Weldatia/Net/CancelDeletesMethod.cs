@@ -56,11 +56,11 @@ namespace Weldatia.Net
                 switch (r.ErrorCode)
                 {
                     // Sockets exceptions that indicate we were not connected
-                    case 10050:
-                    case 10052:
-                    case 10053:
-                    case 10054:
-                    case 10057:
+                    case (int)SocketError.NetworkDown:
+                    case (int)SocketError.NetworkReset:
+                    case (int)SocketError.ConnectionAborted:
+                    case (int)SocketError.ConnectionReset:
+                    case (int)SocketError.NotConnected:
                         Done(r, 0);
                         break;
                     default:

@@ -115,14 +115,12 @@ namespace Weldatia.Net
                 switch (e.ErrorCode)
                 {
                     // Connection reset 
-                    case 10050:
-                    // These socket errors mean the connection is gone, so the state drops to
+                    case (int)System.Net.Sockets.SocketError.NetworkDown:
                     // NotConnected; any other socket error leaves it Connected.
-                    case 10052:
-                    case 10053:
-                    // Connection reset by remote host.
-                    case 10054:
-                    case 10057:
+                    case (int)System.Net.Sockets.SocketError.NetworkReset:
+                    case (int)System.Net.Sockets.SocketError.ConnectionAborted:
+                    case (int)System.Net.Sockets.SocketError.ConnectionReset:
+                    case (int)System.Net.Sockets.SocketError.NotConnected:
                         Done(e, Pop3.States.NotConnected);
                         break;
                     default:
@@ -266,11 +264,11 @@ namespace Weldatia.Net
                 switch (e.ErrorCode)
                 {
                     // Connection reset 
-                    case 10050:
-                    case 10052:
-                    case 10053:
-                    case 10054:
-                    case 10057:
+                    case (int)System.Net.Sockets.SocketError.NetworkDown:
+                    case (int)System.Net.Sockets.SocketError.NetworkReset:
+                    case (int)System.Net.Sockets.SocketError.ConnectionAborted:
+                    case (int)System.Net.Sockets.SocketError.ConnectionReset:
+                    case (int)System.Net.Sockets.SocketError.NotConnected:
                         Done(e, Pop3.States.NotConnected);
                         break;
                     default:

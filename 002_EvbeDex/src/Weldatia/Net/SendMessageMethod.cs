@@ -150,11 +150,11 @@ namespace Weldatia.Net
 				// other socket errors leave it Connected.
 				switch (se.ErrorCode)
 				{
-					case 10050: //Network is down
-					case 10052: //Network dropped connection on reset
-					case 10053: //Software caused connection abort
-					case 10054: //Connection reset by peer
-					case 10057: //Socket is not connected
+					case (int)System.Net.Sockets.SocketError.NetworkDown:
+					case (int)System.Net.Sockets.SocketError.NetworkReset:
+					case (int)System.Net.Sockets.SocketError.ConnectionAborted:
+					case (int)System.Net.Sockets.SocketError.ConnectionReset:
+					case (int)System.Net.Sockets.SocketError.NotConnected:
 						Done(se, Smtp.States.NotConnected);
 						break;
 					default:

@@ -71,19 +71,19 @@ namespace EvbeDex.Common.FTP
 				{
 					// These Winsock codes mean the network or connection is gone, so the state
 					// becomes NotConnected. Any other socket error keeps the state Connected.
-					case 10050:
+					case (int)SocketError.NetworkDown:
 						Done(e, Ftp.States.NotConnected);
 						break;
-					case 10052:
+					case (int)SocketError.NetworkReset:
 						Done(e, Ftp.States.NotConnected);
 						break;
-					case 10053:
+					case (int)SocketError.ConnectionAborted:
 						Done(e, Ftp.States.NotConnected);
 						break;
-					case 10054:
+					case (int)SocketError.ConnectionReset:
 						Done(e, Ftp.States.NotConnected);
 						break;
-					case 10057:
+					case (int)SocketError.NotConnected:
 						Done(e, Ftp.States.NotConnected);
 						break;
 					default:

@@ -66,7 +66,7 @@ namespace EvbeDex.Common.FTP
 				{
 					// These Windows socket errors mean the network or connection is down, so the
 					// state becomes NotConnected; other socket errors keep it Connected.
-					case 10050: case 10052: case 10053: case 10054: case 10057:
+					case (int)SocketError.NetworkDown: case (int)SocketError.NetworkReset: case (int)SocketError.ConnectionAborted: case (int)SocketError.ConnectionReset: case (int)SocketError.NotConnected:
 						Done(ex, Ftp.States.NotConnected);
 						break;
 					default:

@@ -65,11 +65,11 @@ namespace EvbeDex.Common.FTP
 					{
 						// These socket error codes put the client into NotConnected; any other
 						// failure leaves it Connected.
-						case 10050:
-						case 10052:
-						case 10053:
-						case 10054:
-						case 10057:
+						case (int)System.Net.Sockets.SocketError.NetworkDown:
+						case (int)System.Net.Sockets.SocketError.NetworkReset:
+						case (int)System.Net.Sockets.SocketError.ConnectionAborted:
+						case (int)System.Net.Sockets.SocketError.ConnectionReset:
+						case (int)System.Net.Sockets.SocketError.NotConnected:
 							Done( e, Ftp.States.NotConnected );
 							return;
 					}

@@ -115,11 +115,11 @@ namespace EvbeDex.Common.FTP
                 switch (exception.ErrorCode)
                 {
                     // Connection reset 
-                    case 10050:
-                    case 10052:
-                    case 10053:
-                    case 10054:
-                    case 10057:
+                    case (int)System.Net.Sockets.SocketError.NetworkDown:
+                    case (int)System.Net.Sockets.SocketError.NetworkReset:
+                    case (int)System.Net.Sockets.SocketError.ConnectionAborted:
+                    case (int)System.Net.Sockets.SocketError.ConnectionReset:
+                    case (int)System.Net.Sockets.SocketError.NotConnected:
                         Done(exception, Ftp.States.NotConnected);
                         return;
                     default:

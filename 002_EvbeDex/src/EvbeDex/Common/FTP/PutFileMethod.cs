@@ -110,11 +110,11 @@ namespace EvbeDex.Common.FTP
 				{
 					// These socket error codes move the client to NotConnected. All others leave
 					// it Connected.
-					case 10050:
-					case 10052:
-					case 10053:
-					case 10054:
-					case 10057:
+					case (int)SocketError.NetworkDown:
+					case (int)SocketError.NetworkReset:
+					case (int)SocketError.ConnectionAborted:
+					case (int)SocketError.ConnectionReset:
+					case (int)SocketError.NotConnected:
 						Done(se, Ftp.States.NotConnected);
 						return;
 					default:

@@ -45,11 +45,11 @@ namespace EvbeDex.Common.FTP
                 // These codes mean the connection was lost, so the state becomes NotConnected.
                 switch (se.ErrorCode)
                 {
-                    case 10050: //Network is down
-                    case 10052: //Network dropped connection on reset
-                    case 10053: //Software caused connection abort
-                    case 10054: //Connection reset by peer
-                    case 10057: //Socket is not connected
+                    case (int)SocketError.NetworkDown:
+                    case (int)SocketError.NetworkReset:
+                    case (int)SocketError.ConnectionAborted:
+                    case (int)SocketError.ConnectionReset:
+                    case (int)SocketError.NotConnected:
                         Done(se, Ftp.States.NotConnected);
                         break;
                     default:

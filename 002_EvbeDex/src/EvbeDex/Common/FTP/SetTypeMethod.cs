@@ -100,11 +100,11 @@ namespace EvbeDex.Common.FTP
 				{
 					// These socket error codes move the client to NotConnected. Any other socket
 					// error leaves it Connected.
-					case 10050:
-					case 10052:
-					case 10053:
-					case 10054:
-					case 10057:
+					case (int)SocketError.NetworkDown:
+					case (int)SocketError.NetworkReset:
+					case (int)SocketError.ConnectionAborted:
+					case (int)SocketError.ConnectionReset:
+					case (int)SocketError.NotConnected:
 						Done(e, Ftp.States.NotConnected);
 						break;
 					default:

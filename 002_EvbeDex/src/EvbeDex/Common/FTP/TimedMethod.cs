@@ -88,8 +88,7 @@ namespace EvbeDex.Common.FTP
                 // On timeout the worker thread is aborted and the caller gets socket error 10060
                 // (connection timed out).
                 m_Thread.Abort();
-                // 10060: connection timed out
-                Done(new SocketException(10060), m_FtpClient.State);
+                Done(new SocketException((int)SocketError.TimedOut), m_FtpClient.State);
             }
         }
 
