@@ -20,14 +20,14 @@ namespace EvbeDex.Spam.SpamAssassin.RuleExecutionEngine
 
         public SpamAssassinResult ProcessAllRules(MessageContext messageContext)
         {
-            Dictionary<CommandBase, RuleProcessingContext> retVal = GetTestResults(messageContext);
+            Dictionary<CommandBase, RuleProcessingContext> results = GetTestResults(messageContext);
 
             // Score is the sum of rounded scores of matched rules; the spam threshold is fixed at
             // 5.
-            var returnVal = new SpamAssassinResult {Score = retVal.Sum(pair => pair.Key.RoundedScore), Threshold = 5};
-            foreach (var command in retVal)
-                returnVal.FailedRules.Add(command.Value);
-            return returnVal;
+            var result = new SpamAssassinResult {Score = results.Sum(pair => pair.Key.RoundedScore), Threshold = 5};
+            foreach (var pair in results)
+                result.FailedRules.Add(pair.Value);
+            return result;
         }
 
         /// <summary>

@@ -88,17 +88,16 @@ namespace EvbeDex.Spam.SpamAssassin.RuleExecutionEngine.Commands
             // For a missing header, the if-unset text is tested as if it were the value.
             if (_conditionalMatch && !found)
             {
-                string conditionalHeaderValueToCheck = _conditional;
                 if (!_isNegated)
                 {
-                    if (_regex.Match(conditionalHeaderValueToCheck).Success)
+                    if (_regex.Match(_conditional).Success)
                     {
                         return true;
                     }
                 }
                 else
                 {
-                    if (!_regex.Match(conditionalHeaderValueToCheck).Success)
+                    if (!_regex.Match(_conditional).Success)
                     {
                         return true;
                     }
