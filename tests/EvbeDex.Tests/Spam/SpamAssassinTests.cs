@@ -82,13 +82,13 @@ namespace EvbeDex.Tests.Spam
             string[] expected = { "1.0 EVB_RETURN_PATH", "2.5 EVB_SUBJ_MONEY Subject talks about free money", "0.5 EVB_HAS_XMAILER", "1.2 EVB_FROM_NAME",
                 "4.0 EVB_BODY_VIAGRA Mentions a blue pill", "0.8 EVB_RAW_FONT", "1.5 EVB_URI_CLICK", "0.7 EVB_MIME_EXE", "1.1 EVB_REPLACED",
                 "1.0 EVB_META_BOTH", "0.5 EVB_META_SUM", "0.1 EVB_META_NOT", "0.0 EVB_NO_LIST_ID", "0.3 EVB_SUBJ_BRACES", "0.2 EVB_MIME_COMMAS",
-                "0.4 EVB_META_MIXED", "0.6 EVB_META_TENS", "0.8 EVB_META_TOP" };
+                "0.4 EVB_META_MIXED", "0.6 EVB_META_TENS", "0.8 EVB_META_TOP", "0.4 EVB_BODY_SUBJECT" };
             Assert.Equal(expected.OrderBy(h => h), hits.Select(h => h.TrimEnd()).OrderBy(h => h));
 
             SpamAssassinResult spam = new RuleProcessor().ProcessAllRules(new MessageContext(Message("spam.eml")));
-            Assert.Equal(17.2, spam.Score, 6);
+            Assert.Equal(17.6, spam.Score, 6);
             Assert.True(spam.Score > spam.Threshold);
-            Assert.Equal(20, spam.FailedRules.Count);
+            Assert.Equal(21, spam.FailedRules.Count);
 
             SpamAssassinResult ham = new RuleProcessor().ProcessAllRules(new MessageContext(Message("ham.eml")));
             Assert.Equal(0.1, ham.Score, 6);

@@ -3,6 +3,7 @@
 using System;
 using System.Text.RegularExpressions;
 using EvbeDex.Spam.SpamAssassin.RuleParser;
+using EvbeDex.ZallaLio.Mime;
 
 #endregion
 
@@ -24,7 +25,8 @@ namespace EvbeDex.Spam.SpamAssassin.RuleExecutionEngine.Commands
 
 		/// <summary>
 		/// A RawBody rule tries the raw body first. Every rule then tries each known text part, and
-		/// the first match wins; the headers are not part of the body.
+		/// the first match wins. A body rule then tries the decoded Subject, the body's first
+		/// paragraph; no other header is part of the body.
 		/// </summary>
 		public override bool Execute(RuleProcessingContext currentContext)
 		{
@@ -39,7 +41,8 @@ namespace EvbeDex.Spam.SpamAssassin.RuleExecutionEngine.Commands
 			    if ((html.HasValue() && _regEx.Match(html).Success) || (plain.HasValue() && _regEx.Match(plain).Success))
                     return true;
 			}
-		    return false;
+		    MimeHeaderField subject = currentContext.Message.Header.GetField("Subject");
+		    return _target != BodyTarget.RawBody && subject != null && _regEx.Match(subject.DecodedValue).Success;
 		}
 	}
 }
